@@ -1,0 +1,9 @@
+namespace TimesheetExpress.Extensions
+{
+    public enum DataGridEditAction
+    {
+        ClearAll,
+        SelectAll,
+        Toggle
+    }
+}

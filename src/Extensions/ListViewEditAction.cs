@@ -1,0 +1,9 @@
+namespace TimesheetExpress.Extensions
+{
+    public enum ListViewEditAction
+    {
+        ClearAll,
+        SelectAll,
+        Toggle
+    }
+}

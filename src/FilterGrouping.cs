@@ -1,0 +1,9 @@
+namespace TimesheetExpress
+{
+    public enum FilterGrouping
+    {
+        Expanded,
+        Weekly,
+        Daily
+    };
+}

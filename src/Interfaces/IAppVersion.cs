@@ -1,0 +1,8 @@
+namespace TimesheetExpress.Interfaces
+{
+    public interface IAppVersion
+    {
+        string GetVersion();
+        int GetBuild();
+    }
+}

@@ -1,0 +1,8 @@
+namespace TimesheetExpress.Interfaces
+{
+    public interface IBatteryInfo
+    {
+        void StartSetting();
+        bool CheckIsEnableBatteryOptimizations();
+    }
+}

@@ -1,0 +1,7 @@
+namespace TimesheetExpress.Interfaces
+{
+    public interface IFilePath
+    {
+        string GetLocalFilePath(string filename);
+    }
+}

@@ -1,0 +1,7 @@
+namespace TimesheetExpress.Interfaces
+{
+    public interface IStoreInfo
+    {
+        bool IsPlayServicesOrAppStoreAvailable();
+    }
+}

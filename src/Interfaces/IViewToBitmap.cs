@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+using Xamarin.Forms;
+
+namespace TimesheetExpress.Interfaces
+{
+    public interface IViewToBitmap
+    {
+        byte[] ToBitmapBytes(View view);
+        Task<byte[]> ToBitmapBytesAsync(View view);
+    }
+}

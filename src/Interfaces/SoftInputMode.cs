@@ -1,0 +1,9 @@
+namespace TimesheetExpress.Interfaces
+{
+    public enum SoftInputMode
+    {
+        Pan,
+        Resize,
+        Unspecified      
+    }
+}

@@ -1,0 +1,8 @@
+namespace TimesheetExpress.Models
+{
+    public enum ActiveStatus
+    {
+        Started,
+        Stopped
+    };
+}

@@ -1,0 +1,9 @@
+namespace TimesheetExpress.Models
+{
+    public enum ApprovalStatus
+    {
+        Pending,
+        Submitted,
+        Approved
+    }
+}

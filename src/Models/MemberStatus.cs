@@ -1,0 +1,9 @@
+namespace TimesheetExpress.Models
+{
+    public enum MemberStatus
+    {
+        Invited,
+        Member,
+        Declined
+    };
+}

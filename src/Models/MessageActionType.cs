@@ -1,0 +1,10 @@
+namespace TimesheetExpress.Models
+{
+    public enum MessageActionType
+    {
+        None,
+        Sent,
+        Received,
+        Updated
+    };
+}

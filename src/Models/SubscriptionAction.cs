@@ -1,0 +1,8 @@
+namespace TimesheetExpress.Models
+{
+    public enum SubscriptionAction
+    {
+        SigningUp,
+        Renewing
+    }
+}

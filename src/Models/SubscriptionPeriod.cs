@@ -1,0 +1,10 @@
+namespace TimesheetExpress.Models
+{
+    public enum SubscriptionPeriod
+    {
+        OneMonth,
+        ThreeMonths,
+        SixMonths,
+        TwelveMonths
+    }
+}

@@ -1,0 +1,58 @@
+using System.ComponentModel.DataAnnotations;
+using Newtonsoft.Json;
+
+namespace TimesheetExpress.Models
+{
+    public class TimesheetHoursSummaryItem
+    {
+        public float AverageHours
+        {
+            get;
+            set;
+        }
+
+        public string CategoryId
+        {
+            get;
+            set;
+        }
+
+        public string CategoryDescription
+        {
+            get;
+            set;
+        }
+
+        public int Count
+        {
+            get;
+            set;
+        }
+
+        public float Rate
+        {
+            get;
+            set;
+        }
+
+        public float TotalAmount
+        {
+            get;
+            set;
+        }
+
+
+        public float TotalHours
+        {
+            get;
+            set;
+        }
+
+        public string UserId
+        {
+            get;
+            set;
+        }
+
+    }
+}

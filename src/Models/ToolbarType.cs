@@ -1,0 +1,35 @@
+namespace TimesheetExpress.Models
+{
+    public enum ToolbarType
+    {
+        mnuActivateTeams,
+        mnuAdd,
+        mnuAddMember,
+        mnuAddTeam,
+        mnuAddWeek,
+        mnuApprove,
+        mnuClearAll,
+        mnuClearImage,
+        mnuDelete,
+        mnuExport,
+        mnuFilter,
+        mnuFindTeam,
+        mnuHelp,
+        mnuMail,
+        mnuReminder,
+        mnuSave,
+        mnuSearch,
+        mnuSelectAll,
+        mnuSelectImage,
+        mnuSelectItems,
+        mnuShareCategories,
+        mnuSubmit,
+        mnuSync,
+        mnuTakePhoto,
+        mnuUnapprove,
+        mnuUnshareCategories,
+        mnuUnsubmit,
+        mnuUpgrade,
+        mnuWifi
+    }
+}

@@ -1,0 +1,7 @@
+namespace TimesheetExpress.Models
+{
+    public class UserItemImageBase : TimesheetExpressData
+    {
+       public string UserImage { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace RenveNex.Helpers
+{
+    internal class Snippets
+    {
+        public Snippets()
+        {
+        }
+    }
+}

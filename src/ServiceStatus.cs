@@ -1,0 +1,11 @@
+namespace TimesheetExpress
+{
+    public enum ServiceStatus
+    {
+        Started,
+        Stopped,
+        IsLiveTracking,
+        IsStoppingLiveTrack,
+        Unknown
+    }
+}

@@ -1,0 +1,8 @@
+namespace TimesheetExpress.Views
+{
+    public enum PageOrientation
+    {
+        Horizontal,
+        Vertical
+    }
+}

@@ -1,0 +1,272 @@
+using Syncfusion.XForms.Buttons;
+using System;
+using System.Collections.Generic;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using TimesheetExpress.Extensions;
+using TimesheetExpress.Models;
+using TimesheetExpress.ViewModels;
+
+namespace TimesheetExpress.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class TimesheetFilterPage : CustomToolbarContentPage
+    {
+        private TimesheetListViewModel vm;
+        private SystemSettingItem SystemSettingsClone { get; set; }
+        private readonly CommonTypes commonTypes = new CommonTypes();
+        private int lastSegmentIndex = 6;
+
+        public TimesheetFilterPage()
+        {
+            InitializeComponent();
+            InitializeViewModel();
+            InitializeCommands();
+            SetIncludeAllState();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            SetIncludeAllState();
+            List<ToolbarType> toolbarActions = new List<ToolbarType>() { ToolbarType.mnuSave };
+            if (!Global.HasSubscription)
+            {
+                toolbarActions.Add(ToolbarType.mnuUpgrade);
+            }
+            CreateToolbar(toolbarActions, true);
+            SubscribeEvents();
+        }
+
+        protected override void OnDisappearing()
+        {
+            UnsubscribeEvents();
+            base.OnDisappearing();
+        }
+
+        protected void InitializeCommands()
+        {
+            if (SaveCommand == null)
+                SaveCommand = new Command(async () =>
+                {
+                    if (!vm.IsBusy)
+                    {
+                        vm.IsBusy = true;
+                        vm.SystemSettings = SystemSettingsClone;
+                        vm.SystemSettings.IsModified = true;
+                        await vm.SaveSystemSettings(vm.SystemSettings);
+                        await Navigation.PopAsync();
+                        vm.IsBusy = false;
+                    }
+                });
+            if (UpgradeCommand == null)
+                UpgradeCommand = new Command(async () =>
+                {
+                    if (!vm.IsBusy)
+                    {
+                        vm.IsBusy = true;
+                        await this.OpenPage(new UserSubscriptionSelectPage(true, true));
+                        vm.IsBusy = false;
+                    }
+                });
+        }
+
+
+        private void InitializeViewModel()
+        {
+            vm = ViewModelLocator.TimesheetListViewModel;
+            SystemSettingsClone = vm.SystemSettings.Clone();
+            BindingContext = SystemSettingsClone;
+            segmentControl.ItemsSource = commonTypes.FilterPeriodList;
+            segmentControl.VisibleSegmentsCount = commonTypes.FilterPeriodList.Count;
+            SetVisibleDays();
+        }
+
+        private void SetIncludeAllState(bool includeAllPressed = false)
+        {
+            bool allOn, allOff;
+            allOn = includeApproved.IsChecked == true &&
+                includeBillable.IsChecked == true &&
+                includeBreaks.IsChecked == true &&
+                includeExpenses.IsChecked == true &&
+                includeImages.IsChecked == true &&
+                includeJobs.IsChecked == true &&
+                includeLiveTrack.IsChecked == true &&
+                includeNotes.IsChecked == true &&
+                includeOther.IsChecked == true &&
+                includePending.IsChecked == true &&
+                includeSubmitted.IsChecked == true &&
+                includeWorkedHours.IsChecked == true;
+            allOff = includeApproved.IsChecked == false &&
+                includeBillable.IsChecked == false &&
+                includeBreaks.IsChecked == false &&
+                includeExpenses.IsChecked == false &&
+                includeImages.IsChecked == false &&
+                includeJobs.IsChecked == false &&
+                includeLiveTrack.IsChecked == false &&
+                includeNotes.IsChecked == false &&
+                includeOther.IsChecked == false &&
+                includePending.IsChecked == false &&
+                includeSubmitted.IsChecked == false &&
+                includeWorkedHours.IsChecked == false;
+            if (!includeAllPressed)
+            {
+                if (allOn)
+                    includeAll.IsChecked = true;
+                else if (allOff)
+                    includeAll.IsChecked = false;
+                else
+                    includeAll.IsChecked = null;
+            }
+            else if (includeAll.IsChecked == null)
+            {
+                includeAll.IsChecked = false;
+            }
+        }
+
+        private void SetVisibleDays(bool userPressed = false)
+        {
+            if (!Global.HasSubscription)
+            {
+                segmentControl.DisplayMode = SegmentDisplayMode.ImageWithText;
+                if (SystemSettingsClone.FilterVisibleDaysIndex != 7 && SystemSettingsClone.FilterVisibleDaysIndex != 6 && SystemSettingsClone.FilterVisibleDaysIndex != 5)
+                {
+                    SystemSettingsClone.FilterVisibleDaysIndex = lastSegmentIndex;
+                    if (userPressed)
+                        ShowSlideUp($"Upgrade to unlock{Environment.NewLine}more days", false, false);
+                }
+                lastSegmentIndex = SystemSettingsClone.FilterVisibleDaysIndex;
+            }
+            else
+                segmentControl.DisplayMode = SegmentDisplayMode.Text;
+        }
+
+        private void SubscribeCheckboxEvents()
+        {
+            includeAll.StateChanged -= OnStateChanged;
+            includeAll.StateChanged += OnStateChanged;
+            includeApproved.StateChanged -= OnStateChanged;
+            includeApproved.StateChanged += OnStateChanged;
+            includeBillable.StateChanged -= OnStateChanged;
+            includeBillable.StateChanged += OnStateChanged;
+            includeBreaks.StateChanged -= OnStateChanged;
+            includeBreaks.StateChanged += OnStateChanged;
+            includeExpenses.StateChanged -= OnStateChanged;
+            includeExpenses.StateChanged += OnStateChanged;
+            includeImages.StateChanged -= OnStateChanged;
+            includeImages.StateChanged += OnStateChanged;
+            includeJobs.StateChanged -= OnStateChanged;
+            includeJobs.StateChanged += OnStateChanged;
+            includeLiveTrack.StateChanged -= OnStateChanged;
+            includeLiveTrack.StateChanged += OnStateChanged;
+            includeNotes.StateChanged -= OnStateChanged;
+            includeNotes.StateChanged += OnStateChanged;
+            includePending.StateChanged -= OnStateChanged;
+            includePending.StateChanged += OnStateChanged;
+            includeSubmitted.StateChanged -= OnStateChanged;
+            includeSubmitted.StateChanged += OnStateChanged;
+            includeWorkedHours.StateChanged -= OnStateChanged;
+            includeWorkedHours.StateChanged += OnStateChanged;
+        }
+
+        private void SubscribeEvents()
+        {
+            SubscribeCheckboxEvents();
+            SubscribeSegmentEvents();
+            applyButton.Clicked -= OnButtonClicked;
+            applyButton.Clicked += OnButtonClicked;
+        }
+
+        private void SubscribeSegmentEvents()
+        {
+            segmentControl.SelectionChanged -= OnSelectionChanged;
+            segmentControl.SelectionChanged += OnSelectionChanged;
+        }
+
+        private void UnsubscribeCheckboxEvents()
+        {
+            includeAll.StateChanged -= OnStateChanged;
+            includeApproved.StateChanged -= OnStateChanged;
+            includeBillable.StateChanged -= OnStateChanged;
+            includeBreaks.StateChanged -= OnStateChanged;
+            includeExpenses.StateChanged -= OnStateChanged;
+            includeImages.StateChanged -= OnStateChanged;
+            includeJobs.StateChanged -= OnStateChanged;
+            includeLiveTrack.StateChanged -= OnStateChanged;
+            includeNotes.StateChanged -= OnStateChanged;
+            includePending.StateChanged -= OnStateChanged;
+            includeSubmitted.StateChanged -= OnStateChanged;
+            includeWorkedHours.StateChanged -= OnStateChanged;
+        }
+
+        private void UnsubscribeEvents()
+        {
+            UnsubscribeCheckboxEvents();
+            UnsubscribeSegmentEvents();
+            applyButton.Clicked -= OnButtonClicked;
+            applyButton.Clicked += OnButtonClicked;
+        }
+
+        private void UnsubscribeSegmentEvents()
+        {
+            segmentControl.SelectionChanged -= OnSelectionChanged;
+        }
+
+        private async void OnButtonClicked(object sender, EventArgs e)
+        {
+            if (sender == applyButton)
+            {
+                vm.SystemSettings = SystemSettingsClone;
+                vm.SystemSettings.IsModified = true;
+                await Navigation.PopAsync();
+            }
+        }
+
+        private void OnSelectionChanged(object sender, Syncfusion.XForms.Buttons.SelectionChangedEventArgs e)
+        {
+            SetVisibleDays(true);
+        }
+
+        private void OnStateChanged(object sender, StateChangedEventArgs e)
+        {
+            UnsubscribeCheckboxEvents();
+            if (sender == includeAll)
+            {
+                if (e.IsChecked == true)
+                {
+                    includeAll.IsChecked = true;
+                    includeApproved.IsChecked = true;
+                    includeBillable.IsChecked = true;
+                    includeBreaks.IsChecked = true;
+                    includeExpenses.IsChecked = true;
+                    includeImages.IsChecked = true;
+                    includeJobs.IsChecked = true;
+                    includeLiveTrack.IsChecked = true;
+                    includeNotes.IsChecked = true;
+                    includeOther.IsChecked = true;
+                    includePending.IsChecked = true;
+                    includeSubmitted.IsChecked = true;
+                    includeWorkedHours.IsChecked = true;
+                } 
+                else if (e.IsChecked == false)
+                {
+                    includeAll.IsChecked = false;
+                    includeApproved.IsChecked = false;
+                    includeBillable.IsChecked = false;
+                    includeBreaks.IsChecked = false;
+                    includeExpenses.IsChecked = false;
+                    includeImages.IsChecked = false;
+                    includeJobs.IsChecked = false;
+                    includeLiveTrack.IsChecked = false;
+                    includeNotes.IsChecked = false;
+                    includeOther.IsChecked = false;
+                    includePending.IsChecked = false;
+                    includeSubmitted.IsChecked = false;
+                    includeWorkedHours.IsChecked = false;
+                }
+            }
+            SetIncludeAllState(sender == includeAll);
+            SubscribeCheckboxEvents();
+        }
+    }
+}
