@@ -93,6 +93,7 @@ namespace TimesheetExpress
         public static bool AllowSync = false;
         public static bool IsFirstLogin;
         public static bool AppRatingDeferred = false;
+        public static bool ForceRefreshOfflineData;
         public static bool HasSubscription = false;
         /// <summary>
         /// Not initialised here, so it stays null until some code assigns it.

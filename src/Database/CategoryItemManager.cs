@@ -8,10 +8,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using static TimesheetExpress.Pages.Base.ContentPageModel;
-using TimesheetExpress.Classes;
-using Global = TimesheetExpress.Classes.Global;
-using static TimesheetExpress.Database.Constants;
 
 namespace TimesheetExpress.Database
 {

@@ -119,59 +119,5 @@ namespace TimesheetExpress.Database
                 }
             }
         }
-
-        public async Task SyncEmployeePositionMappingsAsync(string userId, List<string> teamLeaderIds, bool isFullSync = false)
-        {
-            if (Global.AllowSync)
-            {
-                var isOnline = await Global.Network.IsOnline();
-                if (isOnline)
-                {
-                    ReadOnlyCollection<MobileServiceTableOperationError> syncErrors = null;
-                    
-                    try
-                    {
-                        if (isFullSync)
-                        {                            
-                            await employeePositionMappingItemTable.PullAsync(null, employeePositionMappingItemTable.CreateQuery().Where(x => x.UserId == userId || (x.EmployeeUserId == userId && teamLeaderIds.Contains(x.EmployeeUserId))));
-                        }
-                        else
-                        {
-                            await employeePositionMappingItemTable.PullAsync($"employeePositionMappingItemTable", employeePositionMappingItemTable.CreateQuery().Where(x => x.UserId == userId || (x.EmployeeUserId == userId && teamLeaderIds.Contains(x.EmployeeUserId))));
-                        }
-                    }
-                    catch (MobileServicePushFailedException exc)
-                    {
-                        if (exc.PushResult != null)
-                        {
-                            syncErrors = exc.PushResult.Errors;
-                        }
-                    }
-                    catch (System.Exception)
-                    {
-                      
-                    }
-
-                    var isOnlineSecond = await Global.Network.IsOnline();
-                    if (isOnlineSecond)
-                    {
-                        //sync error is not null
-                        if (syncErrors != null)
-                        {
-                            try
-                            {
-                                await HandleConflictResolutionOfLocalTablePushAttemptAsync(syncErrors);
-
-                            }
-                            catch (Exception)
-                            {
-                            }
-                        }
-                    }
-
-                    syncErrors = null;
-                }
-            }
-        }
     }
 }

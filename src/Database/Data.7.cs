@@ -62,7 +62,7 @@ namespace TimesheetExpress.Database
 						{
 							try
 							{
-								await CurrentClient.HandleConflictResolutionOfLocalTablePushAttemptAsync(syncErrors);
+								await HandleConflictResolutionOfLocalTablePushAttemptAsync(syncErrors);
 							}
 							catch (Exception)
 							{
@@ -117,7 +117,7 @@ namespace TimesheetExpress.Database
 						{
 							try
 							{
-								await CurrentClient.HandleConflictResolutionOfLocalTablePushAttemptAsync(syncErrors);
+								await HandleConflictResolutionOfLocalTablePushAttemptAsync(syncErrors);
 							}
 							catch (Exception)
 							{

@@ -363,6 +363,108 @@ namespace TimesheetExpress.Database
 
             return workDayItems;
         }
+        public async Task<ObservableCollection<CategoryItem>> RetrieveCategoryItems(string userId, bool syncItems = false) => await CategoryManager.GetCategoryItemsAsync(userId, syncItems);
+
+        /// <summary>
+        /// With isLoadImages each conversation shows the image of the person it is with.
+        /// </summary>
+        public async Task<ObservableCollection<MessageItem>> RetrieveConversations(string userId, bool isLoadImages, bool syncItems)
+        {
+            var conversations = await MessageManager.GetConversationItemsAsync(userId, syncItems);
+
+            if (isLoadImages)
+            {
+                foreach (var conversation in conversations.Where(x => !string.IsNullOrEmpty(x.MessageConversationImageId)))
+                {
+                    conversation.MessageImage = await RetrieveUserImage(userId, conversation.MessageConversationImageId);
+                }
+            }
+
+            return conversations;
+        }
+
+        public async Task<MessageItem> RetrieveConversation(string userId, string conversationId, bool syncItems) => await MessageManager.GetConversationItemAsync(userId, conversationId, syncItems);
+
+        public async Task<MessageItem> RetrieveConversationByRecipient(string userId, string conversationId) => await MessageManager.GetConversationItemByRecipientAsync(userId, conversationId, true);
+
+        public async Task<ObservableCollection<MessageItem>> RetrieveLinkedMessages(string messageId, bool syncItems) => await MessageManager.GetLinkedMessageItemsAsync(messageId, syncItems);
+
+        public async Task<MessageItem> RetrieveMessageItem(string userId, string messageId, bool syncItems) => await MessageManager.GetMessageItemAsync(userId, messageId, syncItems);
+
+        public async Task<ObservableCollection<MessageItem>> RetrieveMessages(string userId, string conversationId, bool syncItems) => await MessageManager.GetMessageItemsAsync(userId, conversationId, syncItems);
+
+        public async Task<MessageItem> RetrieveSourceMessage(string messageSourceId, bool syncItems) => await MessageManager.GetSourceMessageItemAsync(messageSourceId, syncItems);
+
+        /// <summary>
+        /// A user without settings gets new default ones (periods starting on this week's Monday);
+        /// they are stored when first saved.
+        /// </summary>
+        public async Task<SystemSettingItem> RetrieveSystemSettingItem(string userId, bool syncItems = false)
+        {
+            return (await SystemSettingManager.GetSystemSettingItemsAsync(userId, syncItems)).FirstOrDefault()
+                ?? new SystemSettingItem { UserId = userId, PeriodStartDate = DateTime.Today.AddDays(-DateTime.Today.DayOfWeek.FromMonday()) };
+        }
+
+        /// <summary>
+        /// Everyone in the teams the user belongs to, leaders included.
+        /// </summary>
+        public async Task<ObservableCollection<TeamMemberItem>> RetrieveTeamContacts(string userId, bool syncItems) => await TeamMemberManager.GetTeamMemberItemsAsync(userId, false, syncItems);
+
+        public async Task<int> RetrieveTeamInvitationCount(string userId, bool syncItems) => await TeamMemberManager.GetTeamInvitationCountAsync(userId, syncItems);
+
+        public async Task<TeamMemberItem> RetrieveTeamMemberItem(string teamId, string memberId, bool includeImage, bool syncItems)
+        {
+            var teamMember = await TeamMemberManager.GetTeamMemberItemAsync(teamId, memberId, syncItems);
+
+            if (teamMember != null && includeImage && !string.IsNullOrEmpty(teamMember.MemberImageId))
+            {
+                teamMember.TeamMemberImage = await RetrieveUserImage(memberId, teamMember.MemberImageId);
+            }
+
+            return teamMember;
+        }
+
+        /// <summary>
+        /// The user first, then the active members of the teams the user leads: whose timesheets
+        /// the user may export.
+        /// </summary>
+        public async Task<ObservableCollection<TeamMemberItem>> RetrieveTeamMemberItemsForExport(string userId, bool syncItems) => await RetrieveLedTeamMembers(userId, true, syncItems);
+
+        /// <summary>
+        /// The user first, then the active members of the teams the user leads: whose timesheets
+        /// the user may view.
+        /// </summary>
+        public async Task<ObservableCollection<TeamMemberItem>> RetrieveTeamMemberItemsForSelection(string userId, bool syncItems) => await RetrieveLedTeamMembers(userId, true, syncItems);
+
+        /// <summary>
+        /// The active members of the teams the user leads, without the user.
+        /// </summary>
+        public async Task<ObservableCollection<TeamMemberItem>> RetrieveTeamMemberItemsForShare(string userId, bool syncItems) => await RetrieveLedTeamMembers(userId, false, syncItems);
+
+        public async Task<List<string>> RetrieveTeamMemberLeaderIds(string userId, bool syncItems = false) => await TeamMemberManager.GetTeamLeaderIdsAsync(userId, syncItems) ?? new List<string>();
+
+        public async Task<int> RetrieveUnreadMessagesTotal(string userId, bool syncItems) => await MessageManager.GetUnreadMessageCountFromConversationsAsync(userId, syncItems);
+
+        async Task<ObservableCollection<TeamMemberItem>> RetrieveLedTeamMembers(string userId, bool includeUser, bool syncItems)
+        {
+            var members = (await TeamMemberManager.GetTeamMemberItemsAsync(userId, true, syncItems))
+                .Where(x => x.MemberId != userId && x.MemberStatus == (int)MemberStatus.Member)
+                .ToObservableCollection();
+
+            if (includeUser && Global.CurrentUser != null)
+            {
+                members.Insert(0, new TeamMemberItem
+                {
+                    MemberId = userId,
+                    MemberName = Global.CurrentUser.UserName,
+                    MemberEmail = Global.CurrentUser.UserEmail,
+                    MemberImageId = Global.CurrentUser.UserImageId,
+                    TeamMemberImage = Global.CurrentUser.UserImage
+                });
+            }
+
+            return members;
+        }
         #endregion
 
         #region DATABASE SAVERS
@@ -546,6 +648,28 @@ namespace TimesheetExpress.Database
             return true;
         }
 
+        #endregion
+
+        #region DATABASE DELETERS
+        public async Task DeleteConversationItem(MessageItem conversation) => await MessageManager.DeleteTaskAsync(conversation);
+
+        public async Task DeleteMessageItem(MessageItem message) => await MessageManager.DeleteTaskAsync(message);
+
+        public async Task DeleteSystemSettingItem(SystemSettingItem systemSettingItem) => await SystemSettingManager.DeleteTaskAsync(systemSettingItem);
+
+        public async Task DeleteTeamItem(TeamItem team) => await TeamManager.DeleteTaskAsync(team);
+
+        public async Task DeleteTeamMemberItem(TeamMemberItem teamMember) => await TeamMemberManager.DeleteTaskAsync(teamMember);
+
+        /// <summary>
+        /// The timesheet's image and track rows go with it.
+        /// </summary>
+        public async Task DeleteTimesheetItem(TimesheetItem timesheetItem)
+        {
+            await TimesheetImageManager.DeleteTimesheetItemImageAsync(timesheetItem.Id);
+            await TimesheetTrackManager.DeleteTimesheetItemTrackAsync(timesheetItem.Id);
+            await TimesheetManager.DeleteTaskAsync(timesheetItem);
+        }
         #endregion
 
         #region MESSAGE EXTENDED

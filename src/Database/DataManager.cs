@@ -10,10 +10,10 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using TimesheetExpress.Extensions;
 using TimesheetExpress.Helpers;
 using TimesheetExpress.Interfaces;
 using TimesheetExpress.Models;
-using TimesheetExpress.Views.Modules.Teams;
 using Xamarin.Forms;
 
 namespace TimesheetExpress.Database
@@ -160,7 +160,7 @@ namespace TimesheetExpress.Database
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    OnSyncAction?.Invoke(this, new SyncActionEventArgs() { action = syncAction, IsSilent = isSilent, MessageArgs = messageArgs });
+                    OnSyncAction?.Invoke(this, new SyncActionEventArgs() { action = syncAction, messageEventArgs = messageArgs });
                 });
             });
 
@@ -175,7 +175,7 @@ namespace TimesheetExpress.Database
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    OnSyncAction?.Invoke(this, new SyncActionEventArgs() { action = syncAction, IsSilent = isSilent, MessageArgs = messageArgs });
+                    OnSyncAction?.Invoke(this, new SyncActionEventArgs() { action = syncAction, messageEventArgs = messageArgs });
                 });
             });
 
@@ -190,7 +190,7 @@ namespace TimesheetExpress.Database
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    OnSyncAction?.Invoke(this, new SyncActionEventArgs() { action = syncAction, IsSilent = isSilent });
+                    OnSyncAction?.Invoke(this, new SyncActionEventArgs() { action = syncAction });
                 });
             });
 
@@ -353,7 +353,7 @@ namespace TimesheetExpress.Database
 
         public async Task PullTeams(string userId, bool isFullSync)
         {
-            SyncTeamItemTable(userId, isFullSync, null);
+            await SyncTeamItemTable(userId, isFullSync, null);
         }
 
         public async Task PullTimesheets(string userId, bool isFullSync)
@@ -624,20 +624,6 @@ namespace TimesheetExpress.Database
 
             var syncAction = SyncAction.SyncStartedMessages;
 
-            if (messageArgs != null)
-            {
-                if (messageArgs.payload != null)
-                {
-                    if (messageArgs.payload.app != null)
-                    {
-                        if (messageArgs.payload.app == Constants.KeyValueNew)
-                        {
-                            syncAction = SyncAction.SyncStartedNewMessages;
-                        }
-                    }
-                }
-            }
-
             DoOnSyncStart(syncAction, isSilent, messageArgs);
 
             try
@@ -823,14 +809,10 @@ namespace TimesheetExpress.Database
                 {
                     await categoryItemTable.PurgeAsync(categoryItemTable.CreateQuery());
                     await categoryItemTable.PullAsync("CategoryItems", categoryItemTable.CreateQuery());
-                    CategoryManager.CategoryItems = await CategoryManager.GetItemsAsync();
-                    CategoryManager.GetFilteredTimesheetItems();
                 }
                 else
                 {
                     await categoryItemTable.PullAsync("deltaCategoryItems", query);
-                    CategoryManager.CategoryItems = await CategoryManager.GetItemsAsync();
-                    CategoryManager.GetFilteredTimesheetItems();
                 }
             }
             catch (Exception ex)
@@ -853,12 +835,10 @@ namespace TimesheetExpress.Database
                 {
                     await messageItemTable.PurgeAsync(messageItemTable.CreateQuery());
                     await messageItemTable.PullAsync("MessageItems", messageItemTable.CreateQuery());
-                    MessageManager.MessageItems = await MessageManager.GetItemsAsync();
                 }
                 else
                 {
                     await messageItemTable.PullAsync("deltaMessageItems", query);
-                    MessageManager.MessageItems = await MessageManager.GetItemsAsync();
                 }
             }
             catch (Exception ex)
@@ -881,12 +861,10 @@ namespace TimesheetExpress.Database
                 {
                     await notificationItemTable.PurgeAsync(notificationItemTable.CreateQuery());
                     await notificationItemTable.PullAsync("NotificationItems", notificationItemTable.CreateQuery());
-                    NotificationManager.NotificationItems = await NotificationManager.GetItemsAsync();
                 }
                 else
                 {
                     await notificationItemTable.PullAsync("deltaNotificationItems", query);
-                    NotificationManager.NotificationItems = await NotificationManager.GetItemsAsync();
                 }
             }
             catch (Exception ex)
@@ -909,12 +887,10 @@ namespace TimesheetExpress.Database
                 {
                     await systemSettingItemTable.PurgeAsync(systemSettingItemTable.CreateQuery());
                     await systemSettingItemTable.PullAsync("SystemSettingItems", systemSettingItemTable.CreateQuery());
-                    SystemSettingManager.SystemSettingItems = await SystemSettingManager.GetItemsAsync();
                 }
                 else
                 {
                     await systemSettingItemTable.PullAsync("deltaSystemSettingItems", query);
-                    SystemSettingManager.SystemSettingItems = await SystemSettingManager.GetItemsAsync();
                 }
             }
             catch (Exception ex)
@@ -955,12 +931,10 @@ namespace TimesheetExpress.Database
                 {
                     await teamItemTable.PurgeAsync(teamItemTable.CreateQuery());
                     await teamItemTable.PullAsync("TeamItems", teamItemTable.CreateQuery());
-                    TeamManager.TeamItems = await TeamManager.GetItemsAsync();
                 }
                 else
                 {
                     await teamItemTable.PullAsync("deltaTeamItems", query);
-                    TeamManager.TeamItems = await TeamManager.GetItemsAsync();
                 }
             }
             catch (Exception ex)
@@ -1004,75 +978,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                _ = Task.Run(async () =>
-                {
-                    if (Global.CurrentUserId.IsNotNullOrWhiteSpace())
-                    {
-                        try
-                        {
-                            await TimesheetManager.GetTimesheetsForWeekEndingAsync(Global.CurrentUserId, true);
-                            await TimesheetManager.GetItemsAsync();
-
-                            // Refresh the Date Range Codes based on the possibly new updated timesheets
-                            foreach (var timesheet in TimesheetManager.TimesesheetItems)
-                            {
-                                timesheet.SetDateRangeCode();
-                                await TimesheetManager.UpdateItemAsync(timesheet);
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                        }
-                    }
-                });
-
                 var query = string.Format("SELECT * FROM timesheetitemtable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
                     await timesheetItemTable.PurgeAsync(timesheetItemTable.CreateQuery());
                     await timesheetItemTable.PullAsync("TimesheetItems", timesheetItemTable.CreateQuery());
-                    TimesheetManager.TimesesheetItems = await TimesheetManager.GetItemsAsync();
-                    await TimesheetManager.GetFilteredTimesheetsAndUpdateCache(userId);
-
-                    // Refresh the Date Range Codes
-                    foreach (var timesheet in TimesheetManager.TimesesheetItems)
-                    {
-                        timesheet.SetDateRangeCode();
-                        await TimesheetManager.UpdateItemAsync(timesheet);
-                    }
                 }
                 else
                 {
                     await timesheetItemTable.PullAsync("deltaTimesheetItems", query);
-                    TimesheetManager.TimesesheetItems = await TimesheetManager.GetItemsAsync();
-
-                    // Added code below as syncing wasnt updating line totals
-                    foreach (var timesheet in TimesheetManager.TimesesheetItems)
-                    {
-                        if (timesheet.Recipients.IsNullOrWhiteSpace())
-                        {
-                            timesheet.PopulateSentByInfo();
-                        }
-
-                        if (timesheet.PrimaryApproverFirstName.IsNullOrWhiteSpace())
-                        {
-                            timesheet.PopulateApproverInfo();
-                        }
-
-                        if (timesheet.NextApproverFirstName.IsNullOrWhiteSpace())
-                        {
-                            timesheet.PopulateNextApproverInfo();
-                        }
-
-                        timesheet.SetDateRangeCode();
-                        timesheet.SetStatusCode();
-                        timesheet.ReCalculateTimesheet();
-
-                        await this.TimesheetManager.SaveItemAsync(timesheet, true);
-                    }
-
-                    this.TimesheetManager.TimesheetListView = await this.TimesheetManager.GetFilteredTimesheetsAndUpdateCache(Global.CurrentUserId);
                 }
             }
             catch (Exception ex)
@@ -1121,12 +1036,10 @@ namespace TimesheetExpress.Database
                 {
                     await timesheetItemTrackTable.PurgeAsync(timesheetItemTrackTable.CreateQuery());
                     await timesheetItemTrackTable.PullAsync("TimesheetItemTracks", timesheetItemTrackTable.CreateQuery());
-                    TimesheetTrackManager.TimesesheetItemTracks = await TimesheetTrackManager.GetItemsAsync();
                 }
                 else
                 {
                     await timesheetItemTrackTable.PullAsync("deltaTimesheetItemTracks", query);
-                    TimesheetTrackManager.TimesesheetItemTracks = await TimesheetTrackManager.GetItemsAsync();
                 }
             }
             catch (Exception ex)
@@ -1149,34 +1062,10 @@ namespace TimesheetExpress.Database
                 {
                     await userItemTable.PurgeAsync(userItemTable.CreateQuery());
                     await userItemTable.PullAsync("UserItems", userItemTable.CreateQuery());
-                    UserManager.UserItems = await UserManager.GetItemsAsync();
-
-                    var distinctUserIds = await this.TimesheetManager.GetDistinctUserIdListAsync();
-
-                    foreach (var userItem in UserManager.UserItems)
-                    {
-
-                        var resultImageResponse = await userItem.GetProfilePhotoAsync();
-
-                        if (resultImageResponse.ImageUrl.IsNotNullOrWhiteSpace())
-                        {
-                            userItem.PhotoURL = $@"{resultImageResponse.ImageUrl}?{new Random().Next(100000, 50000000)}";
-                            await UserManager.UpdateItemAsync(userItem);
-
-                            var timesheets = this.TimesheetManager.TimesesheetItems.Where(x => x.UserId == userItem.UserId);
-
-                            foreach (var timesheet in timesheets)
-                            {
-                                timesheet.UserPhotoURL = userItem.PhotoURL;
-                                await this.TimesheetManager.UpdateItemAsync(timesheet);
-                            }
-                        }
-                    }
                 }
                 else
                 {
                     await userItemTable.PullAsync("deltaUserItems", query);
-                    UserManager.UserItems = await UserManager.GetItemsAsync();
                 }
             }
             catch (Exception ex)
@@ -1198,27 +1087,55 @@ namespace TimesheetExpress.Database
                 var query = string.Format("SELECT * FROM useritemtable WHERE userid = '{0}' AND userid IN ({1}) ORDER BY created DESC", EscapeQueryValue(userId), delimitedIds);
 
                 await userItemTable.PullAsync("deltaUserItems", query);
-                UserManager.UserItems = await UserManager.GetItemsAsync();
- 
-                var distinctUserIds = await this.TimesheetManager.GetDistinctUserIdListAsync();
+            }
+            catch (Exception ex)
+            {
+            }
+        }
 
-                foreach (var userItem in UserManager.UserItems)
+        public async Task SyncUserItemImageTable(string userId, bool isFullSync, List<string> userIds = null)
+        {
+            if (!Global.Network.IsInternetAvailable)
+            {
+                return;
+            }
+
+            try
+            {
+                var ids = userIds ?? new List<string> { userId };
+
+                if (isFullSync)
                 {
-                    var resultImageResponse = await userItem.GetProfilePhotoAsync();
+                    await userItemImageTable.PurgeAsync(userItemImageTable.CreateQuery());
+                    await userItemImageTable.PullAsync("UserItemImages", userItemImageTable.CreateQuery());
+                }
+                else
+                {
+                    await userItemImageTable.PullAsync("deltaUserItemImages", userItemImageTable.CreateQuery().Where(x => ids.Contains(x.UserId)));
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+        }
 
-                    if (resultImageResponse.ImageUrl.IsNotNullOrWhiteSpace())
-                    {
-                        userItem.PhotoURL = $@"{resultImageResponse.ImageUrl}?{new Random().Next(100000, 50000000)}";
-                        await UserManager.UpdateItemAsync(userItem);
+        public async Task SyncWorkdayItemTable(string userId, bool isFullSync)
+        {
+            if (!Global.Network.IsInternetAvailable)
+            {
+                return;
+            }
 
-                        var timesheets = this.TimesheetManager.TimesesheetItems.Where(x => x.UserId == userItem.UserId);
-                        
-                        foreach (var timesheet in timesheets)
-                        {
-                            timesheet.UserPhotoURL = userItem.PhotoURL;
-                            await this.TimesheetManager.UpdateItemAsync(timesheet);
-                        }
-                    }
+            try
+            {
+                if (isFullSync)
+                {
+                    await workdayItemTable.PurgeAsync(workdayItemTable.CreateQuery());
+                    await workdayItemTable.PullAsync("WorkdayItems", workdayItemTable.CreateQuery());
+                }
+                else
+                {
+                    await workdayItemTable.PullAsync("deltaWorkdayItems", workdayItemTable.CreateQuery().Where(x => x.UserId == userId));
                 }
             }
             catch (Exception ex)

@@ -2,6 +2,7 @@ namespace TimesheetExpress.Database
 {
     public enum SyncAction
     {
+        Default = 0,
         PushStarted = 1,
         PushStopped = 2,
         PushStoppedOffline = 3,

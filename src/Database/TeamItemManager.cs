@@ -10,7 +10,6 @@ using Microsoft.WindowsAzure.MobileServices;
 using Microsoft.WindowsAzure.MobileServices.Sync;
 
 using TimesheetExpress.Models;
-using TimesheetExpress.Common;
 
 namespace TimesheetExpress.Database
 {

@@ -57,7 +57,7 @@ namespace TimesheetExpress.Extensions
         /// <summary>
         /// Sets the same two labels as Initialize, then shows the page.
         /// </summary>
-        public static PopupPage Show(this PopupPage popupPage, string headerText, string messageText)
+        public static PopupPage Show(this PopupPage popupPage, string headerText, string messageText = null)
         {
             if (popupPage != null)
             {

@@ -172,7 +172,7 @@ namespace TimesheetExpress.Models
             {
                 switch (MemberStatus)
                 {
-                    case (int)Enums_TeamMemberStatus.Invited:
+                    case (int)Models.MemberStatus.Invited:
                         if (string.IsNullOrEmpty(TeamLeaderId))
                         {
                             return "Leader";
@@ -181,14 +181,14 @@ namespace TimesheetExpress.Models
                         {
                             return "Invited";
                         }
-                    case (int)Enums_TeamMemberStatus.Member:
+                    case (int)Models.MemberStatus.Member:
                         if (this.MemberId == this.TeamLeaderId)
                         {
                             return "Leader";
                         }
 
                         return "Member";
-                    case (int)Enums_TeamMemberStatus.Declined:
+                    case (int)Models.MemberStatus.Declined:
                         return "Declined";
                 }
 
@@ -203,7 +203,7 @@ namespace TimesheetExpress.Models
             {
                 switch (MemberStatus)
                 {
-                    case (int)Enums_TeamMemberStatus.Invited:
+                    case (int)Models.MemberStatus.Invited:
                         if (string.IsNullOrEmpty(TeamLeaderId))
                         {
                             return "Green";
@@ -212,9 +212,9 @@ namespace TimesheetExpress.Models
                         {
                             return "Tomato";
                         }
-                    case (int)Enums_TeamMemberStatus.Member:
+                    case (int)Models.MemberStatus.Member:
                         return "Green";
-                    case (int)Enums_TeamMemberStatus.Declined:
+                    case (int)Models.MemberStatus.Declined:
                         return "Tomato";
 
                 }

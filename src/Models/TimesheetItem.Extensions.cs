@@ -44,11 +44,11 @@ namespace TimesheetExpress.Models
                     );
             }
 
-            if (systemSettings.FilterVisibleDaysIndex == FilterVisibleDaysOption.Today)
+            if (systemSettings.FilterVisibleDaysIndex == (int)FilterDayRange.Today)
             {
                 timesheet.IsVisible = timesheet.TimesheetStartDate.Date == DateTime.Now.Date ? timesheet.IsVisible : false;
             }
-            else if (systemSettings.FilterVisibleDaysIndex != FilterVisibleDaysOption.Unlimited)
+            else if (systemSettings.FilterVisibleDaysIndex != (int)FilterDayRange.All)
             {
                 timesheet.IsVisible = (timesheet.IsVisible) && (timesheet.TimesheetStartDate.Date <= DateTime.Now.Date) && (timesheet.TimesheetStartDate.Date >= DateTime.Now.Date.AddDays(-systemSettings.FilterVisibleDays));
             }

@@ -1037,6 +1037,12 @@ namespace TimesheetExpress.Models
         public string TimesheetTrackData { get; set; }
 
         /// <summary>
+        /// Set when TimesheetTrackData changed, so the next save writes or removes its track row.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsModifiedTrack { get; set; }
+
+        /// <summary>
         /// Gets or sets the timesheet track duration.
         /// </summary>
         /// <value>TimeSpan of Timesheet Track.</value>

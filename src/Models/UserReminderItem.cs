@@ -37,7 +37,7 @@ namespace TimesheetExpress.Models
         public UserReminderItem MoveToNextPeriodFromNow()
         {
 
-            if (this.ReminderType != UserReminderType.Unlimited)
+            if (this.ReminderType != UserReminderType.Unknown)
             {
                 int _attemptLimit = 0; 
                 DateTime currentDate = DateTime.Now;

@@ -309,7 +309,7 @@ namespace TimesheetExpress.ViewModels
 				{
 					if (string.IsNullOrEmpty(conversation.MessageImage))
 					{
-						image = await DB.RetrieveUserImage(conversation.MessageConversationImageId, syncItems);
+						image = await DB.RetrieveUserImage(Global.CurrentUserId, conversation.MessageConversationImageId);
 					}
 				}
 

@@ -1,10 +1,7 @@
 using System.Collections.ObjectModel;
 using TimesheetExpress;
-using TimesheetExpress.Abstractions;
 using TimesheetExpress.Extensions;
 using TimesheetExpress.Models;
-using TimesheetExpress.Resources;
-using TimesheetExpress.Services;
 using TimesheetExpress.ViewModels;
 using TimesheetExpress.Views;
 using Xamarin.Essentials;

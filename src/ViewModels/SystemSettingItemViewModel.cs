@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using TimesheetExpress;
 using TimesheetExpress.Extensions;
 using TimesheetExpress.Models;
-using TimesheetExpress.Views.Popups;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

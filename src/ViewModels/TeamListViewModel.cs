@@ -10,12 +10,9 @@ using System.IO;
 using Xamarin.Forms;
 
 using TimesheetExpress.Models;
-using TimesheetExpress.Assets;
 using TimesheetExpress.Interfaces;
-using TimesheetExpress.Services;
 using TimesheetExpress.Helpers;
 using TimesheetExpress.Extensions;
-using TimesheetExpress.Pages.Team;
 
 using Syncfusion.Data.Extensions;
 using Syncfusion.SfDataGrid.XForms;
@@ -95,17 +92,17 @@ namespace TimesheetExpress.ViewModels {
                 && Global.CurrentUser != null) {
                 TeamMemberItem teamMember = CurrentTeamMembership.Members.Where(x => x.MemberId == Global.CurrentUserId).FirstOrDefault();
                 if (teamMember != null && !string.IsNullOrEmpty(teamMember.TeamLeaderId)) {
-                    teamMember.MemberStatus = MemberStatus.Active;
+                    teamMember.MemberStatus = (int)MemberStatus.Member;
                     teamMember.CanSendPush = true;
                     await DB.SaveTeamMemberItem(teamMember);
-                    await DB.SendMessage(destinationId: teamMember.TeamLeaderId, message: teamMember.MemberName + " has joined \"" + teamMember.TeamName + "\"");
+                    await DB.SendMessage(teamMember.TeamLeaderId, teamMember.MemberName + " has joined \"" + teamMember.TeamName + "\"");
                     await DB.PushAllAsync(true);
                     CurrentTeamMembership.UserMembershipStatus = teamMember.MemberStatus;
                     CurrentTeamMembership.UserMembershipStatusDescription = teamMember.TeamMemberStatusDescription;
                     CurrentTeamMembership.UserMembershipStatusDescriptionColor = teamMember.TeamMemberStatusDescriptionColor;
                     CurrentTeamMembership.CalculateTotals();
                     CurrentTeamMembership.RefreshUI();
-                    InAppBilling.UpdateSubscriptionStatusBackground(currentUser: Global.CurrentUser, updateNative: false, updateTeam: true, updateTime: false, updateDependents: true, canIgnoreTeam: false, purchase: null);
+                    InAppBilling.UpdateSubscriptionStatusBackground(Global.CurrentUser, false, true, false, true, false, null);
                     return true;
                 }
             }
@@ -142,16 +139,16 @@ namespace TimesheetExpress.ViewModels {
                 TeamMemberItem teamMember = CurrentTeamMembership.Members.Where(x => x.MemberId == Global.CurrentUserId).FirstOrDefault();
                 if (teamMember != null && !string.IsNullOrEmpty(teamMember.TeamLeaderId)) {
                     teamMember.CanSendPush = true;
-                    teamMember.MemberStatus = MemberStatus.Declined;
+                    teamMember.MemberStatus = (int)MemberStatus.Declined;
                     await DB.SaveTeamMemberItem(teamMember);
-                    await DB.SendMessage(destinationId: teamMember.TeamLeaderId, message: teamMember.MemberName + " has left \"" + teamMember.TeamName + "\"");
+                    await DB.SendMessage(teamMember.TeamLeaderId, teamMember.MemberName + " has left \"" + teamMember.TeamName + "\"");
                     await DB.PushAllAsync(true);
                     CurrentTeamMembership.UserMembershipStatus = teamMember.MemberStatus;
                     CurrentTeamMembership.UserMembershipStatusDescription = teamMember.TeamMemberStatusDescription;
                     CurrentTeamMembership.UserMembershipStatusDescriptionColor = teamMember.TeamMemberStatusDescriptionColor;
                     CurrentTeamMembership.CalculateTotals();
                     CurrentTeamMembership.RefreshUI();
-                    InAppBilling.UpdateSubscriptionStatusBackground(currentUser: Global.CurrentUser, updateNative: false, updateTeam: true, updateTime: false, updateDependents: true, canIgnoreTeam: false, purchase: null);
+                    InAppBilling.UpdateSubscriptionStatusBackground(Global.CurrentUser, false, true, false, true, false, null);
                     return true;
                 }
             }
@@ -192,7 +189,7 @@ namespace TimesheetExpress.ViewModels {
                         string teamName = this.CurrentTeam.Members[i].TeamName;
                         string teamMemberId = this.CurrentTeam.Members[i].MemberId;
                         await DeleteTeamMemberItem(this.CurrentTeam.Members[i]);
-                        await DB.SendMessage(destinationId: teamMemberId, message: "You have been removed from \"" + teamName + "\"");
+                        await DB.SendMessage(teamMemberId, "You have been removed from \"" + teamName + "\"");
 
                         deleteCount++;
 
@@ -519,7 +516,7 @@ namespace TimesheetExpress.ViewModels {
             } else if (TeamMemberList != null) {
                 teamMemberList = TeamMemberList.ToList();
             }
-            if (teamMemberList != null && !string.IsNullOrEmpty(userId) && teamMemberList.Where(x => x.MemberId == userId && x.MemberStatus == MemberStatus.Active && !x.MemberIsLeader).FirstOrDefault() == null) {
+            if (teamMemberList != null && !string.IsNullOrEmpty(userId) && teamMemberList.Where(x => x.MemberId == userId && x.MemberStatus == (int)MemberStatus.Member && !x.MemberIsLeader).FirstOrDefault() == null) {
                 return true;
             }
             return false;
@@ -563,7 +560,7 @@ namespace TimesheetExpress.ViewModels {
                 UserItemViewModel vmu = ViewModelLocator.UserItemViewModel;
                 if (vmu != null) {
                     List<string> teamLeaderIds = await DB.RetrieveTeamMemberLeaderIds(userId, false);
-                    ObservableCollection<UserItem> users = await vmu.DB.RetrieveUsersByIds(ids: teamLeaderIds, syncItems: true);
+                    ObservableCollection<UserItem> users = await vmu.DB.RetrieveUsersByIds(teamLeaderIds, syncItems: true);
                     UserItem userHasActiveTeamSubscription = users.Where(x => x.UserSubscriptionIsActive && dateTime.CompareTo(x.UserSubscriptionStartDateTime) >= 0 && dateTime.CompareTo(x.UserSubscriptionExpiresDateTime) <= 0).FirstOrDefault();
                     UserItem userHasExpiredTeamSubscription = users.Where(x => !x.UserSubscriptionIsActive || dateTime.CompareTo(x.UserSubscriptionExpiresDateTime) > 0).FirstOrDefault();
                     List<DateTime> teamHasScheduledSubscription = users.Where(x => x.UserSubscriptionIsActive).Select(x => x.CalculateSubscriptionStartDateTime()).Where(x => dateTime.CompareTo(x) < 0).ToList();
@@ -577,7 +574,7 @@ namespace TimesheetExpress.ViewModels {
             return new SubscriptionInfo();
         }
 
-        public async Task<ObservableCollection<TeamItem>> RetrieveTeams(bool refreshImages, bool syncItems) {
+        public async Task<ObservableCollection<TeamItem>> RetrieveTeams(bool refreshImages = true, bool syncItems = true) {
 
             bool syncWasAllowed = Global.AllowSync;
 
@@ -614,8 +611,8 @@ namespace TimesheetExpress.ViewModels {
             return TeamList;
         }
 
-        public async Task<int> RetrieveTeamMemberCount(string teamLeaderId, string memberId, bool leaderOnly = false, bool syncItems = true) {
-            return await DB.RetrieveTeamMemberCount(teamLeaderId: teamLeaderId, memberId: memberId, leaderOnly: leaderOnly, syncItems: syncItems);
+        public async Task<int> RetrieveTeamMemberCount(string teamLeaderId, string memberId = null, bool leaderOnly = false, bool syncItems = true) {
+            return await DB.RetrieveTeamMemberCount(teamLeaderId, memberId: memberId, leaderOnly: leaderOnly, syncItems: syncItems);
         }
 
         public async Task<ObservableCollection<TeamMemberItem>> RetrieveTeamMembersForShare() {
@@ -645,7 +642,7 @@ namespace TimesheetExpress.ViewModels {
         }
 
         public void RetrieveTeamMemberSummaries() {
-            DB.RetrieveTeamMemberSummaries(userId: Global.CurrentUserId, teamMemberItems: TeamMemberList);
+            DB.RetrieveTeamMemberSummaries(userId: Global.CurrentUserId, teamMembers: TeamMemberList);
         }
 
         public async Task<TeamMemberItem> RetrieveTeamMemberByTeam(string teamId, string memberId, bool syncItems = true) {
@@ -696,7 +693,7 @@ namespace TimesheetExpress.ViewModels {
                     MemberId = Global.CurrentUserId,
                     MemberIsLeader = true,
                     MemberName = Global.CurrentUser.UserName,
-                    MemberStatus = MemberStatus.Active,
+                    MemberStatus = (int)MemberStatus.Member,
                     TeamId = this.CurrentTeam.Id,
                     TeamLeaderId = Global.CurrentUserId,
                     TeamName = this.CurrentTeam.TeamName,
@@ -708,7 +705,7 @@ namespace TimesheetExpress.ViewModels {
             team.TeamSubscriptionExpiresDateTime = Global.CurrentUser.UserSubscriptionExpiresDateTime;
             team.TeamSubscriptionIsActive = DateTime.Now.CompareTo(Global.CurrentUser.UserSubscriptionExpiresDateTime) <= 0;
 
-            await DB.SaveTeamItem(team: team);
+            await DB.SaveTeamItem(team);
 
             team.CalculateTotals();
             team.RefreshUI();
@@ -720,7 +717,7 @@ namespace TimesheetExpress.ViewModels {
             }
 
             if (syncItems) {
-                await DB.PushAllAsync(isSilent: false);
+                await DB.PushAllAsync(false);
             }
 
             return true;
@@ -756,7 +753,7 @@ namespace TimesheetExpress.ViewModels {
                     CurrentTeam.RefreshUI();
 
                     if (syncItems) {
-                        await DB.PushAllAsync(isSilent: false);
+                        await DB.PushAllAsync(false);
                     }
 
                     return true;

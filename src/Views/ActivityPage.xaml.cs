@@ -18,6 +18,7 @@ using Xamarin.Forms.GoogleMaps;
 using Syncfusion.SfDataGrid.XForms;
 using Xamarin.Essentials;
 using Syncfusion.SfRotator.XForms;
+using PositionChangedEventArgs = TimesheetExpress.Interfaces.PositionChangedEventArgs;
 
 namespace TimesheetExpress.Views
 {
@@ -258,7 +259,7 @@ namespace TimesheetExpress.Views
                 {
                     HideBusy();
                     vm.IsBusy = true;
-                    await this.OpenPage(new UserSubscriptionSelectPage(showSaveSuccessful: true, exitApp: true));
+                    await this.OpenPage(new UserSubscriptionSelectPage(true, true));
                     vm.IsBusy = false;
                 }
             });
@@ -269,7 +270,7 @@ namespace TimesheetExpress.Views
                 {
                     if (!Global.HasSubscription)
                     {
-                        ShowSlideUp("Upgrade to view" + Environment.NewLine + "team map", messageCancel: false, messageAccept: false);
+                        ShowSlideUp("Upgrade to view" + Environment.NewLine + "team map");
                         return;
                     }
 
@@ -338,7 +339,7 @@ namespace TimesheetExpress.Views
                                                             errorCount += 1;
                                                         }
                                                     }
-                                                    _ = await MapHelper.GenerateUserPinBitmapsAsync(mapTeamPins);
+                                                    await MapHelper.GenerateUserPinBitmapsAsync(mapTeamPins);
                                                     foreach (var pin in mapTeamPins)
                                                     {
                                                         pin.AlignCenter = true;
@@ -362,14 +363,14 @@ namespace TimesheetExpress.Views
                                                     if (errorCount > 0)
                                                     {
                                                         string message = (errorCount == 1 ? "1 Member could not be located" : errorCount.ToString() + " Members could not be located");
-                                                        ShowSlideUp(message, messageCancel: false, messageAccept: false);
+                                                        ShowSlideUp(message);
                                                     }
                                                 }
                                             }
                                         }
                                         else
                                         {
-                                            ShowSlideUp("One or more teams required", messageCancel: false, messageAccept: false);
+                                            ShowSlideUp("One or more teams required");
                                         }
                                     }
                                     finally
@@ -379,7 +380,7 @@ namespace TimesheetExpress.Views
                                 }
                                 else
                                 {
-                                    ShowSlideUp("No internet connection", messageCancel: false, messageAccept: false);
+                                    ShowSlideUp("No internet connection");
                                 }
                             }
                             else
@@ -831,7 +832,7 @@ namespace TimesheetExpress.Views
                     {
                         vm.IsAddingActivity = false;
                         await Task.Delay(500);
-                        ShowSlideUp("Max. 5 routes available" + Environment.NewLine + "in free version", messageCancel: false, messageAccept: false, delay: 0);
+                        ShowSlideUp("Max. 5 routes available" + Environment.NewLine + "in free version", closeDelay: 0);
                         SubscribeEvents();
                         return;
                     }
@@ -839,7 +840,7 @@ namespace TimesheetExpress.Views
                     {
                         vm.IsAddingActivity = false;
                         await Task.Delay(250);
-                        ShowSlideUp("No GPS available", messageCancel: false, messageAccept: false);
+                        ShowSlideUp("No GPS available");
                         SubscribeEvents();
                         return;
                     }
@@ -1078,7 +1079,7 @@ namespace TimesheetExpress.Views
                 if (!Global.HasSubscription && LocalSettings.AppRouteTracksUsed >= 5)
                 {
                     vm.IsAddingActivity = false;
-                    ShowSlideUp("Max. 5 routes available" + Environment.NewLine + "in free version", messageCancel: false, messageAccept: false, delay: 0);
+                    ShowSlideUp("Max. 5 routes available" + Environment.NewLine + "in free version", closeDelay: 0);
                     SubscribeEvents();
                     return;
                 }
@@ -1086,7 +1087,7 @@ namespace TimesheetExpress.Views
                 {
                     vm.IsAddingActivity = false;
                     await Task.Delay(250);
-                    ShowSlideUp("No GPS available", messageCancel: false, messageAccept: false);
+                    ShowSlideUp("No GPS available");
                     SubscribeEvents();
                     return;
                 }
@@ -1114,7 +1115,7 @@ namespace TimesheetExpress.Views
             {
                 vm.IsAddingActivity = false;
                 await Task.Delay(250);
-                ShowSlideUp("Can't restart a deleted category", messageCancel: false, messageAccept: false);
+                ShowSlideUp("Can't restart a deleted category");
             }
         }
 

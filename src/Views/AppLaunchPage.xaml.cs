@@ -138,7 +138,7 @@ namespace TimesheetExpress.Views
             }
             else if (sender.Equals(loginButton))
             {
-                await OpenPage(new UserLoginPage(true, false));
+                await this.OpenPage(new UserLoginPage(true, false));
             }
         }
 
@@ -156,7 +156,7 @@ namespace TimesheetExpress.Views
                 if (label == lblRegister)
                 {
                     this.HideBusy();
-                    await OpenPage(new UserRegistrationPage(false, true));
+                    await this.OpenPage(new UserRegistrationPage(false, true));
                 }
             }            
         }

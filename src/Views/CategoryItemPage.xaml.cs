@@ -175,7 +175,7 @@ namespace TimesheetExpress.Views
                     {
                         vm.IsBusy = true;
 
-                        await OpenPage(new UserSubscriptionSelectPage(true, true));
+                        await this.OpenPage(new UserSubscriptionSelectPage(true, true));
 
                         vm.IsBusy = false;
                     }

@@ -217,7 +217,7 @@ namespace TimesheetExpress.Views
                 if (!Equals(width, wOld))
                 {
                     // orientation changed, notify the subscribers
-                    var orientation = width < height ? PageOrientation.Portrait : PageOrientation.Landscape;
+                    var orientation = width < height ? PageOrientation.Vertical : PageOrientation.Horizontal;
 
                     // The casts truncate, so a height of 731.43 stores 731. For example, 411 wide
                     // by 731 high gives Portrait, while a square 500 by 500 gives Landscape

@@ -224,13 +224,13 @@ namespace TimesheetExpress.Views
 				case MenuType.Timesheets:
 					{
 						if (navigationPage.CurrentPage.GetType () != typeof (TimesheetListPage)) 
-							navigationPage.OpenPage (new TimesheetListPage (isMenu: true));
+							navigationPage.OpenPage (new TimesheetListPage (true));
 					}
 					break;
 				case MenuType.Reports:
 					{
 						if (navigationPage.CurrentPage.GetType () != typeof (ReportPage)) 
-							navigationPage.OpenPage (new ReportPage (isMenu: true));
+							navigationPage.OpenPage (new ReportPage (true));
 					}
 					break;
 				case MenuType.Messages:
@@ -240,20 +240,20 @@ namespace TimesheetExpress.Views
 							if (navigationPage.CurrentPage.GetType () != typeof (MessageConversationPage)) 
 							{
 								ViewModelLocator.MessageListViewModel.Conversations = null;
-								navigationPage.OpenPage (new MessageConversationPage(isMenu: true));
+								navigationPage.OpenPage (new MessageConversationPage(true));
 							}
 						}
 						else
 						{
 							if (navigationPage.CurrentPage.GetType () != typeof (UserSubscriptionSelectPage)) 
-								navigationPage.OpenPage (new UserSubscriptionSelectPage (isModal: true, isMenu: true));
+								navigationPage.OpenPage (new UserSubscriptionSelectPage (true, true));
 						}
 					}
 					break;
 				case MenuType.Exports:
 					{
 						if (navigationPage.CurrentPage.GetType () != typeof (ExportPage))
-							navigationPage.OpenPage (new ExportPage (isMenu: true));
+							navigationPage.OpenPage (new ExportPage (true));
 					}
 					break;
 				case MenuType.Reminders:
@@ -265,7 +265,7 @@ namespace TimesheetExpress.Views
 				case MenuType.Login:
 					{
 						if (navigationPage.CurrentPage.GetType () != typeof (UserLoginPage))
-							navigationPage.OpenPage (new UserLoginPage (isModal: true, isMenu: false));
+							navigationPage.OpenPage (new UserLoginPage (true, false));
 					}
 					break;
 				case MenuType.Rating:
@@ -276,13 +276,13 @@ namespace TimesheetExpress.Views
 				case MenuType.Register:
 					{
 						if (navigationPage.CurrentPage.GetType () != typeof (UserRegistrationPage))
-							navigationPage.OpenPage (new UserRegistrationPage (isModal: false, isMenu: false));
+							navigationPage.OpenPage (new UserRegistrationPage (false, false));
 					}
 					break;
 				case MenuType.Settings:
 					{
 						if (navigationPage.CurrentPage.GetType () != typeof (SettingsListPage))
-							navigationPage.OpenPage (new SettingsListPage (isMenu: false));
+							navigationPage.OpenPage (new SettingsListPage (false));
 					}
 					break;
 				case MenuType.Help:

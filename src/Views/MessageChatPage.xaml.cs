@@ -223,7 +223,7 @@ namespace TimesheetExpress.Views
 
                 // retrieve all team members except the current user and inactive members
                 var dataSource = (from x in vm.TeamContactList
-                                      where x.MemberId != Global.CurrentUserId && x.MemberStatus == (int)TeamMemberStatus.Active
+                                      where x.MemberId != Global.CurrentUserId && x.MemberStatus == (int)MemberStatus.Member
                                       select new RecipientInfo
                                       { RecipientId = x.MemberId, RecipientImageId = x.MemberImageId,
                                         RecipientEmail = x.MemberEmail, RecipientName = x.MemberName}).ToList();

@@ -396,7 +396,7 @@ namespace TimesheetExpress.Views
 		{
 			string userMessage = "";
 
-			await this.HidePopup();
+			await CustomPopupPage.HidePopup();
 
 			ResetSwipe();
 
@@ -424,7 +424,7 @@ namespace TimesheetExpress.Views
 				dataGrid.SelectionMode = Syncfusion.SfDataGrid.XForms.SelectionMode.None;
 				dataGrid.StopEditing();
 
-				ShowSlideUp(userMessage, sendToBack: false, trackThis: false);
+				ShowSlideUp(userMessage);
 			}
 		}
 

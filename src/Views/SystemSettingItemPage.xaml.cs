@@ -7,6 +7,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using TimesheetExpress.Extensions;
+using TimesheetExpress.Helpers;
+using TimesheetExpress.Models;
 using TimesheetExpress.ViewModels;
 
 namespace TimesheetExpress.Views

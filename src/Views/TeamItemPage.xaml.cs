@@ -1,4 +1,3 @@
-[assembly: global::Xamarin.Forms.Xaml.XamlResourceIdAttribute("TimesheetExpress.Views.TeamItemPage.xaml", "Views/TeamItemPage.xaml", typeof(global::TimesheetExpress.Views.TeamItemPage))]
 
 namespace TimesheetExpress.Views {
     using System;
@@ -25,7 +24,6 @@ namespace TimesheetExpress.Views {
     using Xamarin.Forms.Xaml;
     
     
-    [Xamarin.Forms.Xaml.XamlFilePathAttribute("Views\\TeamItemPage.xaml")]
     [Xamarin.Forms.Xaml.XamlCompilationAttribute(Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     public partial class TeamItemPage : CustomToolbarContentPage {
         
@@ -39,26 +37,6 @@ namespace TimesheetExpress.Views {
         
         private System.Collections.Generic.Dictionary<string, TimesheetExpress.Extensions.ItemAttributes> itemLayouts;
         
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private Syncfusion.XForms.TabView.SfTabView tabView;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private Syncfusion.XForms.TabView.SfTabItem tabProfile;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private global::Xamarin.Forms.Grid teamProfileGrid;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private FFImageLoading.Forms.CachedImage teamImage;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private Syncfusion.XForms.DataForm.SfDataForm dataForm;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private Syncfusion.XForms.TabView.SfTabItem tabMembers;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private Syncfusion.SfDataGrid.XForms.SfDataGrid teamMemberDataGrid;
         public TeamItemPage(bool refreshLayout = false) {
             this.refreshLayout = refreshLayout;
             this.InitializeComponent();

@@ -481,9 +481,9 @@ namespace TimesheetExpress.Views
             vm = ViewModelLocator.TeamListViewModel;
             if (refreshLayout)
             {
-                CollectionExtensions.DeselectAll(vm.TeamList, true);
-                CollectionExtensions.DeselectAll(vm.TeamMemberList, true);
-                CollectionExtensions.DeselectAll(vm.TeamMembershipList, true);
+                Extensions.CollectionExtensions.DeselectAll(vm.TeamList, true);
+                Extensions.CollectionExtensions.DeselectAll(vm.TeamMemberList, true);
+                Extensions.CollectionExtensions.DeselectAll(vm.TeamMembershipList, true);
             }
 
             if (!vm.IsEditingTeam && refreshLayout)
@@ -771,7 +771,7 @@ namespace TimesheetExpress.Views
                     {
                         Device.BeginInvokeOnMainThread(async () =>
                         {
-                            await vm.RetrieveTeams(updateFilters: false);
+                            await vm.RetrieveTeams(true, false);
                             var viewModel = ViewModelLocator.MessageListViewModel;
                             if (viewModel != null)
                                 viewModel.IsReloadTeamContacts = true;

@@ -68,7 +68,7 @@ namespace TimesheetExpress.Views
                             teamMember = await vm.RetrieveTeamMemberByTeam(vm.CurrentTeam.Id, inviteUser.Id, false);
                             if (teamMember != null)
                             {
-                                if (teamMember.MemberStatus == TeamMemberStatus.Invited)
+                                if (teamMember.MemberStatus == (int)MemberStatus.Invited)
                                 {
                                     ShowSlideUp("User already invited", false);
                                 }
@@ -95,7 +95,7 @@ namespace TimesheetExpress.Views
                                         TeamMemberImage = inviteUser.UserImage,
                                         MemberImageId = inviteUser.UserImageId,
                                         MemberName = inviteUser.UserName,
-                                        MemberStatus = TeamMemberStatus.Invited,
+                                        MemberStatus = (int)MemberStatus.Invited,
                                         TeamId = vm.CurrentTeam.Id,
                                         TeamLeaderId = Global.CurrentUserId,
                                         TeamName = vm.CurrentTeam.TeamName

@@ -13,7 +13,6 @@ using Syncfusion.XForms.Core;
 using Syncfusion.SfDataGrid.XForms;
 using Syncfusion.ListView.XForms;
 using TimesheetExpress.Models;
-using TimesheetExpress.Services;
 using TimesheetExpress.Database;
 using TimesheetExpress.Extensions;
 using TimesheetExpress.Helpers;

@@ -1,6 +1,5 @@
 using System;
 using FFImageLoading.Forms;
-using TimesheetExpress.Controls;
 using TimesheetExpress.Extensions;
 using TimesheetExpress.Helpers;
 using TimesheetExpress.Models;
@@ -109,7 +108,7 @@ namespace TimesheetExpress.Views
                             if (newInstall)
                             {
                                 ShowBusy("Checking account, this may take 20-30 secs...");
-                                await InAppBilling.UpdateSubscriptionStatusAsync(user, true);
+                                await InAppBilling.UpdateSubscriptionStatusAsync(user, true, true, true, false, true, true);
                             }
 
                             //If the user has an active subscription and the app is new on this device
@@ -118,7 +117,7 @@ namespace TimesheetExpress.Views
                             {
                                 ShowBusy("Syncing device with cloud, this may take a minute...");
                                 await vm.DB.RetrieveSystemSettingItem(user.Id, true);
-                                await vm.DB.SyncAllAsync(user.Id);
+                                await vm.DB.SyncAllAsync(user.Id, true);
                             }
 
                             //Notification for timesheet users
@@ -140,7 +139,7 @@ namespace TimesheetExpress.Views
                                     await ViewModelLocator.WorkdayListViewModel.UpdateWorkingDaysOfWeek();
 
                                     if (!newInstall)
-                                        InAppBilling.UpdateSubscriptionStatusBackground(user);
+                                        InAppBilling.UpdateSubscriptionStatusBackground(user, false, true, true, true, true);
 
                                     //Reset flyout menu page to remove logout button
                                     LocalSettings.IsLoggedOut = false;

@@ -2,11 +2,9 @@ namespace TimesheetExpress.Views
 {
     using System;
     using System.Collections.Generic;
-    using TimesheetExpressApi.Extensions;
     using TimesheetExpress.Extensions;
     using TimesheetExpress.Helpers;
     using TimesheetExpress.Interfaces;
-    using TimesheetExpress.Resx;
     using TimesheetExpress.ViewModels;
     using TimesheetExpress.Models;
     using Syncfusion.XForms.DataForm;
@@ -15,7 +13,6 @@ namespace TimesheetExpress.Views
     using Syncfusion.XForms.Buttons.Base;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
-    using TimesheetExpress.Models.Enums;
 
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class UserResetPasswordPage : CustomToolbarContentPage

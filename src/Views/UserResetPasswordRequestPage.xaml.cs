@@ -5,7 +5,6 @@ namespace TimesheetExpress.Views
     using System.Threading.Tasks;
     using TimesheetExpress.Extensions;
     using TimesheetExpress.Interfaces;
-    using TimesheetExpress.Resx;
     using TimesheetExpress.ViewModels;
     using TimesheetExpress.Models;
     using Xamarin.Forms;

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using TimesheetExpress.Controls;
 using TimesheetExpress.Extensions;
 using TimesheetExpress.Models;
-using TimesheetExpress.Models.CommonTypes;
+using static TimesheetExpress.Models.CommonTypes;
 using TimesheetExpress.ViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -158,7 +157,7 @@ namespace TimesheetExpress.Views
                         {
                             vm.IsBusy = true;
 
-                            await this.OpenPage(new UserSubscriptionSelectPage());
+                            await this.OpenPage(new UserSubscriptionSelectPage(true, true));
                         }
                         finally
                         {

@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
-namespace RenveNex.Extensions
+namespace TimesheetExpress.Extensions
 {
     public static class Animate
     {

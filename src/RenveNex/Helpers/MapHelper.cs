@@ -8,15 +8,15 @@ using System.Threading.Tasks;
 
 using Binateq.GpsTrackFilter;
 using Plugin.Geolocator.Abstractions;
-using RenveNex.Interfaces;
-using RenveNex.Models;
-using RenveNex.UserControlForms;
-using RenveNex.ViewCustom;
-using RenveNex.Views;
+using TimesheetExpress.Interfaces;
+using TimesheetExpress.Models;
+using TimesheetExpress.ViewCustom;
+using TimesheetExpress.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.GoogleMaps;
+using Position = Xamarin.Forms.GoogleMaps.Position;
 
-namespace RenveNex.Helpers
+namespace TimesheetExpress.Helpers
 {
     public static class MapHelper
     {

@@ -1,6 +1,6 @@
 using Xamarin.Forms.GoogleMaps;
 
-namespace RenveNex.Helpers
+namespace TimesheetExpress.Helpers
 {
     public class MapPin
     {

@@ -1,11 +1,10 @@
 using System;
 using System.Linq;
-using RenveNex.Models;
-using RenveNex.Views;
-using RenveNex.Plugins;
+using TimesheetExpress.Models;
+using TimesheetExpress.Views;
 using Xamarin.Forms;
 
-namespace RenveNex.Helpers
+namespace TimesheetExpress.Helpers
 {
     public static class NavigationHelper
     {

@@ -5,7 +5,7 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 
-namespace RenveNex.Helpers
+namespace TimesheetExpress.Helpers
 {
     public class NetworkManager
     {

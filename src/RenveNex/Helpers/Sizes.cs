@@ -1,7 +1,7 @@
-using RenveNex.Views;
+using TimesheetExpress.Views;
 using Xamarin.Forms;
 
-namespace RenveNex.Helpers
+namespace TimesheetExpress.Helpers
 {
     public static class Sizes
     {

@@ -1,6 +1,6 @@
 using Xamarin.Forms;
 
-namespace RenveNex.Helpers
+namespace TimesheetExpress.Helpers
 {
     internal class Snippets
     {

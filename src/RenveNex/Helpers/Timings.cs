@@ -1,4 +1,4 @@
-namespace RenveNex.Helpers
+namespace TimesheetExpress.Helpers
 {
     public static class Timings
     {

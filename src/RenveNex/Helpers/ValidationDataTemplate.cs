@@ -1,7 +1,6 @@
 using Xamarin.Forms;
-using RenveNex.Converters;
 
-namespace RenveNex.Helpers
+namespace TimesheetExpress.Helpers
 {
     public class ValidationDataTemplate : DataTemplate
     {

@@ -7,16 +7,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using RenveNex.Extensions;
-using RenveNex.Helpers;
-using RenveNex.Interfaces;
-using RenveNex.Models;
-using RenveNex.ViewModels;
+using TimesheetExpress.Extensions;
+using TimesheetExpress.Helpers;
+using TimesheetExpress.Interfaces;
+using TimesheetExpress.Models;
+using TimesheetExpress.ViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-namespace RenveNex.Views {
+namespace TimesheetExpress.Views {
     [XamlCompilation(XamlCompilationOptions.Compile)]
 
     public partial class UserSubscriptionSelectPage : CustomToolbarContentPage {
@@ -268,7 +268,7 @@ namespace RenveNex.Views {
 
                                     if (Global.CurrentUser.IsFreeUser) {
                                         await HideBusyAsync();
-                                        await this.OpenPage(new UserRegistrationPage(true));
+                                        await this.OpenPage(new UserRegistrationPage(true, false));
                                         return;
                                     }
 
@@ -365,18 +365,18 @@ namespace RenveNex.Views {
                         switch (newPurchase.State) {
                             case PurchaseState.Purchased:
                                 if (isAcknowledged) {
-                                    ShowSlideUp("Upgrade completed", positiveColors: true, milliSecondDelay: 0);
+                                    ShowSlideUp("Upgrade completed", closeDelay: 0);
                                 } else {
-                                    ShowSlideUp("Purchase finalisation required" + Environment.NewLine + "Try restarting app", positiveColors: true, milliSecondDelay: 0);
+                                    ShowSlideUp("Purchase finalisation required" + Environment.NewLine + "Try restarting app", closeDelay: 0);
                                 }
                                 break;
 
                             case PurchaseState.Unknown:
-                                ShowSlideUp("Please confirm purchase directly with store", positiveColors: true, milliSecondDelay: 0);
+                                ShowSlideUp("Please confirm purchase directly with store", closeDelay: 0);
                                 break;
 
                             case PurchaseState.PaymentPending:
-                                ShowSlideUp("Please confirm purchase directly with store", positiveColors: true, milliSecondDelay: 0);
+                                ShowSlideUp("Please confirm purchase directly with store", closeDelay: 0);
                                 break;
                         }
 
@@ -442,7 +442,7 @@ namespace RenveNex.Views {
             rotator.NavigationDelay = 5000;
         }
 
-        private void OnSegmentSelectionChanged(object sender, SelectionChangedEventArgs e) {
+        private void OnSegmentSelectionChanged(object sender, Syncfusion.XForms.Buttons.SelectionChangedEventArgs e) {
             LoadSelectedProduct();
         }
 

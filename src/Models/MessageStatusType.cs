@@ -1,0 +1,7 @@
+namespace TimesheetExpress.Models
+{
+    public enum MessageStatusType
+    {
+        SendPending
+    };
+}

@@ -1,0 +1,107 @@
+// Test helpers: the backend replacement started in-process on 127.0.0.1, and a "phone" (a device folder) of
+// the app started through the program's own start, as the README's commands do. Forms and the app keep
+// process-wide state, so tests run one at a time and each start resets what the previous phone left.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Plugin.InAppBilling;
+using Rg.Plugins.Popup.Services;
+using TimesheetExpress.Helpers;
+using TimesheetExpress.Interfaces;
+using TimesheetExpress.ViewModels;
+using TimesheetExpress.Views;
+using Xamarin.Forms;
+using Xamarin.Forms.Headless;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TimesheetExpress.Tests
+{
+    public sealed class Backend : IAsyncDisposable
+    {
+        readonly WebApplication app;
+
+        public string Url { get; }
+        public string DataDir { get; } = Phone.NewFolder("backend");
+
+        public Backend()
+        {
+            app = global::Backend.BackendServer.StartAsync("http://127.0.0.1:0", DataDir).GetAwaiter().GetResult();
+            Url = global::Backend.BackendServer.Address(app);
+        }
+
+        public async ValueTask DisposeAsync() => await app.StopAsync();
+    }
+
+    public static class Phone
+    {
+        public static string NewFolder(string name)
+        {
+            var path = Path.Combine(Path.GetTempPath(), "te-tests", name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>
+        /// Starts the app on the given device folder (a new one when null), as `dotnet run --project host`
+        /// does, and waits for its first screen.
+        /// </summary>
+        public static App Start(Backend backend, string deviceDir = null, string gpsTrack = null, string photo = null)
+        {
+            Environment.SetEnvironmentVariable("TIMESHEET_BACKEND_URL", backend?.Url ?? "http://127.0.0.1:9");
+            Environment.SetEnvironmentVariable("TIMESHEET_DEVICE_DIR", deviceDir ?? NewFolder("device"));
+            Environment.SetEnvironmentVariable("TIMESHEET_GPS_TRACK", gpsTrack);
+            Environment.SetEnvironmentVariable("TIMESHEET_PHOTO", photo);
+
+            while (PopupNavigation.Instance.PopupStack.Count > 0)
+                PopupNavigation.Instance.PopAsync(false).Wait();
+            Global.CurrentUser = null;
+            Global.DB = null;
+            Global.HasSubscription = false;
+            Global.AllowSync = false;
+            Global.AppRatingDeferred = false;
+            ViewModelLocator.Clear();
+            CrossInAppBilling.Current = null;
+            Xamarin.Essentials.Launcher.Opened.Clear();
+            Timings.DelaySlideUpClose = 300;
+            var services = DependencyService.Get<IAppServiceManager>();
+            if (services != null)
+                services.LM = null;
+
+            var app = Host.Program.Start();
+            Until(() => !(((FlyoutPage)app.MainPage).Detail is AppLoadingPage));
+            Driver.Settle();
+            return app;
+        }
+
+        /// <summary>Runs the app until the condition holds (or fails the test after the timeout).</summary>
+        public static void Until(Func<bool> condition, int timeoutMs = 15000)
+        {
+            Assert.True(HeadlessForms.Loop.RunUntil(condition, timeoutMs), "timed out waiting");
+        }
+
+        /// <summary>Waits until the screen shows the given page type.</summary>
+        public static T On<T>(int timeoutMs = 15000) where T : Page
+        {
+            Until(() => Driver.CurrentPage is T, timeoutMs);
+            Driver.Settle();
+            return (T)Driver.CurrentPage;
+        }
+
+        public static string Text(string id) => Driver.Find<Element>(id) switch
+        {
+            Label l => l.Text,
+            InputView i => i.Text,
+            Button b => b.Text,
+            var e => throw new InvalidOperationException(e.GetType().Name),
+        };
+
+        /// <summary>Everything the text screen prints now.</summary>
+        public static string Screen() => TextScreen.Render();
+
+        public static bool Notified(string text) => HeadlessForms.Notices.Any(x => x.Contains(text));
+    }
+}
