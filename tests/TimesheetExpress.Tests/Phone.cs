@@ -4,8 +4,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
 using Plugin.InAppBilling;
 using Rg.Plugins.Popup.Services;
 using TimesheetExpress.Helpers;
@@ -20,7 +22,11 @@ using Xunit;
 
 namespace TimesheetExpress.Tests
 {
-    public sealed class Backend : IAsyncDisposable
+    /// <summary>
+    /// Tests run synchronously: once a phone is started the test thread is the app's UI thread, whose
+    /// loop runs only while the test pumps it, so the backend starts and stops on pool threads.
+    /// </summary>
+    public sealed class Backend : IDisposable
     {
         readonly WebApplication app;
 
@@ -29,11 +35,13 @@ namespace TimesheetExpress.Tests
 
         public Backend()
         {
-            app = global::Backend.BackendServer.StartAsync("http://127.0.0.1:0", DataDir).GetAwaiter().GetResult();
+            app = Task.Run(() => global::Backend.BackendServer.StartAsync("http://127.0.0.1:0", DataDir)).Result;
             Url = global::Backend.BackendServer.Address(app);
         }
 
-        public async ValueTask DisposeAsync() => await app.StopAsync();
+        public JArray Rows(string table) => JArray.Parse(Task.Run(() => new HttpClient().GetStringAsync(Url + "/tables/" + table)).Result);
+
+        public void Dispose() => Task.Run(() => app.StopAsync()).Wait();
     }
 
     public static class Phone
@@ -67,9 +75,8 @@ namespace TimesheetExpress.Tests
             CrossInAppBilling.Current = null;
             Xamarin.Essentials.Launcher.Opened.Clear();
             Timings.DelaySlideUpClose = 300;
-            var services = DependencyService.Get<IAppServiceManager>();
-            if (services != null)
-                services.LM = null;
+            if (HeadlessForms.Loop != null)
+                DependencyService.Get<IAppServiceManager>().LM = null;   // a new phone gets its own GPS
 
             var app = Host.Program.Start();
             Until(() => !(((FlyoutPage)app.MainPage).Detail is AppLoadingPage));
@@ -88,6 +95,7 @@ namespace TimesheetExpress.Tests
         {
             Until(() => Driver.CurrentPage is T, timeoutMs);
             Driver.Settle();
+            Assert.Empty(HeadlessForms.Loop.Errors);   // an exception on the UI thread would crash the app
             return (T)Driver.CurrentPage;
         }
 
