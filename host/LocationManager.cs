@@ -132,6 +132,12 @@ namespace TimesheetExpress.Host
         public bool StartAddressListening()
         {
             IsAddressListening = true;
+            // the geocoder answers for where the device stands, a moment later
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                if (IsAddressListening && CurrentPosition != null)
+                    OnAddressChanged?.Invoke(this, new AddressChangedEventArgs { position = CurrentPosition, currentAddress = CurrentAddress });
+            });
             return true;
         }
 

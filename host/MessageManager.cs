@@ -1,8 +1,9 @@
 /*
  * This head's push messaging (what Firebase messaging and the notification hub registration are on
  * the device): RegisterUserWithHub registers the app's message template for this installation with
- * the backend and tags the installation with the user (the app's own RegisterUserWithNotificationHub),
- * then the pushes queued for this installation are fetched every few seconds and raised as
+ * the backend and tags the installation with the user (the app's own RegisterUserWithNotificationHub).
+ * While the app runs (from the moment it listens, as FCM delivers to a registered device after any
+ * restart) the pushes queued for this installation are fetched every few seconds and raised as
  * OnMessageReceived on the UI thread. A chat push is also shown as a notification unless the chat
  * page asked to suppress it.
  */
@@ -30,14 +31,20 @@ namespace TimesheetExpress.Host
         public string DeviceToken { get; set; }
         public bool IsSuppressChatMessageForwarding { get; set; }
 
-        public event EventHandler<MessageEventArgs> OnMessageReceived;
+        EventHandler<MessageEventArgs> received;
+
+        public event EventHandler<MessageEventArgs> OnMessageReceived
+        {
+            add { received += value; Poll(); }
+            remove { received -= value; }
+        }
 
         public void DoOnMessageReceived(MessageEventArgs e)
         {
             if (e.IsChatMessage && !IsSuppressChatMessageForwarding)
                 HeadlessForms.Notices.Add(e.messageTitle + ": " + e.messageData);
 
-            OnMessageReceived?.Invoke(this, e);
+            received?.Invoke(this, e);
         }
 
         public Task<string> GetDeviceRegistrationIdAsync(string token, NotificationHubClient hub)
@@ -60,10 +67,16 @@ namespace TimesheetExpress.Host
                 // Offline: the device registers again at its next login or sync.
             }
 
-            // One poll a UI loop: a device started again (a new loop) polls again.
+            Poll();
+        }
+
+        // One poll a UI loop: a device started again (a new loop) polls again, with nothing suppressed.
+        void Poll()
+        {
             if (pollingLoop != HeadlessForms.Loop)
             {
                 pollingLoop = HeadlessForms.Loop;
+                IsSuppressChatMessageForwarding = false;
                 Device.StartTimer(TimeSpan.FromSeconds(2), () => { _ = FetchPushes(); return true; });
             }
         }

@@ -657,7 +657,17 @@ namespace TimesheetExpress.Database
 
         public async Task DeleteSystemSettingItem(SystemSettingItem systemSettingItem) => await SystemSettingManager.DeleteTaskAsync(systemSettingItem);
 
-        public async Task DeleteTeamItem(TeamItem team) => await TeamManager.DeleteTaskAsync(team);
+        /// <summary>
+        /// The team's membership rows go with it, so its members no longer count as licences.
+        /// </summary>
+        public async Task DeleteTeamItem(TeamItem team)
+        {
+            foreach (var member in await TeamMemberManager.GetTeamMemberItemsAsync(team.UserId, new List<string> { team.Id }, false))
+            {
+                await TeamMemberManager.DeleteTaskAsync(member);
+            }
+            await TeamManager.DeleteTaskAsync(team);
+        }
 
         public async Task DeleteTeamMemberItem(TeamMemberItem teamMember) => await TeamMemberManager.DeleteTaskAsync(teamMember);
 

@@ -597,6 +597,9 @@ namespace TimesheetExpress.Database
                 if (isConnected)
                 {
                     await SyncCategoryItemTable(userId, isFullSync);
+                    // The delta query above is SQL text, which the sync client refuses; the category
+                    // manager's own query brings the user's categories, shared copies included.
+                    await CategoryManager.SyncAsync(userId);
                 }
             }
             catch (Exception ex)
@@ -636,6 +639,9 @@ namespace TimesheetExpress.Database
                 if (await Global.Network.IsOnline())
                 {
                     await SyncMessageItemTable(userId, isFullSync);
+                    // The delta query above is SQL text, which the sync client refuses; the message
+                    // manager's own query brings the user's conversations and messages.
+                    await MessageManager.SyncAsync(userId);
                 }
             }
             catch (Exception ex)

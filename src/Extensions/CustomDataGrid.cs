@@ -8,6 +8,7 @@ using System;
 using System.Collections;
 using Syncfusion.Data;
 using Syncfusion.SfDataGrid.XForms;
+using TimesheetExpress.Models;
 
 namespace TimesheetExpress.Extensions
 {
@@ -15,6 +16,10 @@ namespace TimesheetExpress.Extensions
     {
         public static void DeselectAllItems(this SfDataGrid dataGrid)
         {
+            foreach (var item in dataGrid.SelectedItems)
+            {
+                (item as TimesheetExpressData)?.SetSelected(false);
+            }
             dataGrid.SelectedItems.Clear();
         }
 
@@ -52,6 +57,7 @@ namespace TimesheetExpress.Extensions
             {
                 foreach (var item in items)
                 {
+                    (item as TimesheetExpressData)?.SetSelected(true);
                     dataGrid.SelectedItems.Add(item);
                 }
             }

@@ -527,10 +527,10 @@ namespace TimesheetExpress.ViewModels {
                 try {
                     IsInitializing = true;
                     await DB.SyncTeamsAsync(userId: userId, isSilent: isSilent, isFullSync: isFullSync, messageArgs: messageArgs);
-                    await DB.RefreshBadgeUI();
                     if (isAppStarting) {
-                        await RetrieveTeams(refreshImages: true, syncItems: false);
+                        await RetrieveTeams(refreshImages: true, syncItems: true);
                     }
+                    await DB.RefreshBadgeUI();
                 }
                 catch (Exception) {
                 }

@@ -29,9 +29,13 @@ namespace TimesheetExpress.ViewModels
             return true;
         }
 
+        /// <summary>
+        /// Deletes the user's stored record as the cloud has it now: the copy kept on the device may
+        /// carry an older version, which the cloud refuses to delete.
+        /// </summary>
         public async Task<bool> DeleteUserItem(UserItem user)
         {
-            return await DB.UserManager.DeleteTaskAsync(user);
+            return await DB.UserManager.DeleteTaskAsync(await DB.RetrieveUserById(user.Id, true) ?? user);
         }
 
         public async Task<UserItem> RetrieveUserByDevice()

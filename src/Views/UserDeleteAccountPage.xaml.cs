@@ -120,7 +120,7 @@ namespace TimesheetExpress.Views
                 if (await vm.DeleteUserItem(user))
                 {
                     //Push Changes to cloud before account is deleted
-                    await vm.DB.PushAllAsync();
+                    await vm.DB.PushAllAsync(true);
                     //Delete all user items from device
                     await vm.DB.PurgeAllAsync(user.Id);
 

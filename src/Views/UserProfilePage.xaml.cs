@@ -221,6 +221,7 @@ namespace TimesheetExpress.Views
                                                 if (await vm.SaveUserItem(vm.CurrentUser, false, true, true, true))
                                                 {
                                                     // set current user item
+                                                    Global.SaveUserToDevice(vm.CurrentUser);
                                                     NavigationHelper.SetMenuUser(vm.CurrentUser);
 
                                                     // return good

@@ -1,6 +1,7 @@
 // Stand-in for the app's Azure Mobile Apps backend and its notification hub: offline-sync tables
 // (id, version, createdAt, updatedAt, soft delete, row JSON) in a SQLite file under BACKEND_DATA_DIR,
-// the one custom API (updatetags) and a push queue per installation that the device head fetches.
+// the one custom API (updatetags) and a push queue per installation that the device head fetches
+// (a notification or chat message inserted with CanSendPush is pushed to its user).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -175,6 +176,18 @@ namespace Backend
                 if (table == "NotificationItem" && Flag(row, "CanSendPush"))
                 {
                     QueuePushes(row);
+                }
+                if (table == "MessageItem" && Flag(row, "CanSendPush"))
+                {
+                    // A chat message goes out as its sender's name and text, with its conversation and id.
+                    QueuePushes(new JsonObject
+                    {
+                        ["UserId"] = Get(row, "UserId")?.DeepClone(),
+                        ["NotificationSentByUserName"] = Get(row, "MessageSentByUserName")?.DeepClone(),
+                        ["NotificationText"] = Get(row, "MessageData")?.DeepClone(),
+                        ["NotificationConversationId"] = Get(row, "MessageConversationId")?.DeepClone(),
+                        ["NotificationMessageId"] = id,
+                    });
                 }
                 return (201, row);
             }

@@ -342,7 +342,8 @@ namespace Microsoft.WindowsAzure.MobileServices.Sync
             return request;
         }
 
-        // Pushes first, fetches rows changed since the queryId's token, keeps the matching ones.
+        // Pushes first when this table has pending operations (with pushOtherTables, all tables then),
+        // fetches rows changed since the queryId's token, keeps the matching ones.
         internal async Task PullAsync(string table, string queryId, IRowFilter filter, bool pushOtherTables, CancellationToken cancellationToken)
         {
             var s = Ready();
@@ -351,7 +352,7 @@ namespace Microsoft.WindowsAzure.MobileServices.Sync
             long pending = 0;
             await Locked(() =>
             {
-                pending = s.CountOperations(pushTable);
+                pending = s.CountOperations(table);
                 token = queryId == null ? null : s.GetToken(table, queryId);
             }).ConfigureAwait(false);
             if (pending > 0)

@@ -1,7 +1,8 @@
 // Stand-in for Syncfusion SfDataForm (Syncfusion.SfDataForm.XForms): generates one item per public property of
 // DataObject (typed by its attributes, the SourceProvider and the property type), raises AutoGeneratingDataFormItem,
 // and lays out a label and one real Xamarin.Forms editor per kept item (StyleId = property name) as its children.
-// An edit writes the converted value back to DataObject at once; Validate asks the object's GetErrors per item.
+// An edit writes the converted value back to DataObject at once; Validate asks the object's GetErrors per item and,
+// as the real form does, shows a failing item's message in a label under its editor (StyleId = name + "Error").
 // Generation waits for the UI loop (pages hook the events after setting DataObject) or the first use of the items.
 using System;
 using System.Collections;
@@ -104,8 +105,27 @@ namespace Syncfusion.XForms.DataForm
         {
             EnsureItems();
             var errors = items.Where(HasErrors).ToList();
+            foreach (var item in items)
+            {
+                ShowError(item, errors.Contains(item));
+            }
             ValidationCompleted?.Invoke(this, new ValidationCompletedEventArgs { Errors = errors });
             return errors.Count == 0;
+        }
+
+        void ShowError(DataFormItem item, bool failed)
+        {
+            var label = Children.OfType<Label>().FirstOrDefault(l => l.StyleId == item.Name + "Error");
+            if (label == null && failed && item.EditorView != null)
+            {
+                label = new Label { StyleId = item.Name + "Error", TextColor = Color.Red };
+                Children.Insert(Children.IndexOf(item.EditorView) + 1, label);
+            }
+            if (label != null)
+            {
+                label.Text = failed ? ((dataObject as INotifyDataErrorInfo)?.GetErrors(item.Name)?.Cast<object>().FirstOrDefault() ?? "Invalid value").ToString() : null;
+                label.IsVisible = failed;
+            }
         }
 
         /// <summary>Shows the property's current value in its editor again.</summary>

@@ -107,6 +107,8 @@ namespace Xamarin.Forms.Headless
                 case SfNumericUpDown n: return Driver.Format(n.Value) + flag;
                 case SfAutoComplete a: return "\"" + a.Text + "\" selected: " + string.Join(", ", ((a.SelectedItem as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>()).Select(x => Driver.Value(x, a.DisplayMemberPath))) + flag;
                 case Image i: return i.Source == null ? "(no image)" : "(image)";
+                case GoogleMaps.Map m: return m.Opacity == 0 ? "(hidden)" : string.Concat(m.Pins.Select(p => FormattableString.Invariant(
+                    $"pin {p.Label} at {p.Position.Latitude:0.0000},{p.Position.Longitude:0.0000}; "))) + m.Polylines.Count + " route lines";
                 case SfDataGrid _:
                 case SfListView _: return "";
                 default: return null;

@@ -55,9 +55,9 @@ namespace TimesheetExpress.Tests
 
         /// <summary>
         /// Starts the app on the given device folder (a new one when null), as `dotnet run --project host`
-        /// does, and waits for its first screen.
+        /// does, and waits for its first screen. A test that needs a subscriber passes a PaidBilling store.
         /// </summary>
-        public static App Start(Backend backend, string deviceDir = null, string gpsTrack = null, string photo = null)
+        public static App Start(Backend backend, string deviceDir = null, string gpsTrack = null, string photo = null, IInAppBilling store = null)
         {
             Environment.SetEnvironmentVariable("TIMESHEET_BACKEND_URL", backend?.Url ?? "http://127.0.0.1:9");
             Environment.SetEnvironmentVariable("TIMESHEET_DEVICE_DIR", deviceDir ?? NewFolder("device"));
@@ -72,7 +72,7 @@ namespace TimesheetExpress.Tests
             Global.AllowSync = false;
             Global.AppRatingDeferred = false;
             ViewModelLocator.Clear();
-            CrossInAppBilling.Current = null;
+            CrossInAppBilling.Current = store;   // null: the stand-in store, which answers unpaid
             Xamarin.Essentials.Launcher.Opened.Clear();
             Timings.DelaySlideUpClose = 300;
             if (HeadlessForms.Loop != null)
@@ -87,13 +87,13 @@ namespace TimesheetExpress.Tests
         /// <summary>Runs the app until the condition holds (or fails the test after the timeout).</summary>
         public static void Until(Func<bool> condition, int timeoutMs = 15000)
         {
-            Assert.True(HeadlessForms.Loop.RunUntil(condition, timeoutMs), "timed out waiting");
+            Assert.True(HeadlessForms.Loop.RunUntil(condition, timeoutMs), "timed out waiting on:\n" + Screen());
         }
 
-        /// <summary>Waits until the screen shows the given page type.</summary>
+        /// <summary>Waits until the screen shows the given page type, with no busy indicator over it.</summary>
         public static T On<T>(int timeoutMs = 15000) where T : Page
         {
-            Until(() => Driver.CurrentPage is T, timeoutMs);
+            Until(() => Driver.CurrentPage is T && !(Driver.TopPopup is ViewPopups.SlideupBusy), timeoutMs);
             Driver.Settle();
             Assert.Empty(HeadlessForms.Loop.Errors);   // an exception on the UI thread would crash the app
             return (T)Driver.CurrentPage;
