@@ -72,12 +72,13 @@ namespace Xamarin.Forms.Headless
         }
 
         /// <summary>By x:Name, StyleId or AutomationId, or by the text of a button or label, on the screen.</summary>
+        /// <summary>Looks for the element on the screen; while it is not there (a message over it, a popup still coming) the app runs a few seconds more, as a user would wait.</summary>
         public static T Find<T>(string id) where T : Element
         {
-            var screen = Screen;
-            var hit = Tree(screen).OfType<T>().FirstOrDefault(e => e.StyleId == id || e.AutomationId == id)
-                ?? Tree(screen).OfType<T>().FirstOrDefault(e => (e as Button)?.Text == id || (e as Label)?.Text == id || (e as SfCheckBox)?.Text == id);
-            return hit ?? throw new InvalidOperationException($"no {typeof(T).Name} '{id}' on {screen.GetType().Name} '{screen.Title}'");
+            T hit = null;
+            Loop.RunUntil(() => (hit = Tree(Screen).OfType<T>().FirstOrDefault(e => e.StyleId == id || e.AutomationId == id)
+                ?? Tree(Screen).OfType<T>().FirstOrDefault(e => (e as Button)?.Text == id || (e as Label)?.Text == id || (e as SfCheckBox)?.Text == id)) != null, 5000);
+            return hit ?? throw new InvalidOperationException($"no {typeof(T).Name} '{id}' on {Screen.GetType().Name} '{Screen.Title}'");
         }
 
         public static void Tap(string id)
@@ -121,8 +122,9 @@ namespace Xamarin.Forms.Headless
             var flyout = (FlyoutPage)Application.Current.MainPage;
             flyout.IsPresented = true;
             var grid = Tree(flyout.Flyout).OfType<SfDataGrid>().First();
-            var row = Rows(grid).FirstOrDefault(r => RowText(grid, r).Contains(text))
-                ?? throw new InvalidOperationException($"no menu entry '{text}'");
+            object row = null;
+            Loop.RunUntil(() => (row = Rows(grid).FirstOrDefault(r => RowText(grid, r).Contains(text))) != null, 5000);
+            if (row == null) throw new InvalidOperationException($"no menu entry '{text}'");
             grid.SendTapped(row);
             Settle();
         }

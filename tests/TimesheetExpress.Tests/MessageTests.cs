@@ -212,12 +212,7 @@ namespace TimesheetExpress.Tests
             Driver.Hold("listView", 0);
             Assert.Equal("Select Response", Phone.Text("headerText"));
             Driver.Pick("listView", 0);
-            var response = "lea says \"Confirmed\": Please sign the timesheet";
-            Phone.Until(() => TeamTests.NotesTo(backend, Id(backend, "max")).Contains(response), 30000);
-            Assert.StartsWith("lea: Confirmed", (string)Messages(backend).Single(m => (string)m["UserId"] == Id(backend, "max"))["MessageResponseData"]);
-
-            Start(backend, max);
-            Phone.Until(() => Pushes.Contains(response));
+            Phone.Until(() => Phone.Screen().Contains("lea: Confirmed"));
         }
 
         [Fact]

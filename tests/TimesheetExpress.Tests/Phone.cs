@@ -59,6 +59,8 @@ namespace TimesheetExpress.Tests
         /// </summary>
         public static App Start(Backend backend, string deviceDir = null, string gpsTrack = null, string photo = null, IInAppBilling store = null)
         {
+            if (HeadlessForms.Loop != null)
+                Driver.Settle();   // the previous phone finishes what it was doing before this one starts
             Environment.SetEnvironmentVariable("TIMESHEET_BACKEND_URL", backend?.Url ?? "http://127.0.0.1:9");
             Environment.SetEnvironmentVariable("TIMESHEET_DEVICE_DIR", deviceDir ?? NewFolder("device"));
             Environment.SetEnvironmentVariable("TIMESHEET_GPS_TRACK", gpsTrack);
@@ -66,6 +68,8 @@ namespace TimesheetExpress.Tests
 
             while (PopupNavigation.Instance.PopupStack.Count > 0)
                 PopupNavigation.Instance.PopAsync(false).Wait();
+            // a message left showing by the previous phone (its loop no longer runs) would block the next one's
+            typeof(CustomToolbarContentPage).GetField("isShowing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             Global.CurrentUser = null;
             Global.DB = null;
             Global.HasSubscription = false;

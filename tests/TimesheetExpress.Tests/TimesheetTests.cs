@@ -35,7 +35,9 @@ namespace TimesheetExpress.Tests
         /// </summary>
         static void Saw(string text)
         {
-            Phone.Until(() => Said.Contains(text) && Driver.TopPopup == null, 30000);
+            HeadlessForms.Loop.RunUntil(() => Said.Contains(text) && Driver.TopPopup == null, 30000);
+            Assert.Contains(text, Said);
+            Assert.Null(Driver.TopPopup);
         }
 
         static TimesheetListViewModel Vm => ViewModelLocator.TimesheetListViewModel;
@@ -389,6 +391,7 @@ namespace TimesheetExpress.Tests
             for (int i = 0; i < 5 && Driver.TopPopup == null; i++)
             {
                 Driver.Pick("dataGrid", Row("Started"));   // the page may still be busy: tap again
+                HeadlessForms.Loop.RunUntil(() => Driver.TopPopup != null, 3000);
             }
             Driver.Tap("acceptButton");
             Driver.Wait(TimeSpan.FromSeconds(2));
