@@ -163,8 +163,8 @@ namespace Xamarin.Forms.Headless
             var e = Find<Element>(id);
             switch (e)
             {
-                case SfDataGrid grid: grid.SendTapped(Rows(grid)[row]); break;
-                case SfListView list: list.SendItemTapped(Rows(list)[row]); break;
+                case SfDataGrid grid: Loop.RunUntil(() => Rows(grid).Count > row, 5000); grid.SendTapped(Rows(grid)[row]); break;
+                case SfListView list: Loop.RunUntil(() => Rows(list).Count > row, 5000); list.SendItemTapped(Rows(list)[row]); break;
                 case ListView list: list.NotifyRowTapped(row, cell: null); break;
                 case SfSegmentedControl segments: segments.SelectedIndex = row; break;
                 case SfTabView tabs: tabs.SelectedIndex = row; break;

@@ -106,27 +106,11 @@ namespace TimesheetExpress.Tests
         /// <summary>A new phone whose user registers with e-mail; with a store that sells, she then buys the annual 4-user licence.</summary>
         static string Register(Backend backend, string name, PaidBilling store = null)
         {
-            var device = Phone.NewFolder(name);
             Said.Clear();
-            Phone.Start(backend, device, store: store);
-            Driver.Tap("lblRegister");
-            Phone.On<UserRegistrationPage>();
-            Driver.Type("UserEmail", name + "@example.com");
-            Driver.Type("NewPassword", "Secret123!");
-            Driver.Type("ConfirmNewPassword", "Secret123!");
-            Driver.Type("UserFirstName", name);
-            Driver.Type("UserLastName", "Test");
-            Driver.Type("UserName", name);
-            Driver.Tap("SIGN UP");
-            Phone.On<ActivityPage>(30000);
+            var device = TeamTests.Register(backend, name, store);
             if (store != null)
             {
-                Toolbar("Upgrade");
-                Phone.On<UserSubscriptionSelectPage>();
-                Driver.Pick("segmentControl", 1);
-                Driver.Type("numericUpDown", "4");
-                Driver.Tap("subscribeButton");
-                Phone.Until(() => Global.HasSubscription, 30000);
+                TeamTests.Subscribe();
                 Saw("Upgrade completed");
             }
             return device;
