@@ -71,8 +71,8 @@ namespace Xamarin.Forms.Headless
             return ((IElementController)e).LogicalChildren;
         }
 
-        /// <summary>By x:Name, StyleId or AutomationId, or by the text of a button or label, on the screen.</summary>
-        /// <summary>Looks for the element on the screen; while it is not there (a message over it, a popup still coming) the app runs a few seconds more, as a user would wait.</summary>
+        /// <summary>By x:Name, StyleId or AutomationId, or by the text of a button or label, on the screen.
+        /// Looks for the element on the screen; while it is not there (a message over it, a popup still coming) the app runs a few seconds more, as a user would wait.</summary>
         public static T Find<T>(string id) where T : Element
         {
             T hit = null;
@@ -107,8 +107,9 @@ namespace Xamarin.Forms.Headless
 
         public static void TapToolbar(string text)
         {
-            var item = CurrentPage.ToolbarItems.FirstOrDefault(t => (t.Text == text || t.AutomationId == text) && Shown(t))
-                ?? throw new InvalidOperationException($"no toolbar item '{text}' on {CurrentPage.GetType().Name}");
+            ToolbarItem item = null;
+            Loop.RunUntil(() => (item = CurrentPage.ToolbarItems.FirstOrDefault(t => (t.Text == text || t.AutomationId == text) && Shown(t))) != null, 5000);
+            if (item == null) throw new InvalidOperationException($"no toolbar item '{text}' on {CurrentPage.GetType().Name}");
             if (!item.IsEnabled) throw new InvalidOperationException($"toolbar item '{text}' is disabled");
             ((IMenuItemController)item).Activate();
             Settle();

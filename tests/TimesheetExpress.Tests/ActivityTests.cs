@@ -100,11 +100,17 @@ namespace TimesheetExpress.Tests
             Assert.Equal(1, LocalSettings.AppRouteTracksUsed);
 
             Driver.Tap("Activities");
-            var running = Activity("Started");
+            TimesheetItem running = null;
             int refreshed = 0;
-            running.PropertyChanged += (s, e) => refreshed += e.PropertyName == "ActiveTimesheetWorkedHoursMinsDescription" ? 1 : 0;
-            Driver.Wait(TimeSpan.FromSeconds(2.5));
-            Assert.True(refreshed >= 2);
+            Phone.Until(() =>   // the counter ticks each second, on the grid's rows of the moment
+            {
+                if (Activity("Started") is var row && row != running)
+                {
+                    (running, refreshed) = (row, 0);
+                    row.PropertyChanged += (s, e) => refreshed += s == running && e.PropertyName == "ActiveTimesheetWorkedHoursMinsDescription" ? 1 : 0;
+                }
+                return refreshed >= 2;
+            });
             Assert.EndsWith("George St Sydney", running.TimesheetStartAddress);
             Assert.True(running.TimesheetStartLatitude < -33.86);
 

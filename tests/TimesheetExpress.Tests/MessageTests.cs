@@ -203,7 +203,9 @@ namespace TimesheetExpress.Tests
             Assert.Equal(ConstRequestType.PLEASE_CONFIRM, (int)Messages(backend).Single(m => (bool)m["MessageIsIncoming"])["MessageRequestType"]);
 
             StartLeader(backend, lea);
-            Phone.Until(() => Pushes.Contains(request));
+            var pushSynced = false;   // Lea opens her messages once her phone has synced what the push told of
+            Global.DB.OnSyncAction += (s, e) => pushSynced |= e.action == Database.SyncAction.SyncStoppedMessages && e.messageEventArgs?.IsChatMessage == true;
+            Phone.Until(() => Pushes.Contains(request) && pushSynced);
             OpenMessages();
             Driver.Pick("dataGrid", 0);
             Phone.On<MessageChatPage>();
@@ -213,6 +215,12 @@ namespace TimesheetExpress.Tests
             Assert.Equal("Select Response", Phone.Text("headerText"));
             Driver.Pick("listView", 0);
             Phone.Until(() => Phone.Screen().Contains("lea: Confirmed"));
+            var response = "lea says \"Confirmed\": Please sign the timesheet";
+            Phone.Until(() => TeamTests.NotesTo(backend, Id(backend, "max")).Contains(response));
+            Assert.StartsWith("lea: Confirmed", (string)Messages(backend).Single(m => (string)m["UserId"] == Id(backend, "max"))["MessageResponseData"]);
+
+            Start(backend, max);
+            Phone.Until(() => Pushes.Contains(response));
         }
 
         [Fact]
