@@ -174,7 +174,7 @@ namespace TimesheetExpress.Tests
             Phone.Until(() => backend.Rows("UserItem").Any(u => (string)u["id"] == Global.CurrentUserId && (bool)u["UserSubscriptionIsActive"]));
             Driver.Menu("Settings");
             Phone.On<SettingsListPage>();
-            Assert.Contains("toolbar: Sync", Phone.Screen());
+            Phone.Until(() => Phone.Screen().Contains("toolbar: Sync"));
         }
 
         [Fact]
