@@ -159,7 +159,7 @@ namespace TimesheetExpress.Tests
             Assert.True(Global.HasSubscription);
             Settings(1);
             Phone.On<CategoryListPage>();
-            Assert.Contains("Site visit", Phone.Screen());
+            Phone.Until(() => Phone.Screen().Contains("Site visit"));
         }
 
         [Fact]

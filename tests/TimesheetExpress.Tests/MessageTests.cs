@@ -111,7 +111,7 @@ namespace TimesheetExpress.Tests
             Assert.Equal("max: Hello Lea", Chat());
             Driver.Back();
             Phone.On<MessageConversationPage>();
-            Assert.StartsWith("lea | You: Hello Lea", Rows("dataGrid"));
+            Phone.Until(() => Rows("dataGrid").StartsWith("lea | You: Hello Lea"));
             var lea = Id(backend, "lea");
             Assert.Single(Messages(backend), m => (string)m["UserId"] == lea && (bool)m["MessageIsIncoming"] && (bool)m["CanSendPush"]);
             Assert.Equal(2, Messages(backend, conversations: true).Length);
@@ -123,7 +123,7 @@ namespace TimesheetExpress.Tests
             Assert.Single(Messages(backend, conversations: true).Select(c => (string)c["MessageConversationId"]).Distinct());
             Driver.Back();
             Phone.On<MessageConversationPage>();
-            Assert.StartsWith("lea | You: Second", Rows("dataGrid"));
+            Phone.Until(() => Rows("dataGrid").StartsWith("lea | You: Second"));
         }
 
         [Fact]

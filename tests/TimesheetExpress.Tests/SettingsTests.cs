@@ -200,7 +200,7 @@ namespace TimesheetExpress.Tests
             Assert.Contains(backend.Rows("NotificationItem"), n => ((string)n["NotificationText"] ?? "").StartsWith("This device is synchronized"));
             OpenSetting("Categories");
             Phone.On<CategoryListPage>();
-            Assert.Contains("Site visits", Phone.Screen());
+            Phone.Until(() => Phone.Screen().Contains("Site visits"));
 
             backend.Dispose();
             Driver.Menu("Settings");

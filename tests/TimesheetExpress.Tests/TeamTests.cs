@@ -232,7 +232,7 @@ namespace TimesheetExpress.Tests
                 Said.Where(x => x.StartsWith("Enter") || x.StartsWith("Cannot") || x.StartsWith("User") || x.StartsWith("Member")));
             Driver.Back();
             Phone.On<TeamItemPage>();
-            Assert.Equal("lea | lea@example.com | Leader\nmax | max@example.com | Invited", Rows("teamMemberDataGrid"));
+            Phone.Until(() => Rows("teamMemberDataGrid") == "lea | lea@example.com | Leader\nmax | max@example.com | Invited");
             var maxId = (string)backend.Rows("UserItem").Single(u => (string)u["UserEmail"] == "max@example.com")["id"];
             Assert.Equal((int)MemberStatus.Invited, Status(backend, "max"));
             Assert.Contains("You have been invited to join \"Crew\"", NotesTo(backend, maxId));
@@ -264,7 +264,7 @@ namespace TimesheetExpress.Tests
             Assert.Contains("Teams | 1", Rows("dataGrid"));
             PickRow("dataGrid", "Teams");
             Phone.On<TeamListPage>();
-            Assert.Equal("Crew | Invited", Teams("teamMembershipDataGrid"));
+            Phone.Until(() => Teams("teamMembershipDataGrid") == "Crew | Invited");
             Answer("declineButton");
             Assert.Equal((int)MemberStatus.Declined, Status(backend, "max"));
             Answer("acceptButton");

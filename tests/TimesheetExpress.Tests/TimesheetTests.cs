@@ -176,7 +176,7 @@ namespace TimesheetExpress.Tests
             Driver.Type("TimesheetNotesGeneralMulti", "Site visit");
             Toolbar("Save");
             Phone.On<TimesheetListPage>();
-            Assert.Contains("Worked Hours | 08:30 - 16:00 | 07:30", Rows());
+            Phone.Until(() => Rows().Contains("Worked Hours | 08:30 - 16:00 | 07:30"));
 
             AddTimesheet();
             Assert.Contains("Worked Hours | 16:00 - 17:00 | 01:00", Rows());
@@ -204,7 +204,7 @@ namespace TimesheetExpress.Tests
             Assert.Equal("(image)", Phone.Screen().Split('\n').Single(l => l.Contains("timesheetImage:")).Split(": ")[1].Trim());
             Toolbar("Save");
             Phone.On<TimesheetListPage>();
-            Assert.Contains("Break | 08:30 - 17:30 | 09:00", Rows());
+            Phone.Until(() => Rows().Contains("Break | 08:30 - 17:30 | 09:00"));
 
             var ts = Stored().Single();
             Assert.Equal(("2", "Break", "Lunch"), (ts.CategoryId, ts.TimesheetDescription, ts.TimesheetNotesGeneral));
