@@ -42,11 +42,12 @@ namespace TimesheetExpress.Tests
 
         static TimesheetListViewModel Vm => ViewModelLocator.TimesheetListViewModel;
 
-        /// <summary>Taps a toolbar item once the timesheets are not busy: the pages ignore their commands while busy.</summary>
+        /// <summary>Taps a toolbar item once the timesheets are not busy (the pages ignore their commands while busy), and waits until its work is done.</summary>
         static void Toolbar(string text)
         {
             Phone.Until(() => !Vm.IsBusy);
             Driver.TapToolbar(text);
+            Phone.Until(() => !Vm.IsBusy);
         }
 
         static void StartFree(Backend backend, string device = null, string gpsTrack = null, string photo = null)
