@@ -133,7 +133,7 @@ namespace TimesheetExpress.Tests
             using var backend = new Backend();
             StartFree(backend);
             StartActivity("Worked Hours", route: true);
-            Assert.Contains("No GPS available", Said);
+            Phone.Until(() => Said.Contains("No GPS available"));
             Assert.Equal("No activities today", Phone.Text("activityStatusLabel"));
             Assert.Empty(Stored());
 
@@ -145,7 +145,7 @@ namespace TimesheetExpress.Tests
             Phone.On<CategorySelectPage>();
             Driver.Type("routeTrackSwitch", "true");
             Assert.False(Driver.Find<Switch>("routeTrackSwitch").IsToggled);
-            Assert.Contains("Max. 5 routes available in free version", Said);
+            Phone.Until(() => Said.Contains("Max. 5 routes available in free version"));
             Driver.Back();
             Phone.On<ActivityPage>();
             Driver.Tap("Activities");
@@ -213,7 +213,7 @@ namespace TimesheetExpress.Tests
             Assert.Equal("1 George St Sydney", Phone.Text("addressLabel"));
             Assert.DoesNotContain("permissionsLabel", Phone.Screen());
             Driver.Tap("Find team");
-            Assert.Contains("Upgrade to view team map", Said);
+            Phone.Until(() => Said.Contains("Upgrade to view team map"));
             Assert.Single(Driver.Find<Map>("map").Pins);
         }
     }

@@ -70,7 +70,7 @@ namespace TimesheetExpress.Tests
             Assert.Single(Stored());
 
             SwipeDelete("Break");
-            Assert.Contains("0 Categories deleted", Said);
+            Phone.Until(() => Said.Contains("0 Categories deleted"));
             AddCategory("Travel");
             Phone.On<CategoryListPage>();
             Driver.TapToolbar("Select Items");
@@ -79,7 +79,7 @@ namespace TimesheetExpress.Tests
             Driver.TapToolbar("Delete");
             Assert.Equal("Are you sure you wish to delete 3 items?", Phone.Text("messageText"));
             Driver.Tap("OK");
-            Assert.Contains("2 Categories deleted", Said);
+            Phone.Until(() => Said.Contains("2 Categories deleted"));
             Assert.Empty(Stored());
             Assert.Equal("Break\nWorked Hours", string.Join("\n", Rows("dataGrid").Split('\n').Skip(1).Select(r => r.Split(" | ")[0])));
 
@@ -90,7 +90,7 @@ namespace TimesheetExpress.Tests
             }
             Said.Clear();
             Driver.TapToolbar("Add");
-            Assert.Contains("Max. 10 categories available in free version", Said);
+            Phone.Until(() => Said.Contains("Max. 10 categories available in free version"));
             Assert.IsType<CategoryListPage>(Driver.CurrentPage);
             Assert.Equal(9, Stored().Count);
         }
@@ -116,7 +116,7 @@ namespace TimesheetExpress.Tests
             Phone.On<ActivityPage>();
             Driver.Pick("dataGrid", Row("dataGrid", "Site visit"));
             Driver.Tap("OK");
-            Assert.Contains("Can't restart a deleted category", Said);
+            Phone.Until(() => Said.Contains("Can't restart a deleted category"));
             Assert.Single(Driver.Rows(Driver.Find<Syncfusion.SfDataGrid.XForms.SfDataGrid>("dataGrid")), r => r is TimesheetItem);
         }
 
@@ -166,7 +166,7 @@ namespace TimesheetExpress.Tests
             Driver.Back();
             Phone.On<CategoryListPage>();
             SwipeDelete("Site visit");
-            Assert.Contains("0 Categories deleted", Said);
+            Phone.Until(() => Said.Contains("0 Categories deleted"));
 
             Phone.Start(backend, lea, store: new PaidBilling(PaidBilling.Yearly4Users));
             OpenCategories();

@@ -171,7 +171,7 @@ namespace TimesheetExpress.Tests
             Register(backend, "lea", new PaidBilling());
             OpenTeams(1);
             Driver.TapToolbar("Add Team");
-            Assert.Contains("Upgrade to add teams", Said);
+            Phone.Until(() => Said.Contains("Upgrade to add teams"));
             Assert.IsType<TeamListPage>(Driver.CurrentPage);
 
             Driver.Back();
@@ -201,7 +201,7 @@ namespace TimesheetExpress.Tests
             Driver.TapToolbar("Delete Team");
             Driver.Tap("acceptButton");
             Phone.On<TeamListPage>();
-            Assert.Contains("1 Item deleted", Said);
+            Phone.Until(() => Said.Contains("1 Item deleted"));
             Assert.Single(backend.Rows("TeamItem"), t => !(bool)t["deleted"]);
             Assert.Single(backend.Rows("TeamMemberItem"), r => !(bool)r["deleted"]);
             Assert.Single(Driver.Rows(Driver.Find<SfDataGrid>("teamsDataGrid")));
