@@ -383,7 +383,7 @@ namespace TimesheetExpress.Tests
             Assert.Single(Stored(), x => x.TimesheetHasTrack);
 
             OpenTimesheets();
-            Driver.Pick("dataGrid", Rows().FindLastIndex(r => r.Contains(" - ")));
+            Driver.Pick("dataGrid", Rows().FindLastIndex(r => r.Contains(" - ") && !r.Contains("08:30 - ")));   // the tracked one, not the added one
             Phone.On<TimesheetItemPage>();
             Driver.Tap("routeButton");
             var page = Phone.On<TimesheetItemTrackPage>();
