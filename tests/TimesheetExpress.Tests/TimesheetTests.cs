@@ -36,7 +36,7 @@ namespace TimesheetExpress.Tests
         static void Saw(string text)
         {
             HeadlessForms.Loop.RunUntil(() => Said.Contains(text) && Driver.TopPopup == null, 30000);
-            Phone.Until(() => Said.Contains(text));
+            Assert.Contains(text, Said);
             Assert.Null(Driver.TopPopup);
         }
 
