@@ -54,7 +54,10 @@ namespace TimesheetExpress.ViewModels
                 {
                     categoryItem.IsSwipeSelected = false;
                     if (IsBuiltIn(categoryItem) || categoryItem.CategoryIsReadOnly)
+                    {
+                        categoryItem.SetSelected(false);
                         continue;
+                    }
 
                     await DeleteCategory(categoryItem, false, true);
                     count++;

@@ -235,7 +235,7 @@ namespace TimesheetExpress.Views
         private WorkdayItem CreateWorkday()
         {
             var userDaysOfWeek = vm.CommonTypes.WeekDays.ToUserDaysOfWeek();
-            int weeks = Math.Min(Math.Max(vm.SystemSettings?.WeeksInPeriod ?? 1, 1), vm.CommonTypes.WeekList.Count);
+            int weeks = Math.Min(Math.Max((vm.SystemSettings?.WeeksInPeriodIndex ?? 0) + 1, 1), vm.CommonTypes.WeekList.Count);
             int weekIndex = 0;
             var day = userDaysOfWeek.First();
 

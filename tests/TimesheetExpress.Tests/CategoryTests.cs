@@ -69,10 +69,10 @@ namespace TimesheetExpress.Tests
             Phone.On<CategoryListPage>();
             Assert.Single(Stored());
 
-            SwipeDelete("Break");
-            Phone.Until(() => Said.Contains("0 Categories deleted"));
             AddCategory("Travel");
             Phone.On<CategoryListPage>();
+            SwipeDelete("Break");
+            Phone.Until(() => Said.Contains("0 Categories deleted"));
             Driver.TapToolbar("Select Items");
             foreach (var name in new[] { "Site visit", "Travel", "Worked Hours" })
                 Driver.Pick("dataGrid", Row("dataGrid", name));

@@ -1,4 +1,4 @@
-// Settings and subscription (J44-J48): system settings and the timesheet periods they set, my plan,
+// Settings and subscription (J44-J48): system settings and the timesheet periods and weekly-hours weeks they set, my plan,
 // buying or upgrading (the store stand-in answers unpaid; PaidBilling makes a subscriber), syncing
 // this device from Settings, and the rating prompt after stopping an activity.
 using System;
@@ -91,6 +91,11 @@ namespace TimesheetExpress.Tests
             Phone.On<TimesheetListPage>();
             var period = (Syncfusion.Data.Group)Driver.Rows(Driver.Find<SfDataGrid>("dataGrid")).First();
             Assert.Equal(45 / 14, period.Key);
+
+            TimesheetTests.AddWorkdays(7);
+            Driver.TapToolbar("Add");
+            Phone.On<WorkdayItemPage>();
+            Assert.Contains("WeekIndexLookup: <Week 2>", Phone.Screen());
         }
 
         [Fact]

@@ -91,7 +91,7 @@ namespace TimesheetExpress.Tests
         }
 
         /// <summary>Adds the proposed workdays (the next free day, 08:30-17:30 with a break 12:30-13:00).</summary>
-        static void AddWorkdays(int count)
+        internal static void AddWorkdays(int count)
         {
             Menu("Weekly Hours");
             Phone.On<WorkdayListPage>();
@@ -153,10 +153,11 @@ namespace TimesheetExpress.Tests
             Assert.Equal(new[] { 1, 4 }, rows.Select((r, i) => (r, i)).Where(x => x.r.EndsWith("(2)")).Select(x => x.i));
             Assert.Equal(2, rows.Count(r => r.StartsWith("Worked Hours | 08:30 - 17:30")));
 
-            Vm.SystemSettings.FilterGroupModeIndex = (int)FilterGrouping.Daily;
-            Vm.SystemSettings.IsModified = true;
-            Menu("Activities");
-            OpenTimesheets();
+            Toolbar("Apply Filter");
+            Phone.On<TimesheetFilterPage>();
+            Driver.Pick("groupModeControl", (int)FilterGrouping.Daily);
+            Driver.Tap("applyButton");
+            Phone.On<TimesheetListPage>();
             Assert.Equal(5, Rows().Count);
         }
 
