@@ -132,6 +132,8 @@ namespace TimesheetExpress.Tests
             TeamTests.Answer("acceptButton");
             Phone.Start(backend, max, gpsTrack: Track(300));
             StartActivity("Worked Hours");
+            // the phone pushes its user row in the background: lea's phone starts once the backend has it
+            Phone.Until(() => (string)backend.Rows("UserItem").Single(u => (string)u["UserEmail"] == "max@example.com")["LastActivityDescription"] == "Worked Hours");
 
             Phone.Start(backend, lea, gpsTrack: Track(1), store: new PaidBilling(PaidBilling.Yearly4Users));
             Phone.Until(() => Driver.Find<Button>("startButton").IsEnabled);
