@@ -143,7 +143,7 @@ namespace TimesheetExpress.Database
 
             try
             {
-                await categoryItemTable.PullAsync("categoryItemTable", categoryItemTable.CreateQuery().Where(x => x.UserId == userId));
+                await categoryItemTable.PullAsync("categoryItemTable" + userId, categoryItemTable.CreateQuery().Where(x => x.UserId == userId));
             }
 
             catch (MobileServicePushFailedException exc)

@@ -25,47 +25,47 @@ namespace TimesheetExpress.Database
 
 
                 await CategoryManager.categoryItemTable
-                    .PurgeAsync("purgeCategoryItems", categoryItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, categoryItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
                 await messageItemTable
-                    .PurgeAsync("purgeMessageItems" + userId, messageItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, messageItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
                 await notificationItemTable
-                    .PurgeAsync("purgeNotificationItems" + userId, notificationItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, notificationItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
                 await systemSettingItemTable
-                    .PurgeAsync("purgeSystemSettingItems", systemSettingItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, systemSettingItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
 
                 await teamItemTable
-                    .PurgeAsync("purgeTeamItems", teamItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, teamItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
                 await teamItemImageTable
-                    .PurgeAsync("purgeTeamItemImages", teamItemImageTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, teamItemImageTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
                 await teamMemberItemTable
-                    .PurgeAsync("purgeTeamMemberItems", teamMemberItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, teamMemberItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
 
                 await timesheetItemTable
-                    .PurgeAsync("purgeTimesheetItems", timesheetItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, timesheetItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
                 await timesheetItemImageTable
-                    .PurgeAsync("purgeTimesheetItemImages", timesheetItemImageTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, timesheetItemImageTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
                 await timesheetItemTrackTable
-                    .PurgeAsync("purgeTimesheetTrackItems", timesheetItemTrackTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, timesheetItemTrackTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
 
                 await userItemTable
-                    .PurgeAsync("purgeUserItems", userItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, userItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
                 await userItemImageTable
-                    .PurgeAsync("purgeUserItemImages", userItemImageTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, userItemImageTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
 
                 await workdayItemTable
-                    .PurgeAsync("purgeWorkdayItems", workdayItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
+                    .PurgeAsync("Incremental" + userId, workdayItemTable.CreateQuery().Where(x => x.UserId == userId), System.Threading.CancellationToken.None);
 
             }
             catch (Exception)

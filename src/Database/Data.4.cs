@@ -41,19 +41,19 @@ namespace TimesheetExpress.Database
 						if (CurrentClient.SyncContext.PendingOperations == 0)
 						{
 							// Purge
-							await categoryItemTable.PurgeAsync("purgeCategoryItems", categoryItemTable.CreateQuery().Where(x => x.UserId == userId));
-							await messageItemTable.PurgeAsync("purgeMessageItems" + userId, messageItemTable.CreateQuery().Where(x => x.UserId == userId));
-							await notificationItemTable.PurgeAsync("purgeNotificationItems" + userId, notificationItemTable.CreateQuery().Where(x => x.UserId == userId));
-							await systemSettingItemTable.PurgeAsync("purgeSystemSettingItems", systemSettingItemTable.CreateQuery().Where(x => x.UserId == userId));
-							await teamItemTable.PurgeAsync("purgeTeamItems", teamItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await categoryItemTable.PurgeAsync("deltaCategoryItems" + userId, categoryItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await messageItemTable.PurgeAsync("deltaMessageItems" + userId, messageItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await notificationItemTable.PurgeAsync("deltaNotificationItems" + userId, notificationItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await systemSettingItemTable.PurgeAsync("deltaSystemSettingItems" + userId, systemSettingItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await teamItemTable.PurgeAsync("deltaTeamItems" + userId, teamItemTable.CreateQuery().Where(x => x.UserId == userId));
 							await teamItemImageTable.PurgeAsync("purgeTeamItemImages", teamItemImageTable.CreateQuery().Where(x => x.UserId == userId));
-							await teamMemberItemTable.PurgeAsync("purgeTeamMemberItems", teamMemberItemTable.CreateQuery().Where(x => x.UserId == userId));
-							await timesheetItemTable.PurgeAsync("purgeTimesheetItems", timesheetItemTable.CreateQuery().Where(x => x.UserId == userId));
-							await timesheetItemImageTable.PurgeAsync("purgeTimesheetItemImages", timesheetItemImageTable.CreateQuery().Where(x => x.UserId == userId));
-							await timesheetItemTrackTable.PurgeAsync("purgeTimesheetTrackItems", timesheetItemTrackTable.CreateQuery().Where(x => x.UserId == userId));
-							await userItemTable.PurgeAsync("purgeUserItems", userItemTable.CreateQuery().Where(x => x.UserId == userId));
-							await userItemImageTable.PurgeAsync("purgeUserItemImages", userItemImageTable.CreateQuery().Where(x => x.UserId == userId));
-							await workdayItemTable.PurgeAsync("purgeWorkdayItems", workdayItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await teamMemberItemTable.PurgeAsync("deltaTeamMemberItems" + userId, teamMemberItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await timesheetItemTable.PurgeAsync("deltaTimesheetItems" + userId, timesheetItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await timesheetItemImageTable.PurgeAsync("deltaTimesheetItemImages" + userId, timesheetItemImageTable.CreateQuery().Where(x => x.UserId == userId));
+							await timesheetItemTrackTable.PurgeAsync("deltaTimesheetItemTracks" + userId, timesheetItemTrackTable.CreateQuery().Where(x => x.UserId == userId));
+							await userItemTable.PurgeAsync("deltaUserItems" + userId, userItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await userItemImageTable.PurgeAsync("deltaUserItemImages" + userId, userItemImageTable.CreateQuery().Where(x => x.UserId == userId));
+							await workdayItemTable.PurgeAsync("deltaWorkdayItems" + userId, workdayItemTable.CreateQuery().Where(x => x.UserId == userId));
 						}
 
 						// Pull

@@ -35,7 +35,7 @@ namespace TimesheetExpress.Database
                             return;
                         }
 
-                        DateTime messageReadDateTimeUTC = DateTime.Now;
+                        DateTime messageReadDateTimeUTC = DateTime.UtcNow;
 
                         string conversationId = messageArgs.conversationId;
 

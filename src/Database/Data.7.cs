@@ -33,7 +33,7 @@ namespace TimesheetExpress.Database
 							}
 							else
 							{
-								await teamItemTable.PullAsync("teamItemTable", teamItemTable.CreateQuery().Where(x => x.UserId == userId || teamLeaderIds.Contains(x.UserId)));
+								await teamItemTable.PullAsync("teamItemTable" + userId + String.Join("", teamLeaderIds), teamItemTable.CreateQuery().Where(x => x.UserId == userId || teamLeaderIds.Contains(x.UserId)));
 							}
 						}
 						else if (isFullSync)
@@ -42,7 +42,7 @@ namespace TimesheetExpress.Database
 						}
 						else
 						{
-							await teamItemTable.PullAsync("teamItemTable", teamItemTable.CreateQuery().Where(x => x.UserId == userId));
+							await teamItemTable.PullAsync("teamItemTable" + userId, teamItemTable.CreateQuery().Where(x => x.UserId == userId));
 						}
 					}
 					catch (MobileServicePushFailedException e)

@@ -70,7 +70,7 @@ namespace TimesheetExpress.Database
                         }
                         else
                         {
-                            await userItemTable.PullAsync(@"userItemTable", userItemTable.CreateQuery().Where(x => (x.Id == userId || userIds.Contains(x.Id))));
+                            await userItemTable.PullAsync(@"userItemTable" + userId + String.Join("", userIds), userItemTable.CreateQuery().Where(x => (x.Id == userId || userIds.Contains(x.Id))));
                         }
                     }
                     else
@@ -81,7 +81,7 @@ namespace TimesheetExpress.Database
                         }
                         else
                         {
-                            await userItemTable.PullAsync(@"userItemTable", userItemTable.CreateQuery().Where(x => x.Id == userId));
+                            await userItemTable.PullAsync(@"userItemTable" + userId, userItemTable.CreateQuery().Where(x => x.Id == userId));
                         }
                     }
                 }

@@ -581,9 +581,7 @@ namespace TimesheetExpress.Database
             // The period index is recomputed just before saving, so the stored value always
             // matches the current start date.
             timesheetItem.TimesheetPeriodIndex = timesheetItem.TimesheetStartDate.CalculatePeriodIndex();
-            await TimesheetManager.SaveTaskAsync(timesheetItem);
-
-            return true;
+            return await TimesheetManager.SaveTaskAsync(timesheetItem);
         }
         /// <summary>
         /// A user with no Id is saved first, so the later steps read the Id that save leaves on the

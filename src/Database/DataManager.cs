@@ -486,6 +486,7 @@ namespace TimesheetExpress.Database
                             catch (Exception ex)
                             {
                                 isConnected = await Global.Network.IsOnline();
+                                currentAttempts++;
                             }
                         }
 
@@ -597,9 +598,6 @@ namespace TimesheetExpress.Database
                 if (isConnected)
                 {
                     await SyncCategoryItemTable(userId, isFullSync);
-                    // The delta query above is SQL text, which the sync client refuses; the category
-                    // manager's own query brings the user's categories, shared copies included.
-                    await CategoryManager.SyncAsync(userId);
                 }
             }
             catch (Exception ex)
@@ -639,9 +637,6 @@ namespace TimesheetExpress.Database
                 if (await Global.Network.IsOnline())
                 {
                     await SyncMessageItemTable(userId, isFullSync);
-                    // The delta query above is SQL text, which the sync client refuses; the message
-                    // manager's own query brings the user's conversations and messages.
-                    await MessageManager.SyncAsync(userId);
                 }
             }
             catch (Exception ex)
@@ -809,16 +804,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var query = string.Format("SELECT * FROM categoryitemtable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
+                var query = string.Format("userid eq '{0}'", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
-                    await categoryItemTable.PurgeAsync(categoryItemTable.CreateQuery());
+                    await categoryItemTable.PurgeAsync("CategoryItems", categoryItemTable.CreateQuery());
                     await categoryItemTable.PullAsync("CategoryItems", categoryItemTable.CreateQuery());
                 }
                 else
                 {
-                    await categoryItemTable.PullAsync("deltaCategoryItems", query);
+                    await categoryItemTable.PullAsync("deltaCategoryItems" + userId, query);
                 }
             }
             catch (Exception ex)
@@ -835,16 +830,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var query = string.Format("SELECT * FROM messageitemtable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
+                var query = string.Format("userid eq '{0}'", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
-                    await messageItemTable.PurgeAsync(messageItemTable.CreateQuery());
+                    await messageItemTable.PurgeAsync("MessageItems", messageItemTable.CreateQuery());
                     await messageItemTable.PullAsync("MessageItems", messageItemTable.CreateQuery());
                 }
                 else
                 {
-                    await messageItemTable.PullAsync("deltaMessageItems", query);
+                    await messageItemTable.PullAsync("deltaMessageItems" + userId, query);
                 }
             }
             catch (Exception ex)
@@ -861,16 +856,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var query = string.Format("SELECT * FROM notificationitemtable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
+                var query = string.Format("userid eq '{0}'", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
-                    await notificationItemTable.PurgeAsync(notificationItemTable.CreateQuery());
+                    await notificationItemTable.PurgeAsync("NotificationItems", notificationItemTable.CreateQuery());
                     await notificationItemTable.PullAsync("NotificationItems", notificationItemTable.CreateQuery());
                 }
                 else
                 {
-                    await notificationItemTable.PullAsync("deltaNotificationItems", query);
+                    await notificationItemTable.PullAsync("deltaNotificationItems" + userId, query);
                 }
             }
             catch (Exception ex)
@@ -887,16 +882,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var query = string.Format("SELECT * FROM systemsettingitemtable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
+                var query = string.Format("userid eq '{0}'", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
-                    await systemSettingItemTable.PurgeAsync(systemSettingItemTable.CreateQuery());
+                    await systemSettingItemTable.PurgeAsync("SystemSettingItems", systemSettingItemTable.CreateQuery());
                     await systemSettingItemTable.PullAsync("SystemSettingItems", systemSettingItemTable.CreateQuery());
                 }
                 else
                 {
-                    await systemSettingItemTable.PullAsync("deltaSystemSettingItems", query);
+                    await systemSettingItemTable.PullAsync("deltaSystemSettingItems" + userId, query);
                 }
             }
             catch (Exception ex)
@@ -926,21 +921,21 @@ namespace TimesheetExpress.Database
 
 			if (teamLeaders.Count > 0)
 			{
-				delimitedIds = String.Join(",", teamLeaders.ConvertAll(p => $"'{EscapeQueryValue(p)}'"));
+				delimitedIds = String.Join(" or userid eq ", teamLeaders.ConvertAll(p => $"'{EscapeQueryValue(p)}'"));
 			}
 
             try
             {
-                var query = string.Format("SELECT * FROM teamitemtable WHERE userid IN ({0}) ORDER BY created DESC", delimitedIds);
+                var query = string.Format("userid eq {0}", delimitedIds);
 
                 if (isFullSync)
                 {
-                    await teamItemTable.PurgeAsync(teamItemTable.CreateQuery());
+                    await teamItemTable.PurgeAsync("TeamItems", teamItemTable.CreateQuery());
                     await teamItemTable.PullAsync("TeamItems", teamItemTable.CreateQuery());
                 }
                 else
                 {
-                    await teamItemTable.PullAsync("deltaTeamItems", query);
+                    await teamItemTable.PullAsync("deltaTeamItems" + String.Join("", teamLeaders), query);
                 }
             }
             catch (Exception ex)
@@ -958,16 +953,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var query = string.Format("SELECT * FROM teammemberitemtable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
+                var query = string.Format("userid eq '{0}'", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
-                    await teamMemberItemTable.PurgeAsync(teamMemberItemTable.CreateQuery());
+                    await teamMemberItemTable.PurgeAsync("TeamMemberItems", teamMemberItemTable.CreateQuery());
                     await teamMemberItemTable.PullAsync("TeamMemberItems", teamMemberItemTable.CreateQuery());
                 }
                 else
                 {
-                    await teamMemberItemTable.PullAsync("deltaTeamMemberItems", query);
+                    await teamMemberItemTable.PullAsync("deltaTeamMemberItems" + userId, query);
                 }
             }
             catch (Exception ex)
@@ -984,16 +979,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var query = string.Format("SELECT * FROM timesheetitemtable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
+                var query = string.Format("userid eq '{0}'", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
-                    await timesheetItemTable.PurgeAsync(timesheetItemTable.CreateQuery());
+                    await timesheetItemTable.PurgeAsync("TimesheetItems", timesheetItemTable.CreateQuery());
                     await timesheetItemTable.PullAsync("TimesheetItems", timesheetItemTable.CreateQuery());
                 }
                 else
                 {
-                    await timesheetItemTable.PullAsync("deltaTimesheetItems", query);
+                    await timesheetItemTable.PullAsync("deltaTimesheetItems" + userId, query);
                 }
             }
             catch (Exception ex)
@@ -1010,16 +1005,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var query = string.Format("SELECT * FROM timesheetitemimagetable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
+                var query = string.Format("userid eq '{0}'", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
-                    await timesheetItemImageTable.PurgeAsync(timesheetItemImageTable.CreateQuery());
+                    await timesheetItemImageTable.PurgeAsync("TimesheetItemImages", timesheetItemImageTable.CreateQuery());
                     await timesheetItemImageTable.PullAsync("TimesheetItemImages", timesheetItemImageTable.CreateQuery());
                 }
                 else
                 {
-                    await timesheetItemImageTable.PullAsync("deltaTimesheetItemImages", query);
+                    await timesheetItemImageTable.PullAsync("deltaTimesheetItemImages" + userId, query);
                 }
             }
             catch (Exception ex)
@@ -1036,16 +1031,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var query = string.Format("SELECT * FROM timesheetitemtracktable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
+                var query = string.Format("userid eq '{0}'", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
-                    await timesheetItemTrackTable.PurgeAsync(timesheetItemTrackTable.CreateQuery());
+                    await timesheetItemTrackTable.PurgeAsync("TimesheetItemTracks", timesheetItemTrackTable.CreateQuery());
                     await timesheetItemTrackTable.PullAsync("TimesheetItemTracks", timesheetItemTrackTable.CreateQuery());
                 }
                 else
                 {
-                    await timesheetItemTrackTable.PullAsync("deltaTimesheetItemTracks", query);
+                    await timesheetItemTrackTable.PullAsync("deltaTimesheetItemTracks" + userId, query);
                 }
             }
             catch (Exception ex)
@@ -1062,16 +1057,16 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var query = string.Format("SELECT * FROM useritemtable WHERE userid = '{0}' ORDER BY created DESC", EscapeQueryValue(userId));
+                var query = string.Format("userid eq '{0}'", EscapeQueryValue(userId));
 
                 if (isFullSync)
                 {
-                    await userItemTable.PurgeAsync(userItemTable.CreateQuery());
+                    await userItemTable.PurgeAsync("UserItems", userItemTable.CreateQuery());
                     await userItemTable.PullAsync("UserItems", userItemTable.CreateQuery());
                 }
                 else
                 {
-                    await userItemTable.PullAsync("deltaUserItems", query);
+                    await userItemTable.PullAsync("deltaUserItems" + userId, query);
                 }
             }
             catch (Exception ex)
@@ -1088,11 +1083,11 @@ namespace TimesheetExpress.Database
 
             try
             {
-                var delimitedIds = String.Join(",", userIds.ConvertAll(p => $"'{EscapeQueryValue(p)}'"));
+                var delimitedIds = String.Join(" or userid eq ", userIds.ConvertAll(p => $"'{EscapeQueryValue(p)}'"));
 
-                var query = string.Format("SELECT * FROM useritemtable WHERE userid = '{0}' AND userid IN ({1}) ORDER BY created DESC", EscapeQueryValue(userId), delimitedIds);
+                var query = string.Format("userid eq '{0}' or userid eq {1}", EscapeQueryValue(userId), delimitedIds);
 
-                await userItemTable.PullAsync("deltaUserItems", query);
+                await userItemTable.PullAsync("deltaUserItems" + userId + String.Join("", userIds), query);
             }
             catch (Exception ex)
             {
@@ -1112,12 +1107,12 @@ namespace TimesheetExpress.Database
 
                 if (isFullSync)
                 {
-                    await userItemImageTable.PurgeAsync(userItemImageTable.CreateQuery());
+                    await userItemImageTable.PurgeAsync("UserItemImages", userItemImageTable.CreateQuery());
                     await userItemImageTable.PullAsync("UserItemImages", userItemImageTable.CreateQuery());
                 }
                 else
                 {
-                    await userItemImageTable.PullAsync("deltaUserItemImages", userItemImageTable.CreateQuery().Where(x => ids.Contains(x.UserId)));
+                    await userItemImageTable.PullAsync("deltaUserItemImages" + String.Join("", ids), userItemImageTable.CreateQuery().Where(x => ids.Contains(x.UserId)));
                 }
             }
             catch (Exception ex)
@@ -1136,12 +1131,12 @@ namespace TimesheetExpress.Database
             {
                 if (isFullSync)
                 {
-                    await workdayItemTable.PurgeAsync(workdayItemTable.CreateQuery());
+                    await workdayItemTable.PurgeAsync("WorkdayItems", workdayItemTable.CreateQuery());
                     await workdayItemTable.PullAsync("WorkdayItems", workdayItemTable.CreateQuery());
                 }
                 else
                 {
-                    await workdayItemTable.PullAsync("deltaWorkdayItems", workdayItemTable.CreateQuery().Where(x => x.UserId == userId));
+                    await workdayItemTable.PullAsync("deltaWorkdayItems" + userId, workdayItemTable.CreateQuery().Where(x => x.UserId == userId));
                 }
             }
             catch (Exception ex)

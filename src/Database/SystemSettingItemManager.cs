@@ -98,7 +98,7 @@ namespace TimesheetExpress.Database
 
                     try
                     {
-                        await systemSettingItemTable.PullAsync("systemSettingItemTable",
+                        await systemSettingItemTable.PullAsync("systemSettingItemTable" + userId,
                                 systemSettingItemTable.CreateQuery().
                                 Where(x => x.UserId == userId));
                     }

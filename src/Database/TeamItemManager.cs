@@ -109,7 +109,7 @@ namespace TimesheetExpress.Database
                 {
                     if (this.CurrentClient.SyncContext.PendingOperations == 0)
                     {
-                        await this.teamItemTable.PurgeAsync("purgeTeamItems", teamItemTable.CreateQuery().Where(x => x.UserId == userId), CancellationToken.None);
+                        await this.teamItemTable.PurgeAsync("teamItemTable", teamItemTable.CreateQuery().Where(x => x.UserId == userId), CancellationToken.None);
                     }                            
 
                     await teamItemTable.PullAsync(

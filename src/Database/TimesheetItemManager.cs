@@ -153,7 +153,7 @@ namespace TimesheetExpress.Database
 			return new List<TimesheetApprovalSummary>();
 		}
 
-		public async Task SaveTaskAsync(TimesheetItem item)
+		public async Task<bool> SaveTaskAsync(TimesheetItem item)
 		{
 			try
 			{
@@ -161,9 +161,12 @@ namespace TimesheetExpress.Database
 					await timesheetItemTable.InsertAsync(item);
 				else
 					await timesheetItemTable.UpdateAsync(item);
+
+				return true;
 			}
 			catch (Exception)
 			{
+				return false;
 			}
 		}
 

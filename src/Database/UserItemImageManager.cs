@@ -172,6 +172,13 @@ namespace TimesheetExpress.Database
                 {
                     await userItemImageTable.PullAsync(null, userItemImageTable.CreateQuery().Where(x => imageIds.Contains(x.Id)));
                 }
+                catch (MobileServicePushFailedException exc)
+                {
+                    if (exc.PushResult != null)
+                    {
+                        items = exc.PushResult.Errors;
+                    }
+                }
                 catch { }
                 if (items != null)
                 {

@@ -326,7 +326,7 @@ namespace TimesheetExpress.Database
 			{
 				try
 				{
-					await userItemTable.PullAsync(null, userItemTable.CreateQuery().Where(x => x.UserEmail.ToLower() == userEmail.ToLower() && x.UserPassword == userPassword));
+					await userItemTable.PullAsync(null, userItemTable.CreateQuery().Where(x => x.UserEmail.ToLower() == userEmail.ToLower()));
 				}
 				catch (MobileServicePushFailedException mspfe)
 				{

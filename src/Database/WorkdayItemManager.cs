@@ -89,7 +89,7 @@ namespace TimesheetExpress.Database
             {
                 try
                 {
-                    await workdayItemTable.PullAsync("workdayItemTable", workdayItemTable.CreateQuery().Where(x => x.UserId == userId));
+                    await workdayItemTable.PullAsync("workdayItemTable" + userId, workdayItemTable.CreateQuery().Where(x => x.UserId == userId));
                 }
                 catch (MobileServicePushFailedException exc)
                 {

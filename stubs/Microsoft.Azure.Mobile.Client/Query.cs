@@ -179,11 +179,12 @@ namespace Microsoft.WindowsAzure.MobileServices
         }
     }
 
-    // OData filter text: `prop eq literal` clauses joined by `and` (optionally after `$filter=`).
+    // OData filter text: `prop eq literal` clauses joined by `and`, groups of them joined by `or`
+    // (optionally after `$filter=`).
     internal sealed class ODataFilter : IRowFilter
     {
-        static readonly Regex Clause = new Regex(@"\G\s*([A-Za-z_]\w*)\s+eq\s+('(?:[^']|'')*'|null|true|false|-?\d+(?:\.\d+)?)\s*(?:and\s+(?=\S)|$)", RegexOptions.IgnoreCase);
-        readonly List<(string Name, string Value)> clauses = new List<(string, string)>();
+        static readonly Regex Clause = new Regex(@"\G\s*([A-Za-z_]\w*)\s+eq\s+('(?:[^']|'')*'|null|true|false|-?\d+(?:\.\d+)?)\s*(?:(and|or)\s+(?=\S)|$)", RegexOptions.IgnoreCase);
+        readonly List<List<(string Name, string Value)>> groups = new List<List<(string, string)>> { new List<(string, string)>() };
 
         public ODataFilter(string query)
         {
@@ -201,14 +202,20 @@ namespace Microsoft.WindowsAzure.MobileServices
                     throw new ArgumentException($"Unrecognized query parameter or filter: '{query}'.", nameof(query));
                 }
                 var v = m.Groups[2].Value;
-                clauses.Add((m.Groups[1].Value, v.StartsWith("'") ? v.Substring(1, v.Length - 2).Replace("''", "'") : v.ToLowerInvariant() == "null" ? null : v.ToLowerInvariant()));
+                groups[groups.Count - 1].Add((m.Groups[1].Value, v.StartsWith("'") ? v.Substring(1, v.Length - 2).Replace("''", "'") : v.ToLowerInvariant() == "null" ? null : v.ToLowerInvariant()));
                 pos = m.Index + m.Length;
+                if (m.Groups[3].Value.Equals("or", StringComparison.OrdinalIgnoreCase))
+                {
+                    groups.Add(new List<(string, string)>());
+                }
             }
         }
 
-        public bool HasFilter => clauses.Count > 0;
+        public bool HasFilter => groups[0].Count > 0;
 
-        public bool Matches(JObject row)
+        public bool Matches(JObject row) => groups.Any(g => Matches(row, g));
+
+        static bool Matches(JObject row, List<(string Name, string Value)> clauses)
         {
             foreach (var (name, value) in clauses)
             {

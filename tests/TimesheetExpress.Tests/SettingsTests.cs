@@ -207,6 +207,18 @@ namespace TimesheetExpress.Tests
             Phone.On<CategoryListPage>();
             Phone.Until(() => Phone.Screen().Contains("Site visits"));
 
+            // a second sync purges the device's rows again and must bring them all back
+            Said.Clear();
+            Driver.Menu("Settings");
+            Phone.On<SettingsListPage>();
+            Driver.TapToolbar("Sync");
+            Phone.Until(() => Said.Contains("Device synchronized") && Driver.TopPopup == null, 30000);
+            Driver.Settle();
+            OpenSetting("Categories");
+            Phone.On<CategoryListPage>();
+            Phone.Until(() => Phone.Screen().Contains("Worked Hours"));
+            Assert.Contains("Site visits", Phone.Screen());
+
             backend.Dispose();
             Driver.Menu("Settings");
             Phone.On<SettingsListPage>();

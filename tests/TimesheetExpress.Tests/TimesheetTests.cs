@@ -553,9 +553,13 @@ namespace TimesheetExpress.Tests
             Saw("1 Timesheet unapproved");
             Phone.Until(() => backend.Rows("TimesheetItem").Count(r => (int)r["TimesheetApprovalStatus"] == (int)ApprovalStatus.Pending) == 1, 30000);
 
+            // a timesheet max saved meanwhile on another phone arrives with the refresh
+            var copy = (Newtonsoft.Json.Linq.JObject)backend.Rows("TimesheetItem").First().DeepClone();
+            copy["id"] = Guid.NewGuid().ToString();
+            Task.Run(() => new System.Net.Http.HttpClient().PostAsync(backend.Url + "/tables/TimesheetItem", new System.Net.Http.StringContent(copy.ToString(), System.Text.Encoding.UTF8, "application/json"))).Wait();
             Driver.Tap("pulltorefresh");
             Phone.Until(() => !Driver.Find<Syncfusion.SfPullToRefresh.XForms.SfPullToRefresh>("pulltorefresh").IsRefreshing);
-            Assert.Equal(2, Rows().Count(r => r.Contains(" - ")));
+            Phone.Until(() => Rows().Count(r => r.Contains(" - ")) == 3);
             Assert.Equal("max", Phone.Text("lblMemberName"));
         }
     }
