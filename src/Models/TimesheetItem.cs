@@ -63,17 +63,17 @@ namespace TimesheetExpress.Models
 
                 foreach (var location in TimesheetTrack)
                 {
+                    if (location.Latitude < minLatetude) minLatetude = location.Latitude;
+                    if (location.Latitude > maxLatitude) maxLatitude = location.Latitude;
+                    if (location.Longitude < minLongitude) minLongitude = location.Longitude;
+                    if (location.Longitude > maxLongitude) maxLongitude = location.Longitude;
+
                     if (locationIndex > 0) {
                         var loc1 = TimesheetTrack.ElementAtOrDefault(locationIndex - 1);
                         var endLocation = new Position(loc1.Latitude, loc1.Longitude);
 
                         var loc2 = TimesheetTrack.ElementAtOrDefault(locationIndex);
                         var startLocation = new Position(loc2.Latitude, loc2.Longitude);
-
-                        if (startLocation.Latitude < minLatetude) minLatetude = startLocation.Latitude;
-                        if (startLocation.Latitude > maxLatitude) maxLatitude = startLocation.Latitude;
-                        if (startLocation.Longitude < minLongitude) minLongitude = startLocation.Longitude;
-                        if (startLocation.Longitude > maxLongitude) maxLongitude = startLocation.Longitude;
 
                         double distance = MapHelper.CalculateDistance(startLocation, endLocation, usesKms);
                         if (!double.IsNaN(distance)) totalGPSDistance += distance;

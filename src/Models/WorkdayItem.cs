@@ -469,7 +469,7 @@ namespace TimesheetExpress.Models
                         HasErrors = true;
                         return errors;
                     }
-                    else if (BreakStartTime < StartTime || BreakStartTime > StopTime)
+                    else if (BreakStartTime != BreakStopTime && (BreakStartTime < StartTime || BreakStartTime > StopTime))
                     {
                         errors.Add("Break hours must fit in regular hours");
                         HasErrors = true;
@@ -490,7 +490,7 @@ namespace TimesheetExpress.Models
                         HasErrors = true;
                         return errors;
                     }
-                    else if (BreakStartTime < StartTime || BreakStartTime > StopTime)
+                    else if (BreakStartTime != BreakStopTime && (BreakStartTime < StartTime || BreakStartTime > StopTime))
                     {
                         errors.Add("Break hours must fit in regular hours");
                         HasErrors = true;
@@ -512,7 +512,7 @@ namespace TimesheetExpress.Models
                         HasErrors = true;
                         return errors;
                     }
-                    else if (BreakStartTime < StartTime || BreakStartTime > StopTime)
+                    else if (BreakStartTime != BreakStopTime && (BreakStartTime < StartTime || BreakStartTime > StopTime))
                     {
                         errors.Add("Break hours must fit in regular hours");
                         HasErrors = true;
@@ -533,7 +533,7 @@ namespace TimesheetExpress.Models
                         errors.Add("Break stop must be greater than start");
                         return errors;
                     }
-                    else if (BreakStopTime < StartTime || BreakStopTime > StopTime)
+                    else if (BreakStartTime != BreakStopTime && (BreakStopTime < StartTime || BreakStopTime > StopTime))
                     {
                         HasErrors = true;
                         errors.Add("Break hours must fit in regular hours");

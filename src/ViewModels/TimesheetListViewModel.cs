@@ -639,6 +639,7 @@ namespace TimesheetExpress.ViewModels
             }
             catch (Exception)
             {
+                timesheet = null;
             }
 
             return timesheet;

@@ -125,6 +125,9 @@ namespace TimesheetExpress.Tests
                 System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(track.TimesheetTrack)));
             Assert.True(points.Count >= 3);
             Assert.Equal(stopped.Id, track.TimesheetId);
+            var (lats, lons) = (new[] { stopped.TimesheetTrackNorthWestLatitude, stopped.TimesheetTrackSouthEastLatitude },
+                new[] { stopped.TimesheetTrackNorthWestLongitude, stopped.TimesheetTrackSouthEastLongitude });
+            Assert.All(points, p => Assert.True(p.Latitude >= lats.Min() && p.Latitude <= lats.Max() && p.Longitude >= lons.Min() && p.Longitude <= lons.Max()));
         }
 
         [Fact]

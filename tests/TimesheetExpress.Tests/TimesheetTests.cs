@@ -440,6 +440,14 @@ namespace TimesheetExpress.Tests
             Assert.Single(Rows());
             var stored = Await(Global.DB.RetrieveWorkdayItems(Global.CurrentUserId)).Single();
             Assert.Equal(new TimeSpan(9, 0, 0), stored.StartTime);
+
+            Driver.Pick("dataGrid", 0);   // no break: both break times at midnight
+            Phone.On<WorkdayItemPage>();
+            Driver.Type("BreakStartTimeUI", "00:00");
+            Driver.Type("BreakStopTimeUI", "00:00");
+            Toolbar("Save");
+            Phone.On<WorkdayListPage>();
+            Assert.EndsWith("09:00 - 17:30 | 08:30", Rows()[0]);
         }
 
         [Fact]
