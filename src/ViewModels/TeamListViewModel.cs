@@ -252,7 +252,7 @@ namespace TimesheetExpress.ViewModels {
             List<string> memberIds = TeamMemberList.Where(x => x.IsSelected).Select(x => x.MemberId).Distinct().ToList();
             List<TeamMemberItem> selectedMembers = TeamMemberList.Where(x => memberIds.Contains(x.MemberId)).ToList();
 
-            this.ExportTimesheets = new List<TimesheetItem>();
+            var exportTimesheets = this.ExportTimesheets = new List<TimesheetItem>();
 
             this.IsExporting = true;
 
@@ -260,7 +260,7 @@ namespace TimesheetExpress.ViewModels {
                 exportCancelSource.Dispose();
             }
 
-            this.exportCancelSource = new CancellationTokenSource();
+            var cancelSource = this.exportCancelSource = new CancellationTokenSource();
 
             Task.Run(async () => {
 
@@ -276,11 +276,11 @@ namespace TimesheetExpress.ViewModels {
                         ts.ToList().ForEach(x => x.IsVisible = false);
                         ts.ToList().ForEach(x => x.FilterTimesheet(this.vmt.SystemSettings));
                         ts = ts.Where(x => x.IsVisible == true).ToList();
-                        ExportTimesheets.AddRange(ts);
+                        exportTimesheets.AddRange(ts);
                         
                         currentRecord++;
 
-                        if (this.exportCancelSource != null && this.exportCancelSource.IsCancellationRequested) {
+                        if (cancelSource.IsCancellationRequested) {
                             break;
                         }
 
@@ -295,7 +295,7 @@ namespace TimesheetExpress.ViewModels {
 
                     this.DoOnProgressMessage(new ProgressMessageArgs() { IsBusyMessage = true, BusyMessage = "Exporting..." });
 
-                    await this.ExportToExcel(timesheets: ExportTimesheets, totalRecords: ExportTimesheets.Count, isMailOnly: isMailOnly);
+                    await this.ExportToExcel(timesheets: exportTimesheets, totalRecords: exportTimesheets.Count, isMailOnly: isMailOnly, cancelSource: cancelSource);
 
                     this.DoOnProgressMessage(new ProgressMessageArgs() { IsCompleting = true });
 
@@ -303,16 +303,18 @@ namespace TimesheetExpress.ViewModels {
 
                 }
                 catch (Exception ex) {
+                    this.DoOnProgressMessage(new ProgressMessageArgs() { IsCompleting = true });
+                    this.IsBusy = false;
                     throw ex;
                 }
 
-            }, this.exportCancelSource.Token);
+            }, cancelSource.Token);
 
             return currentRecord;
 
         }
 
-        public async Task<bool> ExportToExcel(List<TimesheetItem> timesheets, int totalRecords, bool isMailOnly = false) {
+        public async Task<bool> ExportToExcel(List<TimesheetItem> timesheets, int totalRecords, bool isMailOnly = false, CancellationTokenSource cancelSource = null) {
 
             bool result = true;
 
@@ -379,7 +381,7 @@ namespace TimesheetExpress.ViewModels {
 
                 foreach (TimesheetItem timesheet in timesheets) {
 
-                    if (this.exportCancelSource != null && this.exportCancelSource.IsCancellationRequested) {
+                    if (cancelSource != null && cancelSource.IsCancellationRequested) {
                         return false;
                     }
 
@@ -470,7 +472,7 @@ namespace TimesheetExpress.ViewModels {
                         }
                     }
 
-                    if (this.exportCancelSource != null && this.exportCancelSource.IsCancellationRequested) {
+                    if (cancelSource != null && cancelSource.IsCancellationRequested) {
                         if (workbook != null) {
                             try {
                                 workbook.Close();
@@ -488,10 +490,10 @@ namespace TimesheetExpress.ViewModels {
                 MemoryStream stream = new MemoryStream();
                 workbook.SaveAs(stream);
                 stream.Position = 0;
+                workbook.Close();
 
                 Device.BeginInvokeOnMainThread(async () => {
                     result = await DependencyService.Get<IFileSave>().SaveAndView(Global.CurrentUser.UserEmail, "Timesheet Express Hours.xlsx", "", stream, isMailOnly);
-                    workbook.Close();
                 });
             }
 
