@@ -188,7 +188,7 @@ namespace TimesheetExpress
 			set
 			{
 				FilterIncludesApproved = value;
-				NotifyPropertyChanged("FilterIncludesApproved");
+				NotifyPropertyChanged("FilterIncludesApprovedUI");
 			}
 		}
 		[JsonIgnore]

@@ -375,7 +375,7 @@ namespace TimesheetExpress.Extensions
         {
             if (collection != null)
             {
-                System.DateTime weekStartDateTime = System.DateTime.Today.AddDays(-(int)System.DateTime.Today.DayOfWeek + 1);
+                System.DateTime weekStartDateTime = System.DateTime.Today.AddDays(-System.DateTime.Today.DayOfWeek.FromMonday());
                 for (int item = 0; item < collection.Count; item++)
                 {
                     MessageItem message = collection[item];
@@ -395,7 +395,7 @@ namespace TimesheetExpress.Extensions
         {
             if (collection != null)
             {
-                System.DateTime weekStartDateTime = System.DateTime.Today.AddDays(-(int)System.DateTime.Today.DayOfWeek + 1);
+                System.DateTime weekStartDateTime = System.DateTime.Today.AddDays(-System.DateTime.Today.DayOfWeek.FromMonday());
                 for (int item = 0; item < collection.Count; item++)
                 {
                     TimesheetItem timesheet = collection[item];

@@ -15,10 +15,10 @@ namespace TimesheetExpress.Extensions
     {
         public static string ToBase64(this MediaFile file)
         {
-            var stream = file.GetStream();
+            using var stream = file.GetStream();
 
             byte[] fileBytes = new byte[stream.Length];
-            stream.Read(fileBytes, 0, (int)stream.Length);
+            stream.ReadExactly(fileBytes, 0, (int)stream.Length);
 
             return Convert.ToBase64String(fileBytes);
         }

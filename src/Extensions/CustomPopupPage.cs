@@ -51,7 +51,7 @@ namespace TimesheetExpress.Extensions
                 }
             }
 
-            return null;
+            return popupPage;
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace TimesheetExpress.Extensions
                 });
             }
 
-            return null;
+            return popupPage;
         }
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Data form editor that edits only the time of day of a DateTime field, through a CustomTimePicker
- * in 24-hour HH:mm format, and keeps the field's date. The initial value's date is captured when
- * the view is initialized. Each commit rebuilds a DateTime from that date plus the picker's hours
+ * in 24-hour HH:mm format, and keeps the field's date. The value's date is captured when the view
+ * is initialized or updated. Each commit rebuilds a DateTime from that date plus the picker's hours
  * and minutes. Any property change on the picker triggers a commit.
  */
 using Syncfusion.XForms.DataForm;
@@ -14,7 +14,7 @@ namespace TimesheetExpress.Extensions
     {
         /// <summary>
         /// Date part reused on every commit; it is set only when the field held a value at
-        /// initialization.
+        /// initialization or update.
         /// </summary>
         System.DateTime sourceDateTime;
 
@@ -53,7 +53,7 @@ namespace TimesheetExpress.Extensions
             {
                 if (view.Time.Minutes >= 0)
                 {
-                    if (sourceDateTime.Year > 0 && sourceDateTime.Month > 0 && sourceDateTime.Day > 0)
+                    if (sourceDateTime != default(System.DateTime))
                     {
                         if (view.DataFormItem != null)
                         {
@@ -80,8 +80,8 @@ namespace TimesheetExpress.Extensions
         }
 
         /// <summary>
-        /// Refreshes only the shown time; a value that is not a DateTime leaves the picker
-        /// unchanged, and sourceDateTime is not updated here.
+        /// Refreshes the shown time and the date part kept for commits; a value that is not a
+        /// DateTime leaves both unchanged.
         /// </summary>
         protected override void OnUpdateValue(DataFormItem dataFormItem, CustomTimePicker view)
         {
@@ -91,6 +91,7 @@ namespace TimesheetExpress.Extensions
             {
                 System.DateTime d = (System.DateTime)val;
 
+                sourceDateTime = d;
                 view.Time = d.TimeOfDay;
             }
         }

@@ -16,7 +16,7 @@ namespace TimesheetExpress.Helpers
                 var r = new Random(100);
                 var rand = r.Next(0, 999999999);
                 var apiKey = System.Environment.GetEnvironmentVariable("SENDGRID_APIKEY");
-                var client = new SendGridClient("YOUR_API_KEY");
+                var client = new SendGridClient(apiKey);
                 var from = new EmailAddress("support@timesheets.example", "RenveNex Team");
                 var subject = "RenveNex Password Reset";
                 var to = new EmailAddress("timesheet.user@mail.example", "RenveNex User");
@@ -32,13 +32,14 @@ namespace TimesheetExpress.Helpers
 
                 msg.AddTo(to);
                 var response = await client.SendEmailAsync(msg);
+                return response.IsSuccessStatusCode;
             }
             catch (Exception ex)
             {
 
             }
 
-            return true;
+            return false;
         }
     }
 }

@@ -71,7 +71,7 @@ namespace TimesheetExpress.Helpers
                 {
                     var stack = navigation.NavigationStack.ToList();
 
-                    foreach (var screen in stack)
+                    foreach (var screen in stack.Take(count - 1))
                     {
                         navigation.RemovePage(screen);
                     }
@@ -93,10 +93,10 @@ namespace TimesheetExpress.Helpers
         {
             var mainPage = (FlyoutPage) Xamarin.Forms.Application.Current.MainPage;
 
-            if (mainPage.Navigation.NavigationStack.Count > 0)
+            if (mainPage.Detail.Navigation.NavigationStack.Count > 0)
             {
-                var position = mainPage.Navigation.NavigationStack.Count - 1;
-                var page = mainPage.Navigation.NavigationStack[position];
+                var position = mainPage.Detail.Navigation.NavigationStack.Count - 1;
+                var page = mainPage.Detail.Navigation.NavigationStack[position];
 
                 return page?.GetType() == pageType;
             }
