@@ -760,6 +760,10 @@ namespace TimesheetExpress.Views
             {
                 mnuTakePhoto.Command = TakePhotoCommand;
             }
+            if (mnuUnapprove != null && UnapproveCommand != null)
+            {
+                mnuUnapprove.Command = UnapproveCommand;
+            }
             if (mnuUnshareCategories != null && UnshareCategoriesCommand != null)
             {
                 mnuUnshareCategories.Command = UnshareCategoriesCommand;

@@ -97,11 +97,11 @@ namespace TimesheetExpress.Views
 		private void OnItemSelectionChanged(object sender, GridSelectionChangedEventArgs e)
 		{
             foreach (var i in e.AddedItems)
-				if (i is SettingListItem addRowItem)
+				if (i is MenuListItem addRowItem)
 					addRowItem.SetSelected (true);
 
             foreach (var i in e.RemovedItems)
-				if (i is SettingListItem remRowItem)
+				if (i is MenuListItem remRowItem)
 					remRowItem.SetSelected (false);
 		}
 		void OnItemTapped(object sender, GridTappedEventArgs e)

@@ -196,7 +196,7 @@ namespace TimesheetExpress.Views
             {
                 vm.CurrentConversation.Messages = new System.Collections.ObjectModel.ObservableCollection<MessageItem>();
             }
-            if(this.listView.ItemsSource == null)
+            if(this.listView.ItemsSource != this.vm.CurrentConversation.Messages)
             {
                 this.listView.ItemsSource = this.vm.CurrentConversation.Messages;
             }

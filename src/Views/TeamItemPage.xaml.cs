@@ -55,7 +55,7 @@ namespace TimesheetExpress.Views {
             this.UnsubscribeEvents();
             this.vm.CurrentTeamMember = null;
             if ((string.IsNullOrEmpty(Global.CurrentUser.UserImage) == false)) {
-                if ((this.vm.CurrentTeam != null)) {
+                if ((this.vm.CurrentTeam != null) && string.IsNullOrEmpty(this.vm.CurrentTeam.TeamImage)) {
                     this.vm.CurrentTeam.TeamImage = Global.CurrentUser.UserImage;
                     this.vm.CurrentTeam.RefreshUI();
                 }
@@ -390,7 +390,7 @@ namespace TimesheetExpress.Views {
             if (((Global.CurrentUser != null) 
                         && ((string.IsNullOrEmpty(Global.CurrentUser.UserImage) == false) 
                         && (this.vm.CurrentTeam != null)))) {
-                string base64 = Global.CurrentUser.UserImage;
+                string base64 = this.vm.CurrentTeam.TeamImage;
                 if ((string.IsNullOrEmpty(base64) == false)) {
                     this.byteArray = Convert.FromBase64String(base64);
                     this.imageSource = ImageSource.FromStream(() => new System.IO.MemoryStream(this.byteArray));
@@ -437,8 +437,10 @@ namespace TimesheetExpress.Views {
         }
         
         private void SubscribeDataFormEvents() {
-            this.vm.CurrentTeam.PropertyChanged -= this.OnPropertyChanged;
-            this.vm.CurrentTeam.PropertyChanged += this.OnPropertyChanged;
+            if ((this.vm.CurrentTeam != null)) {
+                this.vm.CurrentTeam.PropertyChanged -= this.OnPropertyChanged;
+                this.vm.CurrentTeam.PropertyChanged += this.OnPropertyChanged;
+            }
         }
         
         private void SubscribeDataGridEvents() {
@@ -453,7 +455,9 @@ namespace TimesheetExpress.Views {
         }
         
         private void UnsubscribeDataFormEvents() {
-            this.vm.CurrentTeam.PropertyChanged -= this.OnPropertyChanged;
+            if ((this.vm.CurrentTeam != null)) {
+                this.vm.CurrentTeam.PropertyChanged -= this.OnPropertyChanged;
+            }
         }
         
         private void UnsubscribeDataGridEvents() {
@@ -682,8 +686,8 @@ namespace TimesheetExpress.Views {
                                             && (this.vm.CurrentTeam.Members == null))) {
                                     this.vm.CurrentTeam.Members = new ObservableCollection<TeamMemberItem>();
                                 }
-                                // Set the current item to the latest from the database
-                                this.vm.CurrentTeam = this.vm.TeamList.Where(x => (x.Id == teamId)).FirstOrDefault();
+                                // Set the current item to the latest from the database (a team not yet saved stays)
+                                this.vm.CurrentTeam = (teamId == null) ? this.vm.CurrentTeam : this.vm.TeamList.Where(x => (x.Id == teamId)).FirstOrDefault();
                                 // Sort the database members with the leader first, then in alphabetical order
                                 if (((this.vm.CurrentTeam != null) 
                                             && (this.vm.CurrentTeam.Members != null))) {

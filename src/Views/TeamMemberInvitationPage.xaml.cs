@@ -37,6 +37,7 @@ namespace TimesheetExpress.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            SubscribeEvents();
         }
         private async void OnButtonClicked(object sender, EventArgs e)
         {

@@ -222,6 +222,7 @@ namespace TimesheetExpress.Views
                                                 {
                                                     // set current user item
                                                     Global.SaveUserToDevice(vm.CurrentUser);
+                                                    emailSource = vm.CurrentUser.UserEmail;
                                                     NavigationHelper.SetMenuUser(vm.CurrentUser);
 
                                                     // return good

@@ -80,7 +80,7 @@ namespace TimesheetExpress.Tests
                 });
         }
 
-        static void Write(HttpMethod method, string url, JObject row)
+        internal static void Write(HttpMethod method, string url, JObject row)
         {
             var request = new HttpRequestMessage(method, url) { Content = new StringContent(row.ToString(), System.Text.Encoding.UTF8, "application/json") };
             Assert.True(Task.Run(() => new HttpClient().SendAsync(request)).Result.IsSuccessStatusCode);
@@ -124,6 +124,15 @@ namespace TimesheetExpress.Tests
             Driver.Back();
             Phone.On<MessageConversationPage>();
             Phone.Until(() => Rows("dataGrid").StartsWith("lea | You: Second"));
+
+            Driver.Pick("dataGrid", 0);
+            Phone.On<MessageChatPage>();
+            Driver.Menu("Activities");   // a page opened from the menu over the chat, then back to it
+            Phone.On<ActivityPage>();
+            Driver.Back();
+            Phone.On<MessageChatPage>();
+            Send(backend, "Third");
+            Phone.Until(() => Chat().EndsWith("max: Second\nmax: Third"));
         }
 
         [Fact]

@@ -3,6 +3,8 @@
 // declines it; the leader activates the teams for the members. Pushes reach a phone when it runs.
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
 using Plugin.InAppBilling;
 using Rg.Plugins.Popup.Services;
 using Syncfusion.SfDataGrid.XForms;
@@ -220,6 +222,10 @@ namespace TimesheetExpress.Tests
             Phone.On<TeamItemPage>();
             Driver.Pick("tabView", 1);
             Invite("");
+            Driver.Menu("Activities");   // a page opened from the menu over this one, then back to it
+            Phone.On<ActivityPage>();
+            Driver.Back();
+            Phone.On<TeamMemberInvitationPage>();
             Send("lea@example.com");
             Send("nobody@example.com");
             Global.CurrentUser.UserSubscriptionLicenseCount = 1;   // a licence for Lea alone
@@ -281,6 +287,21 @@ namespace TimesheetExpress.Tests
             Phone.On<TeamItemPage>();
             Driver.Pick("tabView", 1);
             Assert.Equal("lea | lea@example.com | Leader\nmax | max@example.com | Member", Rows("teamMemberDataGrid"));
+
+            // A team push while she adds a new team: its sync reloads the stored teams, which don't hold the unsaved one.
+            Driver.Back();
+            Phone.On<TeamListPage>();
+            Driver.TapToolbar("Add Team");
+            Phone.On<TeamItemPage>();
+            Driver.Type("TeamName", "Night shift");
+            var synced = false;
+            Global.DB.OnSyncAction += (s, e) => synced |= e.action == Database.SyncAction.SyncStoppedTeams && e.messageEventArgs?.IsTeamMessage == true;
+            MessageTests.Write(HttpMethod.Post, backend.Url + "/tables/NotificationItem", new JObject { ["UserId"] = Global.CurrentUserId, ["NotificationSentByUserName"] = "max", ["NotificationText"] = "max has left \"Crew\"", ["CanSendPush"] = true });
+            Phone.Until(() => synced);
+            Driver.Settle();
+            Driver.TapToolbar("Save");
+            Phone.On<TeamListPage>();
+            Assert.Contains(backend.Rows("TeamItem"), t => (string)t["TeamName"] == "Night shift");
         }
 
         [Fact]
