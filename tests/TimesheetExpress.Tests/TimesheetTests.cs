@@ -564,7 +564,7 @@ namespace TimesheetExpress.Tests
             // a timesheet max saved meanwhile on another phone arrives with the refresh
             var copy = (Newtonsoft.Json.Linq.JObject)backend.Rows("TimesheetItem").First().DeepClone();
             copy["id"] = Guid.NewGuid().ToString();
-            Task.Run(() => new System.Net.Http.HttpClient().PostAsync(backend.Url + "/tables/TimesheetItem", new System.Net.Http.StringContent(copy.ToString(), System.Text.Encoding.UTF8, "application/json"))).Wait();
+            MessageTests.Write(System.Net.Http.HttpMethod.Post, backend.Url + "/tables/TimesheetItem", copy);
             Driver.Tap("pulltorefresh");
             Phone.Until(() => !Driver.Find<Syncfusion.SfPullToRefresh.XForms.SfPullToRefresh>("pulltorefresh").IsRefreshing);
             Phone.Until(() => Rows().Count(r => r.Contains(" - ")) == 3);
