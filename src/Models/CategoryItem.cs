@@ -38,6 +38,7 @@ namespace TimesheetExpress.Models
             get { return CategoryIsBillable ? "Billable" : "Non-Billable"; }
         }
 
+        [Required(ErrorMessage = "Description cannot be blank")]
         [Syncfusion.XForms.DataForm.DisplayOptions(ColumnSpan = 2)]
         [JsonIgnore]
         public string CategoryDescriptionUI

@@ -299,6 +299,7 @@ namespace TimesheetExpress.Views
 
                                         ObservableCollection<TeamItem> teams = await vmt.RetrieveTeams();
                                         MapHelper.ClearPins(map, mapTeamPins);
+                                        mapTeamPins = new List<MapPin>();
 
                                         if (teams.Count > 0)
                                         {
@@ -307,7 +308,6 @@ namespace TimesheetExpress.Views
 
                                             foreach (var team in teams)
                                             {
-                                                mapTeamPins = new List<MapPin>();
                                                 var memberIds = team.Members.Select(x => x.MemberId).Where(x => !string.IsNullOrEmpty(x)).ToList();
                                                 if (memberIds?.Count > 0)
                                                 {
@@ -584,7 +584,7 @@ namespace TimesheetExpress.Views
 
         private void RetrieveActivities()
         {
-            _ = Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 if (vm.ActivityList != null)
                 {
@@ -850,7 +850,7 @@ namespace TimesheetExpress.Views
                 {
                     vm.ActivityList = new ObservableCollection<TimesheetItem>();
                 }
-                vm.CurrentActivity = await vm.StartActiveTimesheet(Global.CurrentUser, lm, false, vm.CurrentCategory.CategoryIsLiveTrack);
+                vm.CurrentActivity = await vm.StartActiveTimesheet(Global.CurrentUser, lm, false, vm.CurrentCategory?.CategoryIsLiveTrack == true);
 
                 if (vm.CurrentActivity != null)
                 {

@@ -156,7 +156,11 @@ namespace TimesheetExpress.Views
                     {
                         vm.IsBusy = true;
 
-                        dataForm.Validate();
+                        if (!dataForm.Validate())
+                        {
+                            vm.IsBusy = false;
+                            return;
+                        }
                         vm.CurrentItem.IsModified = true;
                         vm.CurrentItem.SetSelected(true);
                         await vm.SaveCategory(vm.CurrentItem, false);

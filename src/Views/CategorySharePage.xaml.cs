@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -209,6 +210,10 @@ namespace TimesheetExpress.Views
 
                                 ShowSlideUp(msg, true);
                             }
+                            else
+                            {
+                                HideBusy();
+                            }
                         }
                         else
                         {
@@ -285,6 +290,10 @@ namespace TimesheetExpress.Views
 
                                 ShowSlideUp(msg, true);
                             }
+                            else
+                            {
+                                HideBusy();
+                            }
                         }
                         else
                         {
@@ -328,7 +337,14 @@ namespace TimesheetExpress.Views
 
                 Task.Run(async () =>
                 {
-                    this.vm.TeamMemberList = await this.vm.RetrieveTeamMembersForShare();
+                    try
+                    {
+                        this.vm.TeamMemberList = await this.vm.RetrieveTeamMembersForShare();
+                    }
+                    catch (Exception)
+                    {
+                        this.vm.TeamMemberList = new ObservableCollection<TeamMemberItem>();
+                    }
 
                     Device.BeginInvokeOnMainThread(() =>
                     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using TimesheetExpress.Extensions;
 using TimesheetExpress.Helpers;
@@ -255,7 +256,14 @@ namespace TimesheetExpress.Views
                 ShowBusy("Loading team members...");
                 Task.Run(async () =>
                 {
-                    vm.TeamMemberList = await vm.RetrieveTeamMembersForExport();
+                    try
+                    {
+                        vm.TeamMemberList = await vm.RetrieveTeamMembersForExport();
+                    }
+                    catch (Exception)
+                    {
+                        vm.TeamMemberList = new ObservableCollection<TeamMemberItem>();
+                    }
 
                     Device.BeginInvokeOnMainThread(() =>
                     {

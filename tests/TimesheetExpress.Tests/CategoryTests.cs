@@ -51,6 +51,11 @@ namespace TimesheetExpress.Tests
             using var backend = new Backend();
             StartFree(backend);
             OpenCategories();
+            AddCategory("");
+            Assert.IsType<CategoryItemPage>(Driver.CurrentPage);   // a blank description is not saved
+            Assert.Empty(Stored());
+            Driver.Back();
+            Phone.On<CategoryListPage>();
             AddCategory("Site visit", "45.5");
             Phone.On<CategoryListPage>();
             Assert.Equal(45.5m, Stored().Single().CategoryRate);
@@ -136,12 +141,17 @@ namespace TimesheetExpress.Tests
             Phone.Until(() => (string)backend.Rows("UserItem").Single(u => (string)u["UserEmail"] == "max@example.com")["LastActivityDescription"] == "Worked Hours");
 
             Phone.Start(backend, lea, gpsTrack: Track(1), store: new PaidBilling(PaidBilling.Yearly4Users));
+            TeamTests.OpenTeams(1);
+            TeamTests.AddTeam("Night shift");   // a second team, lea alone
+            Driver.Menu("Activities");
             Phone.Until(() => Driver.Find<Button>("startButton").IsEnabled);
             Driver.Tap("Map");
             Driver.Wait(TimeSpan.FromSeconds(1));
             Driver.Tap("Find team");
             Phone.Until(() => Driver.Find<Map>("map").Pins.Count == 3);
             Assert.Contains("pin Started \"Worked Hours\" < 1 min ago at -33.86", Phone.Screen());
+            Driver.Tap("Find team");   // off: the pins of both teams go
+            Phone.Until(() => !Phone.Screen().Contains("pin Started"));
 
             OpenCategories();
             AddCategory("Site visit", "45.5");
@@ -180,6 +190,13 @@ namespace TimesheetExpress.Tests
             Driver.TapToolbar("Unshare");
             Phone.Until(() => Said.Contains("1 Category unshared"));
             Assert.True((bool)backend.Rows("CategoryItem").Single(r => (string)r["id"] == (string)copy["id"])["deleted"]);
+            Phone.On<CategoryListPage>();
+            Driver.TapToolbar("Select All");
+            Driver.TapToolbar("Unshare");
+            Phone.On<CategorySharePage>();
+            Phone.Until(() => Rows("dataGrid") == "max | max@example.com");
+            Driver.TapToolbar("Unshare");   // nothing left to unshare: the page is not kept busy
+            Phone.On<CategorySharePage>();
 
             TeamTests.Start(backend, max);
             Phone.Until(() => TeamTests.Pushes.Contains("lea has unshared 1 category with you"));
