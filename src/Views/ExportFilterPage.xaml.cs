@@ -246,7 +246,6 @@ namespace TimesheetExpress.Views
             UnsubscribeSegmentEvents();
 
             applyButton.Clicked -= OnButtonClicked;
-            applyButton.Clicked += OnButtonClicked;
         }
 
         private void UnsubscribeSegmentEvents()

@@ -184,6 +184,8 @@ namespace TimesheetExpress.Views
             includeLiveTrack.StateChanged += this.OnStateChanged;
             includeNotes.StateChanged -= this.OnStateChanged;
             includeNotes.StateChanged += this.OnStateChanged;
+            includeOther.StateChanged -= this.OnStateChanged;
+            includeOther.StateChanged += this.OnStateChanged;
             includePending.StateChanged -= this.OnStateChanged;
             includePending.StateChanged += this.OnStateChanged;
             includeSubmitted.StateChanged -= this.OnStateChanged;
@@ -217,6 +219,7 @@ namespace TimesheetExpress.Views
             includeJobs.StateChanged -= this.OnStateChanged;
             includeLiveTrack.StateChanged -= this.OnStateChanged;
             includeNotes.StateChanged -= this.OnStateChanged;
+            includeOther.StateChanged -= this.OnStateChanged;
             includePending.StateChanged -= this.OnStateChanged;
             includeSubmitted.StateChanged -= this.OnStateChanged;
             includeWorkedHours.StateChanged -= this.OnStateChanged;
@@ -227,13 +230,11 @@ namespace TimesheetExpress.Views
             this.UnsubscribeCheckboxEvents();
             this.UnsubscribeSegmentEvents();
             applyButton.Clicked -= OnButtonClicked;
-            applyButton.Clicked += OnButtonClicked;
         }
 
         private void UnsubscribeSegmentEvents()
         {
             segmentControl.SelectionChanged -= OnSelectionChanged;
-            segmentControl.SelectionChanged += OnSelectionChanged;
         }
 
         #endregion

@@ -359,6 +359,10 @@ namespace TimesheetExpress.Views
                         UserId = x.Select(y => y.UserId).FirstOrDefault()
                     }).OrderBy(x => x.UserId).FirstOrDefault();
 
+                this.pieTotalHoursLabel.IsVisible = false;
+                this.pieBillableHoursLabel.IsVisible = false;
+                this.pieAmountLabel.IsVisible = false;
+
                 if (totalHoursSummary != null)
                 {
                     this.pieTotalHoursLabel.Text = "Total Hours: " + totalHoursSummary.TotalHours.ToString("0.00");
@@ -481,6 +485,10 @@ namespace TimesheetExpress.Views
                         TotalAmount = x.Sum(y => y.TotalAmount),
                         UserId = x.Select(y => y.UserId).FirstOrDefault()
                     }).OrderBy(x => x.UserId).FirstOrDefault();
+
+                this.stackedTotalHoursLabel.IsVisible = false;
+                this.stackedBillableHoursLabel.IsVisible = false;
+                this.stackedAmountLabel.IsVisible = false;
 
                 if (totalHoursSummary != null)
                 {

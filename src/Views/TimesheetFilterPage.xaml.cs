@@ -161,6 +161,8 @@ namespace TimesheetExpress.Views
             includeLiveTrack.StateChanged += OnStateChanged;
             includeNotes.StateChanged -= OnStateChanged;
             includeNotes.StateChanged += OnStateChanged;
+            includeOther.StateChanged -= OnStateChanged;
+            includeOther.StateChanged += OnStateChanged;
             includePending.StateChanged -= OnStateChanged;
             includePending.StateChanged += OnStateChanged;
             includeSubmitted.StateChanged -= OnStateChanged;
@@ -194,6 +196,7 @@ namespace TimesheetExpress.Views
             includeJobs.StateChanged -= OnStateChanged;
             includeLiveTrack.StateChanged -= OnStateChanged;
             includeNotes.StateChanged -= OnStateChanged;
+            includeOther.StateChanged -= OnStateChanged;
             includePending.StateChanged -= OnStateChanged;
             includeSubmitted.StateChanged -= OnStateChanged;
             includeWorkedHours.StateChanged -= OnStateChanged;
@@ -204,7 +207,6 @@ namespace TimesheetExpress.Views
             UnsubscribeCheckboxEvents();
             UnsubscribeSegmentEvents();
             applyButton.Clicked -= OnButtonClicked;
-            applyButton.Clicked += OnButtonClicked;
         }
 
         private void UnsubscribeSegmentEvents()

@@ -110,6 +110,9 @@ namespace TimesheetExpress.Tests
             Driver.TapToolbar("Apply Filter");
             Phone.On<ReportFilterPage>();
             Assert.True(Driver.Find<Syncfusion.XForms.Buttons.SfCheckBox>("includeAll").IsChecked);
+            Driver.Tap("includeOther");
+            Assert.Null(Driver.Find<Syncfusion.XForms.Buttons.SfCheckBox>("includeAll").IsChecked);
+            Driver.Tap("includeOther");
             Driver.Tap("includeBreaks");
             Driver.TapToolbar("Save");
             Phone.On<ReportPage>();
@@ -129,6 +132,19 @@ namespace TimesheetExpress.Tests
             Driver.Pick("tabView", 0);
             Assert.Equal("Total Hours: 10.50", Phone.Text("stackedTotalHoursLabel"));
             Assert.Equal("Worked Hours:2,8.5", Points("stackedChart"));
+
+            // Only the break is left: no billable figures stay on either chart.
+            Driver.TapToolbar("Apply Filter");
+            Phone.On<ReportFilterPage>();
+            Driver.Tap("includeWorkedHours");
+            Driver.Tap("includeBillable");
+            Driver.Tap("includeBreaks");
+            Driver.TapToolbar("Save");
+            Phone.On<ReportPage>();
+            Assert.Equal("Total Hours: 0.50", Phone.Text("stackedTotalHoursLabel"));
+            Assert.DoesNotContain("Billable", Phone.Screen());
+            Driver.Pick("tabView", 1);
+            Assert.DoesNotContain("Billable", Phone.Screen());
         }
 
         [Fact]
