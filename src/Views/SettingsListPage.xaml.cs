@@ -148,6 +148,8 @@ namespace TimesheetExpress.Views
                                 catch (Exception ex)
                                 {
                                     ex.Message.Length.ToString();
+                                    ShowSlideUp("Device not synchronized",
+                                        false, false);
                                 }
                                 finally
                                 {

@@ -175,7 +175,10 @@ namespace TimesheetExpress.Views
 
         private void UnsubscribeEvents()
         {
-            vm.CurrentItem.PropertyChanged -= OnPropertyChanged;
+            if (vm.CurrentItem != null)
+            {
+                vm.CurrentItem.PropertyChanged -= OnPropertyChanged;
+            }
         }
 
         private void OnAutoGeneratingDataFormItem(object sender, AutoGeneratingDataFormItemEventArgs e)

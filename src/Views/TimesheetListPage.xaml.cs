@@ -1247,6 +1247,10 @@ namespace TimesheetExpress.Views
                     {
                         await vm.DB.SyncTimesheetsAsync(vmt.CurrentTeamMember.MemberId, false, false, true);
                     }
+                    else
+                    {
+                        pulltorefresh.EndRefreshing();
+                    }
 
                     if (Global.Network.IsInternetAvailable == true)
                     {
