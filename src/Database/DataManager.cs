@@ -68,12 +68,12 @@ namespace TimesheetExpress.Database
         {
             var uniqueRecipientInfos = new List<RecipientInfo>();
 
-            // Step 2: Deserialize each JSON string to get a list of RecipientInfo objects
+            // Deserialize each JSON string to get a list of RecipientInfo objects
             foreach (var recipientInfoJson in combinedRecipientInfos)
             {
                 var recipientInfoList = JsonConvert.DeserializeObject<List<RecipientInfo>>(recipientInfoJson);
 
-                // Step 3: Add each RecipientInfo object to the list if it doesn't already exist
+                // Add each RecipientInfo object to the list if it doesn't already exist
                 foreach (var recipient in recipientInfoList)
                 {
                     if (!uniqueRecipientInfos.Where(x => x.RecipientId == recipient.RecipientId).FirstOrDefault().IsNotNull())
@@ -623,9 +623,7 @@ namespace TimesheetExpress.Database
 
             await purgePullSemaphore.WaitAsync();
 
-            var syncAction = SyncAction.SyncStartedMessages;
-
-            DoOnSyncStart(syncAction, isSilent, messageArgs);
+            DoOnSyncStart(SyncAction.SyncStartedMessages, isSilent, messageArgs);
 
             try
             {
