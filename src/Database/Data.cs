@@ -29,7 +29,7 @@ namespace TimesheetExpress.Database
             // The task is not awaited, so the method returns at once and the counts appear later.
             // Callers must keep the same collection instances bound to the UI for the
             // notifications to show.
-            var _task = Task.Run(async() =>
+            _ = Task.Run(async() =>
             {
                 var teamMemberIds = teamMembers.Select(x => x.MemberId).Distinct().ToList();
 
@@ -54,19 +54,19 @@ namespace TimesheetExpress.Database
                 // user and status, the later one wins.
                 foreach(var summary in summaries)
                 {
-                    teamMembers.Where(x => x.MemberId == summary.UserId && summary.TimesheetApprovalStatus == 0).Select(x =>
+                    teamMembers.Where(x => x.MemberId == summary.UserId && summary.TimesheetApprovalStatus == (int)ApprovalStatus.Pending).Select(x =>
                     {
                         x.TeamMemberStatusSummaryPendingCount = summary.TimesheetApprovalStatusCount;
                         return x;
                     }).ToList();
 
-                    teamMembers.Where(x => x.MemberId == summary.UserId && summary.TimesheetApprovalStatus == 1).Select(x =>
+                    teamMembers.Where(x => x.MemberId == summary.UserId && summary.TimesheetApprovalStatus == (int)ApprovalStatus.Submitted).Select(x =>
                     {
                         x.TeamMemberStatusSummarySubmittedCount = summary.TimesheetApprovalStatusCount;
                         return x;
                     }).ToList();
 
-                    teamMembers.Where(x => x.MemberId == summary.UserId && summary.TimesheetApprovalStatus == 2).Select(x =>
+                    teamMembers.Where(x => x.MemberId == summary.UserId && summary.TimesheetApprovalStatus == (int)ApprovalStatus.Approved).Select(x =>
                     {
                         x.TeamMemberStatusSummaryApprovedCount = summary.TimesheetApprovalStatusCount;
                         return x;
@@ -151,7 +151,7 @@ namespace TimesheetExpress.Database
 
                 // Runs in the background after teams is filled. It writes images onto the member
                 // and team objects the caller already holds.
-                var _task = Task.Run(async() =>
+                _ = Task.Run(async() =>
                 {
                     if(teamMembers != null)
                     {
@@ -207,16 +207,12 @@ namespace TimesheetExpress.Database
         /// </summary>
         public async Task<TimesheetItemImage> RetrieveTimesheetItemImage(string userId, string timesheetImageId)
         {
-            var timesheetItemImage = await TimesheetImageManager.GetTimesheetItemImageAsync(userId, timesheetImageId, IsSyncRequired(userId));
-
-            return timesheetItemImage;
+            return await TimesheetImageManager.GetTimesheetItemImageAsync(userId, timesheetImageId, IsSyncRequired(userId));
         }
 
         public async Task<TimesheetItemTrack> RetrieveTimesheetItemTrack(string userId, string timesheetTrackId)
         {
-            var timesheetItemTrack = await TimesheetTrackManager.GetTimesheetItemTrackAsync(userId, timesheetTrackId, IsSyncRequired(userId));
-
-            return timesheetItemTrack;
+            return await TimesheetTrackManager.GetTimesheetItemTrackAsync(userId, timesheetTrackId, IsSyncRequired(userId));
         }
 
         /// <summary>
@@ -556,7 +552,7 @@ namespace TimesheetExpress.Database
                 // rather than on the id.
                 if (!string.IsNullOrEmpty(timesheetItem.TimesheetTrackData))
                 {
-                    var timesheetItemArtifact = new TimesheetItemTrack()
+                    var timesheetItemTrack = new TimesheetItemTrack()
                     {
                         TimesheetId = timesheetItem.Id,
                         TimesheetTrack = timesheetItem.TimesheetTrackData,
@@ -564,9 +560,9 @@ namespace TimesheetExpress.Database
                         UserId = timesheetItem.UserId
                     };
 
-                    await TimesheetTrackManager.SaveTaskAsync(timesheetItemArtifact);
+                    await TimesheetTrackManager.SaveTaskAsync(timesheetItemTrack);
 
-                    timesheetItem.TimesheetTrackId = timesheetItemArtifact.Id;
+                    timesheetItem.TimesheetTrackId = timesheetItemTrack.Id;
                 }
                 else
                 {
