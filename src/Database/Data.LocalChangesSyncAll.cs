@@ -83,11 +83,11 @@ namespace TimesheetExpress.Database
 			try
 			{
 				await SyncTeamMemberItemTable(userId, isFullSync);
-				var users = await teamMemberItemTable.Where(x => x.MemberId == userId).ToEnumerableAsync();
+				var memberships = await teamMemberItemTable.Where(x => x.MemberId == userId).ToEnumerableAsync();
 				var teamLeaderIds = new List<string>();
-				if (users != null)
+				if (memberships != null)
 				{
-					teamLeaderIds = users.Select(x => x.TeamLeaderId).Distinct().ToList();
+					teamLeaderIds = memberships.Select(x => x.TeamLeaderId).Distinct().ToList();
 				}
 				await SyncCategoryItemTable(userId, isFullSync);
 				await SyncTeamItemTable(userId, isFullSync, teamLeaderIds);

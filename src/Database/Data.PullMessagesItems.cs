@@ -42,9 +42,9 @@ namespace TimesheetExpress.Database
                         List<MessageItem> queryResult = await messageItemTable.Where(x => x.UserId == userId &&
                                 (x.Id == conversationId || x.MessageConversationId == conversationId)).ToListAsync();
 
-                        List<MessageItem> queryResultReadDateTimeUTC = queryResult.Where(x => x.MessageReadDateTimeUTC.Year < 1901).ToList();
+                        List<MessageItem> unreadMessages = queryResult.Where(x => x.MessageReadDateTimeUTC.Year < 1901).ToList();
 
-                        if (queryResultReadDateTimeUTC?.Count() > 0)
+                        if (unreadMessages?.Count() > 0)
                         {
                             MessageItem messageItemConversation = queryResult.Where(x => x.MessageIsConversation).FirstOrDefault();
 
@@ -54,7 +54,7 @@ namespace TimesheetExpress.Database
 
                                 await SaveMessageItem(messageItemConversation);
 
-                                foreach (var messageItem in queryResultReadDateTimeUTC)
+                                foreach (var messageItem in unreadMessages)
                                 {
                                     messageItem.MessageReadDateTimeUTC = messageReadDateTimeUTC;
 
@@ -65,7 +65,7 @@ namespace TimesheetExpress.Database
                             }
                         }
 
-                        queryResultReadDateTimeUTC = null;
+                        unreadMessages = null;
                     }
                 }
                 catch (Exception)
@@ -148,7 +148,7 @@ namespace TimesheetExpress.Database
                 {
                     ReadOnlyCollection<MobileServiceTableOperationError> syncErrors = null;
 
-                    int processingNumber = 0;
+                    int pullFailed = 0;
 
                     try
                     {
@@ -170,13 +170,13 @@ namespace TimesheetExpress.Database
                     }
                     catch (Exception)
                     {
-                        processingNumber = 1;
+                        pullFailed = 1;
 #if DEBUG
                         throw;
 #endif
                     }
 
-                    if (processingNumber == 1)
+                    if (pullFailed == 1)
                     {
                         await Global.Network.IsOnline();
                     }

@@ -11,7 +11,7 @@ namespace TimesheetExpress.Database
 {
     public sealed partial class Data
     {
-        public async Task SyncAsync(string userId, bool isFullSync)
+        public async Task SyncUsersAsync(string userId, bool isFullSync)
         {
             if (await Global.Network.IsOnline())
             {
@@ -54,7 +54,7 @@ namespace TimesheetExpress.Database
             }
         }
 
-        public async Task SyncAsync(string userId, List<string> userIds, bool isFullSync)
+        public async Task SyncUsersAsync(string userId, List<string> userIds, bool isFullSync)
         {
             if (await Global.Network.IsOnline())
             {
