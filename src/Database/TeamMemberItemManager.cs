@@ -52,7 +52,7 @@ namespace TimesheetExpress.Database
                     await SyncAsync(userId);
                 }
                 var items = await teamMemberItemTable
-                    .Where(x => (x.TeamLeaderId == userId) || ((x.MemberId == userId) && (x.MemberStatus == 1)))
+                    .Where(x => (x.TeamLeaderId == userId) || ((x.MemberId == userId) && (x.MemberStatus == (int)MemberStatus.Member)))
                     .ToEnumerableAsync();
                 return items.Select(x => x.TeamId).Distinct().ToList();
             }
@@ -76,7 +76,7 @@ namespace TimesheetExpress.Database
                     await SyncAsync(memberId);
                 }
                 var items = await teamMemberItemTable.Where(x => x.MemberId == memberId).ToEnumerableAsync();
-                return items != null && items.Count() > 0 ? items.Cast<TeamMemberItem>().First() : null;
+                return items != null && items.Count() > 0 ? items.First() : null;
             }
             catch (MobileServiceInvalidOperationException ex)
             {
@@ -100,7 +100,7 @@ namespace TimesheetExpress.Database
                 var items = await teamMemberItemTable
                     .Where(x => (x.TeamId == teamId) && (x.MemberId == memberId))
                     .ToEnumerableAsync();
-                return items != null && items.Count() > 0 ? items.Cast<TeamMemberItem>().First() : null;
+                return items != null && items.Count() > 0 ? items.First() : null;
             }
             catch (MobileServiceInvalidOperationException ex)
             {
@@ -122,11 +122,9 @@ namespace TimesheetExpress.Database
                     await SyncAsync(userId);
                 }
 
-                List<string> teamLeaderIds = null;
-                var teamMemberItems = await teamMemberItemTable
+                var teamLeaderIds = await teamMemberItemTable
                     .Select(x => x.TeamLeaderId)
                     .ToListAsync();
-                teamLeaderIds = teamMemberItems;
 
                 IEnumerable<TeamMemberItem> items = null;
 
@@ -156,8 +154,7 @@ namespace TimesheetExpress.Database
                 List<string> memberTeamIds = items.Where(x => x.MemberId == userId).Select(x => x.TeamId).Distinct().ToList();
                 items = items.Where(x => memberTeamIds.Contains(x.TeamId)).ToList();
 
-                ObservableCollection<TeamMemberItem> collection = new ObservableCollection<TeamMemberItem>(items.ToList());
-                return collection;
+                return new ObservableCollection<TeamMemberItem>(items.ToList());
             }
             catch (MobileServiceInvalidOperationException ex)
             {
@@ -192,8 +189,7 @@ namespace TimesheetExpress.Database
                             .Where(x => (teamIds.Contains(x.TeamId)))
                             .ToEnumerableAsync();
                     }
-                    ObservableCollection<TeamMemberItem> collection = new ObservableCollection<TeamMemberItem>(items);
-                    return collection;
+                    return new ObservableCollection<TeamMemberItem>(items);
                 }
                 return new ObservableCollection<TeamMemberItem>();
             }
@@ -226,8 +222,7 @@ namespace TimesheetExpress.Database
                     .Where(x => (x.MemberId == userId)).OrderBy(x => x.TeamName).ThenByDescending(x => x.MemberIsLeader)
                     .ThenBy(x => x.MemberName).ToEnumerableAsync();
 
-                ObservableCollection<TeamMemberItem> collection = new ObservableCollection<TeamMemberItem>(items);
-                return collection;
+                return new ObservableCollection<TeamMemberItem>(items);
             }
             catch (MobileServiceInvalidOperationException ex)
             {
@@ -252,7 +247,7 @@ namespace TimesheetExpress.Database
                 if (!string.IsNullOrEmpty(userId))
                 {
                     items = await teamMemberItemTable
-                        .Where(x => (x.MemberId == userId) && (x.MemberStatus == 0))
+                        .Where(x => (x.MemberId == userId) && (x.MemberStatus == (int)MemberStatus.Invited))
                         .ToListAsync();
                 }
                 return items?.Count() ?? 0;
@@ -278,7 +273,7 @@ namespace TimesheetExpress.Database
                 }
 
                 var items = await teamMemberItemTable
-                    .Where(x => (x.MemberId == userId) && (x.UserId != userId) && (x.MemberStatus == 1))
+                    .Where(x => (x.MemberId == userId) && (x.UserId != userId) && (x.MemberStatus == (int)MemberStatus.Member))
                     .Select(x => x.TeamLeaderId)
                     .ToListAsync();
 

@@ -58,13 +58,13 @@ namespace TimesheetExpress.Database
 				if (userId == Global.CurrentUserId)
 				{
 					items = (await timesheetItemTable.Take(1000)
-						.Where(x => x.UserId == userId && x.TimesheetStatus != 0)
+						.Where(x => x.UserId == userId && x.TimesheetStatus != (int)ActiveStatus.Started)
 						.ToEnumerableAsync()).ToList();
 				}
 				else
 				{
 					items = (await timesheetItemTable.Take(1000)
-						.Where(x => x.UserId == userId && x.TimesheetStatus != 0 && x.TimesheetApprovalStatus != 0)
+						.Where(x => x.UserId == userId && x.TimesheetStatus != (int)ActiveStatus.Started && x.TimesheetApprovalStatus != (int)ApprovalStatus.Pending)
 						.ToEnumerableAsync()).ToList();
 				}
 
@@ -121,7 +121,7 @@ namespace TimesheetExpress.Database
 
 				if (userIds != null && userIds.Count > 0)
 				{
-					var items = (await timesheetItemTable
+					return (await timesheetItemTable
 						.Where(x => x.UserId == userId || userIds.Contains(x.UserId))
 						.Select(x => new TimesheetApprovalSummaryItem()
 						{
@@ -138,8 +138,6 @@ namespace TimesheetExpress.Database
 							TimesheetApprovalStatus = x.Key.TimesheetApprovalStatus,
 							TimesheetApprovalStatusCount = x.Count()
 						}).ToList();
-
-					return items;
 				}
 			}
 			catch (MobileServiceInvalidOperationException)
