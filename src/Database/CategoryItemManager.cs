@@ -46,7 +46,7 @@ namespace TimesheetExpress.Database
                 if (syncItems && await Global.Network.IsOnline())
                     await SyncAsync(userId);
 
-                var su = new List<CategoryItem>
+                var defaultCategories = new List<CategoryItem>
                 {
                     new CategoryItem
                     {
@@ -72,7 +72,7 @@ namespace TimesheetExpress.Database
                     .Where(x => x.UserId == userId)
                     .ToEnumerableAsync();
 
-                return new ObservableCollection<CategoryItem>(su.Concat(items).ToList());
+                return new ObservableCollection<CategoryItem>(defaultCategories.Concat(items).ToList());
             }
 
             catch (Microsoft.WindowsAzure.MobileServices.MobileServiceInvalidOperationException)

@@ -47,8 +47,8 @@ namespace TimesheetExpress.Database
                     IEnumerable<TimesheetItemImage> items = await timesheetItemImageTable.Where(timesheetItemImage => timesheetItemImage.TimesheetId == timesheetId).ToEnumerableAsync();
                     if (items != null && items.Count() > 0)
                     {
-                        var timesheetTask = items.Cast<TimesheetItemImage>().First();
-                        await timesheetItemImageTable.DeleteAsync(timesheetTask); //delete local one
+                        var timesheetItemImage = items.First();
+                        await timesheetItemImageTable.DeleteAsync(timesheetItemImage); //delete local one
                     }
                 }
             }
@@ -75,8 +75,7 @@ namespace TimesheetExpress.Database
 
                 if (items != null && items.Count() > 0)
                 {
-                    var image = items.Cast<TimesheetItemImage>().First();
-                    return image;
+                    return items.First();
                 }
 
                 return null;

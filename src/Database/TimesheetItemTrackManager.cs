@@ -41,10 +41,10 @@ namespace TimesheetExpress.Database
             {
                 if (!string.IsNullOrEmpty(timesheetId))
                 {
-                    var item = await timesheetItemTrackTable.Where(TimesheetItemTrack => TimesheetItemTrack.TimesheetId == timesheetId).ToEnumerableAsync() as IEnumerable<TimesheetItemTrack>;
-                    if (item != null && item.Cast<TimesheetItemTrack>().Count() > 0)
+                    var items = await timesheetItemTrackTable.Where(timesheetItemTrack => timesheetItemTrack.TimesheetId == timesheetId).ToEnumerableAsync();
+                    if (items != null && items.Count() > 0)
                     {
-                        var existItem = item.Cast<TimesheetItemTrack>().First();
+                        var existItem = items.First();
                         await timesheetItemTrackTable.DeleteAsync(existItem);
                     }
                 }
@@ -66,10 +66,10 @@ namespace TimesheetExpress.Database
                 IEnumerable<TimesheetItemTrack> items = null;
                 if (!string.IsNullOrEmpty(timesheetTrackId))
                 {
-                    items = await timesheetItemTrackTable.Where(TimesheetItemTrack => TimesheetItemTrack.Id == timesheetTrackId).ToEnumerableAsync();
+                    items = await timesheetItemTrackTable.Where(timesheetItemTrack => timesheetItemTrack.Id == timesheetTrackId).ToEnumerableAsync();
                 }
 
-                return items != null && items.Count() > 0 ? items.Cast<TimesheetItemTrack>().First() : null;
+                return items != null && items.Count() > 0 ? items.First() : null;
             }
             catch (MobileServiceInvalidOperationException msioe)
             {
@@ -115,7 +115,7 @@ namespace TimesheetExpress.Database
                     await SyncAsync(userId);
                 }
 
-                IEnumerable<TimesheetItemTrack> items = await timesheetItemTrackTable.Where(TimesheetItemTrack => timesheetTrackIds.Contains(TimesheetItemTrack.Id)).ToEnumerableAsync();
+                IEnumerable<TimesheetItemTrack> items = await timesheetItemTrackTable.Where(timesheetItemTrack => timesheetTrackIds.Contains(timesheetItemTrack.Id)).ToEnumerableAsync();
 
                 return new ObservableCollection<TimesheetItemTrack>(items);
             }

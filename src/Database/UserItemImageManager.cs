@@ -41,7 +41,7 @@ namespace TimesheetExpress.Database
                 {
                     items = await userItemImageTable.Where(x => x.Id == imageId).ToEnumerableAsync();
                 }
-                return (items is null || items.Count() <= 0 ? null : items.Cast<UserItemImage>().First());
+                return (items is null || items.Count() <= 0 ? null : items.First());
             }
             catch (MobileServiceInvalidOperationException msioe)
             {
@@ -127,7 +127,7 @@ namespace TimesheetExpress.Database
             await SyncSemaphore.WaitAsync();
             try
             {
-                ReadOnlyCollection<MobileServiceTableOperationError> items = null;
+                ReadOnlyCollection<MobileServiceTableOperationError> syncErrors = null;
                 try
                 {
                     await userItemImageTable.PullAsync(null, userItemImageTable.CreateQuery().Where(x => x.Id == imageId));
@@ -136,12 +136,12 @@ namespace TimesheetExpress.Database
                 {
                     if (exc.PushResult != null)
                     {
-                        items = exc.PushResult.Errors;
+                        syncErrors = exc.PushResult.Errors;
                     }
                 }
-                if (items != null)
+                if (syncErrors != null)
                 {
-                    foreach (MobileServiceTableOperationError error in items)
+                    foreach (MobileServiceTableOperationError error in syncErrors)
                     {
                         if ((error.OperationKind == MobileServiceTableOperationKind.Update) && (error.Result != null))
                         {
@@ -167,7 +167,7 @@ namespace TimesheetExpress.Database
             await SyncSemaphore.WaitAsync();
             try
             {
-                ReadOnlyCollection<MobileServiceTableOperationError> items = null;
+                ReadOnlyCollection<MobileServiceTableOperationError> syncErrors = null;
                 try
                 {
                     await userItemImageTable.PullAsync(null, userItemImageTable.CreateQuery().Where(x => imageIds.Contains(x.Id)));
@@ -176,13 +176,13 @@ namespace TimesheetExpress.Database
                 {
                     if (exc.PushResult != null)
                     {
-                        items = exc.PushResult.Errors;
+                        syncErrors = exc.PushResult.Errors;
                     }
                 }
                 catch { }
-                if (items != null)
+                if (syncErrors != null)
                 {
-                    foreach (MobileServiceTableOperationError error in items)
+                    foreach (MobileServiceTableOperationError error in syncErrors)
                     {
                         if ((error.OperationKind == MobileServiceTableOperationKind.Update) && (error.Result != null))
                         {
@@ -206,15 +206,15 @@ namespace TimesheetExpress.Database
             await SyncSemaphore.WaitAsync();
             try
             {
-                ReadOnlyCollection<MobileServiceTableOperationError> items = null;
+                ReadOnlyCollection<MobileServiceTableOperationError> syncErrors = null;
                 try
                 {
                     await userItemImageTable.PullAsync(null, userItemImageTable.CreateQuery().Where(x => userIds.Contains(x.UserId)));
                 }
                 catch { }
-                if (items != null)
+                if (syncErrors != null)
                 {
-                    foreach (MobileServiceTableOperationError error in items)
+                    foreach (MobileServiceTableOperationError error in syncErrors)
                     {
                         if ((error.OperationKind == MobileServiceTableOperationKind.Update) && (error.Result != null))
                         {

@@ -32,7 +32,7 @@ namespace TimesheetExpress.Database
 		{
 			try
 			{
-				if (item.Id is string id)
+				if (item.Id != null)
 				{
 					try
 					{
@@ -62,9 +62,9 @@ namespace TimesheetExpress.Database
 
 				userItems = await userItemTable.ToEnumerableAsync();
 
-				if (userItems is IEnumerable<UserItem> && userItems.Count() > 0)
+				if (userItems != null && userItems.Count() > 0)
 				{
-					return userItems.Cast<UserItem>().First();
+					return userItems.First();
 				}
 				else
 				{
@@ -97,9 +97,9 @@ namespace TimesheetExpress.Database
 					userItems = await userItemTable.Where(x => x.Id == userId).ToEnumerableAsync();
 				}
 
-				if (userItems is IEnumerable<UserItem> && userItems.Count() > 0)
+				if (userItems != null && userItems.Count() > 0)
 				{
-					return userItems.Cast<UserItem>().First();
+					return userItems.First();
 				}
 				else
 				{
@@ -132,9 +132,9 @@ namespace TimesheetExpress.Database
 					userItems = await userItemTable.Where(x => x.UserEmail.ToLower() == userEmail.ToLower()).ToEnumerableAsync();
 				}
 
-				if (userItems is IEnumerable<UserItem> && userItems.Count() > 0)
+				if (userItems != null && userItems.Count() > 0)
 				{
-					return userItems.Cast<UserItem>().First();
+					return userItems.First();
 				}
 				else
 				{
@@ -166,9 +166,9 @@ namespace TimesheetExpress.Database
 
 					userItems = await userItemTable.Where(x => x.UserEmail.ToLower() == userEmail.ToLower() && x.UserPassword == userPassword).ToEnumerableAsync();
 
-					if (userItems is IEnumerable<UserItem> && userItems.Count() > 0)
+					if (userItems != null && userItems.Count() > 0)
 					{
-						return userItems.Cast<UserItem>().First();
+						return userItems.First();
 					}
 				}
 
@@ -247,7 +247,7 @@ namespace TimesheetExpress.Database
 				{
 					var errors = mspfe.PushResult?.Errors;
 
-					if (errors is ReadOnlyCollection<MobileServiceTableOperationError>)
+					if (errors != null)
 					{
 						foreach (var error in errors)
 						{
@@ -292,7 +292,7 @@ namespace TimesheetExpress.Database
 				{
 					var errors = mspfe.PushResult?.Errors;
 
-					if (errors is ReadOnlyCollection<MobileServiceTableOperationError>)
+					if (errors != null)
 					{
 						foreach (var error in errors)
 						{
@@ -332,7 +332,7 @@ namespace TimesheetExpress.Database
 				{
 					var errors = mspfe.PushResult?.Errors;
 
-					if (errors is ReadOnlyCollection<MobileServiceTableOperationError>)
+					if (errors != null)
 					{
 						foreach (var error in errors)
 						{
@@ -372,7 +372,7 @@ namespace TimesheetExpress.Database
 				{
 					var errors = mspfe.PushResult?.Errors;
 
-					if (errors is ReadOnlyCollection<MobileServiceTableOperationError>)
+					if (errors != null)
 					{
 						foreach (var error in errors)
 						{
