@@ -155,11 +155,11 @@ namespace TimesheetExpress
 				{
 					case ConstFilterGrouping.EXPANDED:
 					default:
-						return 0;
+						return (int)FilterGrouping.Expanded;
 					case ConstFilterGrouping.WEEKLY:
-						return 1;
+						return (int)FilterGrouping.Weekly;
 					case ConstFilterGrouping.DAILY:
-						return 2;
+						return (int)FilterGrouping.Daily;
 				}
 			}
 			set
@@ -317,26 +317,26 @@ namespace TimesheetExpress
 		{
 			get
 			{
-				switch ((int)FilterVisibleDays)
+				switch (FilterVisibleDays)
 				{
 					case ConstFilterDayRange.TODAY:
-						return 7;
+						return (int)FilterDayRange.Today;
 					case ConstFilterDayRange.LAST_7_DAYS:
-						return 6;
+						return (int)FilterDayRange.Last7Days;
 					case ConstFilterDayRange.LAST_14_DAYS:
-						return 5;
+						return (int)FilterDayRange.Last14Days;
 					case ConstFilterDayRange.LAST_21_DAYS:
-						return 4;
+						return (int)FilterDayRange.Last21Days;
 					case ConstFilterDayRange.LAST_28_DAYS:
-						return 3;
+						return (int)FilterDayRange.Last28Days;
 					case ConstFilterDayRange.LAST_30_DAYS:
-						return 2;
+						return (int)FilterDayRange.Last30Days;
 					case ConstFilterDayRange.LAST_60_DAYS:
-						return 1;
+						return (int)FilterDayRange.Last60Days;
 					case ConstFilterDayRange.ALL:
-						return 0;
+						return (int)FilterDayRange.All;
 					default:
-						return 6;
+						return (int)FilterDayRange.Last7Days;
 				}
 			}
 			set
