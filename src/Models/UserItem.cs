@@ -159,7 +159,7 @@ namespace TimesheetExpress.Models
                     TimeSpan timeSpan;
                     string _result;
 
-                    if (this.LastActivityStatus == 0)
+                    if (this.LastActivityStatus == (int)ActiveStatus.Started)
                     { 
                         _result = "Started "; timeSpan = this.LastActivityStartDateTimeUTC == DateTimeOffset.MinValue ? default(TimeSpan) : DateTime.Now - this.LastActivityStartDateTimeUTC; ;
                     }
@@ -171,7 +171,6 @@ namespace TimesheetExpress.Models
                     int duration_Days = timeSpan.Days;
                     int duration_Hours = timeSpan.Hours;
                     int duration_Minutes = timeSpan.Minutes;
-                    int duration_Seconds = timeSpan.Seconds;
 
                     _result = _result + "\"" + this.LastActivityDescription + "\" " ;
 
@@ -329,8 +328,7 @@ namespace TimesheetExpress.Models
         public override void RefreshUI()
         {
     
-            var _properties = this.GetType().GetProperties();
-            foreach (var _property in _properties)
+            foreach (var _property in this.GetType().GetProperties())
             {
                 NotifyPropertyChanged(_property.Name);
             }
