@@ -53,7 +53,7 @@ namespace TimesheetExpress.Models
             var locationIndex = 0;
 
             var totalGPSDistance = 0.0; // kms or miles
-            var minLatetude = 200.0;
+            var minLatitude = 200.0;
             var maxLatitude = -200.0;
             var minLongitude = 200.0;
             var maxLongitude = -200.0;
@@ -63,7 +63,7 @@ namespace TimesheetExpress.Models
 
                 foreach (var location in TimesheetTrack)
                 {
-                    if (location.Latitude < minLatetude) minLatetude = location.Latitude;
+                    if (location.Latitude < minLatitude) minLatitude = location.Latitude;
                     if (location.Latitude > maxLatitude) maxLatitude = location.Latitude;
                     if (location.Longitude < minLongitude) minLongitude = location.Longitude;
                     if (location.Longitude > maxLongitude) maxLongitude = location.Longitude;
@@ -84,10 +84,9 @@ namespace TimesheetExpress.Models
 
                 var startTime = TimesheetTrack.ElementAtOrDefault(0).Timestamp;
                 var stopTime = TimesheetTrack.ElementAtOrDefault(locationIndex - 1).Timestamp;
-                var trackDuration = stopTime - startTime;
-                TimesheetTrackHoursMins = trackDuration;
+                TimesheetTrackHoursMins = stopTime - startTime;
                 TimesheetTrackDistance = totalGPSDistance;
-                TimesheetTrackNorthWestLatitude = minLatetude;
+                TimesheetTrackNorthWestLatitude = minLatitude;
                 TimesheetTrackNorthWestLongitude = minLongitude;
                 TimesheetTrackSouthEastLatitude = maxLatitude;
                 TimesheetTrackSouthEastLongitude = maxLongitude;
@@ -105,8 +104,7 @@ namespace TimesheetExpress.Models
             // Required on main thread for some components of the APK to refresh work properly, e.g. when updating controls directly from Azure
             Device.BeginInvokeOnMainThread(() => {
 
-                var properties = this.GetType().GetProperties();
-                foreach (var pr in properties)
+                foreach (var pr in this.GetType().GetProperties())
                 {
                     NotifyPropertyChanged(pr.Name);
                 }
@@ -1069,8 +1067,8 @@ namespace TimesheetExpress.Models
         {
             get
             {
-                var ticks = new TimeSpan(TimesheetWorkedTicks);
-                return ticks.Days * 24 + ticks.Hours + ticks.Minutes/60f;
+                var worked = new TimeSpan(TimesheetWorkedTicks);
+                return worked.Days * 24 + worked.Hours + worked.Minutes/60f;
             }
         }
 
