@@ -252,8 +252,7 @@ namespace TimesheetExpress
 		{
 			if (!string.IsNullOrEmpty(MessageRecipientUserInfos))
 			{
-				List<RecipientInfo> recipientInfo = JsonConvert.DeserializeObject<List<RecipientInfo>>(MessageRecipientUserInfos);
-				MessageRecipientUserInfoList = recipientInfo;
+				MessageRecipientUserInfoList = JsonConvert.DeserializeObject<List<RecipientInfo>>(MessageRecipientUserInfos);
 				CalculateRecipientUserNames();
 			}
 		}

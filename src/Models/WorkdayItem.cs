@@ -95,8 +95,7 @@ namespace TimesheetExpress.Models
         /// </summary>
         public override void RefreshUI()
         {
-            var properties = this.GetType().GetProperties();
-            foreach (var property in properties)
+            foreach (var property in this.GetType().GetProperties())
             {
                 NotifyPropertyChanged(property.Name);
             }
