@@ -419,7 +419,7 @@ namespace TimesheetExpress.Extensions
 				var weekIndex = (count % weeksInCycle);
                 List<WorkdayItem> newTimeSheet = collection
                     .Where(x => x.WeekIndex == weekIndex)
-                    .OrderBy(x => (int)x.DayOfWeekIndex).ToList();
+                    .OrderBy(x => x.DayOfWeekIndex).ToList();
 
                 foreach (WorkdayItem item in newTimeSheet)
                 {

@@ -19,8 +19,7 @@ namespace TimesheetExpress.Extensions
             if (source == null)
                 return default;
             var serialized = JsonConvert.SerializeObject(source);
-            var newInstance = JsonConvert.DeserializeObject<T>(serialized);
-            return newInstance;
+            return JsonConvert.DeserializeObject<T>(serialized);
         }
 
         /// <summary>
