@@ -376,9 +376,9 @@ namespace TimesheetExpress.Extensions
             if (collection != null)
             {
                 System.DateTime weekStartDateTime = System.DateTime.Today.AddDays(-System.DateTime.Today.DayOfWeek.FromMonday());
-                for (int item = 0; item < collection.Count; item++)
+                for (int index = 0; index < collection.Count; index++)
                 {
-                    MessageItem message = collection[item];
+                    MessageItem message = collection[index];
                     int days = weekStartDateTime.DaysBetween(message.MessageLastUpdated);
                     if (days >= 0 && days <= 6)
                     {
@@ -396,9 +396,9 @@ namespace TimesheetExpress.Extensions
             if (collection != null)
             {
                 System.DateTime weekStartDateTime = System.DateTime.Today.AddDays(-System.DateTime.Today.DayOfWeek.FromMonday());
-                for (int item = 0; item < collection.Count; item++)
+                for (int index = 0; index < collection.Count; index++)
                 {
-                    TimesheetItem timesheet = collection[item];
+                    TimesheetItem timesheet = collection[index];
                     int days = weekStartDateTime.DaysBetween(timesheet.TimesheetStartDate);
                     if (days >= 0 && days <= 6)
                     {
