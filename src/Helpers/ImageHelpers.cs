@@ -31,8 +31,7 @@ namespace TimesheetExpress.Helpers
 
                 if (file != null)
                 {
-                    var base64 = file.ToBase64();
-                    return base64;
+                    return file.ToBase64();
                 }
             }
             return null;
@@ -52,8 +51,7 @@ namespace TimesheetExpress.Helpers
 
                 if (file != null)
                 {
-                    var base64 = file.ToBase64();
-                    return base64;
+                    return file.ToBase64();
                 }
             }
             return null;
@@ -73,8 +71,7 @@ namespace TimesheetExpress.Helpers
 
                 if (file != null)
                 {
-                    var base64 = file.ToBase64();
-                    return base64;
+                    return file.ToBase64();
                 }
             }
             return null;
@@ -103,8 +100,7 @@ namespace TimesheetExpress.Helpers
 
             if (file != null)
             {
-                var base64 = file.ToBase64();
-                return base64;
+                return file.ToBase64();
             }
             return null;
         }

@@ -355,9 +355,7 @@ namespace TimesheetExpress.Helpers
         public static BitmapDescriptor GetBitmapFromStream(string embeddedResource)
         {
             var assembly   = typeof(App).GetTypeInfo().Assembly;
-            var fromStream = BitmapDescriptorFactory.FromStream(assembly.GetManifestResourceStream(embeddedResource ?? ""), null);
-
-            return fromStream;
+            return BitmapDescriptorFactory.FromStream(assembly.GetManifestResourceStream(embeddedResource ?? ""), null);
         }
 
         public static List<MapPin> LoadBasePins()

@@ -43,8 +43,7 @@ namespace TimesheetExpress.Helpers
             {
                 if (CrossConnectivity.Current.IsConnected)
                 {
-                    bool CanConnect = await CrossConnectivity.Current.IsRemoteReachable(Constants.ApplicationURL, 443, 5000);
-                    tcs.SetResult(CanConnect);
+                    tcs.SetResult(await CrossConnectivity.Current.IsRemoteReachable(Constants.ApplicationURL, 443, 5000));
                 }
                 else
                 {

@@ -23,8 +23,7 @@ namespace TimesheetExpress.Helpers
             // ToList takes the matches first, so removing can't break the enumeration. Count then
             // calls Remove once per match and counts the true results; each removal raises its own
             // CollectionChanged.
-            int removedCount = observableCollection.Where(condition).ToList().Count(observableCollection.Remove);
-            return removedCount;
+            return observableCollection.Where(condition).ToList().Count(observableCollection.Remove);
         }
     }
 }
