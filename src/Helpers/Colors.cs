@@ -29,10 +29,10 @@ namespace TimesheetExpress.Helpers
         {
             // If either the property or its setter lookup comes back null, the method does nothing
             // and reports no error.
-            var Accent = typeof(Color).GetRuntimeProperty("Accent");
+            var accentProperty = typeof(Color).GetRuntimeProperty("Accent");
             // Accent is static, so the object passed as the Invoke target is not used; only code
             // that reads Color.Accent after this call sees the new colour.
-            Accent?.SetMethod?.Invoke(Color.Accent, new object[] { newAccentColor });
+            accentProperty?.SetMethod?.Invoke(Color.Accent, new object[] { newAccentColor });
         }
 
         public static Color AppLaunchIconColor = Color.White;
