@@ -44,7 +44,7 @@ namespace TimesheetExpress.Views
 
         protected override void OnDisappearing()
         {
-            UnscubscribeEvents();
+            UnsubscribeEvents();
             base.OnDisappearing();
         }
 
@@ -120,7 +120,7 @@ namespace TimesheetExpress.Views
             rotator.EnableAutoPlay = true;
         }
 
-        private void UnscubscribeEvents()
+        private void UnsubscribeEvents()
         {
             loginButton.Clicked -= OnButtonClicked;
             signupButton.Clicked -= OnButtonClicked;

@@ -34,7 +34,7 @@ namespace TimesheetExpress.Views
 
         protected override void OnDisappearing()
         {
-            UnscubscribeEvents();
+            UnsubscribeEvents();
             base.OnDisappearing();
         }
 
@@ -107,7 +107,7 @@ namespace TimesheetExpress.Views
         {
         }
 
-        private void UnscubscribeEvents()
+        private void UnsubscribeEvents()
         {
         }
 

@@ -84,7 +84,7 @@ namespace TimesheetExpress.Views
             vm.CurrentUser.IsEditingProfile = false;
 
             // unsubscribe events
-            UnscubscribeEvents();
+            UnsubscribeEvents();
 
             base.OnDisappearing();
         }
@@ -384,7 +384,7 @@ namespace TimesheetExpress.Views
         }
 
 
-        void UnscubscribeEvents()
+        void UnsubscribeEvents()
         {
             vm.CurrentUser.PropertyChanged -= OnPropertyChanged;
         }

@@ -57,7 +57,7 @@ namespace TimesheetExpress.Views
         protected override void OnDisappearing()
         {
             //page is closing, so unsubscribe
-            UnscubscribeEvents();
+            UnsubscribeEvents();
 
             base.OnDisappearing();
         }
@@ -180,7 +180,7 @@ namespace TimesheetExpress.Views
         }
 
 
-        void UnscubscribeEvents()
+        void UnsubscribeEvents()
         {
             vm.CurrentUser.PropertyChanged -= OnPropertyChanged;
 
