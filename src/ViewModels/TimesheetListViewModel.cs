@@ -75,7 +75,7 @@ namespace TimesheetExpress.ViewModels
             {
                 if (TimesheetList[i].IsSelected || TimesheetList[i].IsSwipeSelected)
                 {
-                    TimesheetList[i].TimesheetApprovalStatus = 2;
+                    TimesheetList[i].TimesheetApprovalStatus = (int)ApprovalStatus.Approved;
                     TimesheetList[i].IsSwipeSelected = false;
                     await DB.SaveTimesheetItem(TimesheetList[i]);
                     timesheetCount = timesheetCount + 1;
@@ -153,7 +153,7 @@ namespace TimesheetExpress.ViewModels
 
                     if (userDayOfWeekIndex >= 0)
                     {
-                        TimesheetItem workdayTimesheet = TimesheetList.Where(x => x.TimesheetStartDate.DayOfWeek.FromMonday() == userDayOfWeekIndex && x.CategoryId == "1").FirstOrDefault();
+                        TimesheetItem workdayTimesheet = TimesheetList.Where(x => x.TimesheetStartDate.DayOfWeek.FromMonday() == userDayOfWeekIndex && x.CategoryId == Global.Default_Category_Id).FirstOrDefault();
 
                         if (workdayTimesheet == null)
                         {
@@ -165,7 +165,7 @@ namespace TimesheetExpress.ViewModels
                                 TimesheetDescription = Global.Default_Category_Description + (TimesheetList.Count + 1).ToString(),
                                 TimesheetStartDateTime = workday.StartDate + workday.StartTime,
                                 TimesheetStopDateTime = workday.StartDate + workday.StopTime,
-                                TimesheetStatus = 1,
+                                TimesheetStatus = (int)ActiveStatus.Stopped,
                             };
 
                             await SaveTimesheet(ts);
@@ -180,7 +180,7 @@ namespace TimesheetExpress.ViewModels
                                     TimesheetDescription = Global.Default_Category_Description + (TimesheetList.Count + 1).ToString(),
                                     TimesheetStartDateTime = workday.StartDate + workday.BreakStartTime,
                                     TimesheetStopDateTime = workday.StartDate + workday.BreakStopTime,
-                                    TimesheetStatus = 1,
+                                    TimesheetStatus = (int)ActiveStatus.Stopped,
                                 };
 
                                 await SaveTimesheet(ts);
@@ -318,7 +318,7 @@ namespace TimesheetExpress.ViewModels
             List<CategoryItem> defaultCategories =
                 new List<CategoryItem>() {
                     new CategoryItem { 
-                        Id = "1", 
+                        Id = Global.Default_Category_Id,
                         CategoryDescription = "Worked Hours",
                         CategoryIsAutoStop = false,
                         CategoryIsBillable = false,
@@ -326,7 +326,7 @@ namespace TimesheetExpress.ViewModels
                         CategoryRate = 0.00M
                     },
                     new CategoryItem {
-                        Id = "2",
+                        Id = Global.Default_Break_Category_Id,
                         CategoryDescription = "Break",
                         CategoryIsAutoStop = true,
                         CategoryIsBillable = false,
@@ -569,7 +569,7 @@ namespace TimesheetExpress.ViewModels
                             TimesheetStartDateTimeClocked = startDate,
                             TimesheetStopDateTime = startDate,
                             TimesheetStopDateTimeClocked = startDate,
-                            TimesheetStatus = 0,
+                            TimesheetStatus = (int)ActiveStatus.Started,
                             TimesheetWorkedTicks = 0,
                         };
 
@@ -602,7 +602,7 @@ namespace TimesheetExpress.ViewModels
                         if (timesheet.TimesheetIsExpense == true &&
                             timesheet.TimesheetIsLiveTrack == false)
                         {
-                            timesheet.TimesheetStatus = 1;
+                            timesheet.TimesheetStatus = (int)ActiveStatus.Stopped;
                             timesheet.TimesheetStopAddress = lm.CurrentAddress;
                             timesheet.TimesheetStopDateTime = startDate;
                         }
@@ -684,7 +684,7 @@ namespace TimesheetExpress.ViewModels
                 }
 
                 timesheet.TimesheetStopDateTime = DateTime.Now;
-                timesheet.TimesheetStatus = 1;
+                timesheet.TimesheetStatus = (int)ActiveStatus.Stopped;
 
                 await SaveActiveTimesheet(timesheet);
 
@@ -714,7 +714,7 @@ namespace TimesheetExpress.ViewModels
             {
                 if (TimesheetList[i].IsSelected || TimesheetList[i].IsSwipeSelected)
                 {
-                    TimesheetList[i].TimesheetApprovalStatus = 1;
+                    TimesheetList[i].TimesheetApprovalStatus = (int)ApprovalStatus.Submitted;
                     TimesheetList[i].IsSwipeSelected = false;
                     await DB.SaveTimesheetItem(TimesheetList[i]);
                     timesheetCount = timesheetCount + 1;
@@ -768,7 +768,7 @@ namespace TimesheetExpress.ViewModels
             {
                 if (TimesheetList[i].IsSelected || TimesheetList[i].IsSwipeSelected)
                 {
-                    TimesheetList[i].TimesheetApprovalStatus = 0;
+                    TimesheetList[i].TimesheetApprovalStatus = (int)ApprovalStatus.Pending;
                     TimesheetList[i].IsSwipeSelected = false;
                     await DB.SaveTimesheetItem(TimesheetList[i]);
                     timesheetCount = timesheetCount + 1;
@@ -824,7 +824,7 @@ namespace TimesheetExpress.ViewModels
             {
                 if (TimesheetList[i].IsSelected || TimesheetList[i].IsSwipeSelected)
                 {
-                    TimesheetList[i].TimesheetApprovalStatus = 0;
+                    TimesheetList[i].TimesheetApprovalStatus = (int)ApprovalStatus.Pending;
                     TimesheetList[i].IsSwipeSelected = false;
                     await DB.SaveTimesheetItem(TimesheetList[i]);
                     timesheetCount = timesheetCount + 1;
