@@ -431,16 +431,16 @@ namespace TimesheetExpress.ViewModels
 
         public async Task<bool> RetrieveTimesheets(string userId)
         {
-            var isCurrentUser = Global.CurrentUser != null && (Global.CurrentUserId != userId);
+            var isOtherUser = Global.CurrentUser != null && (Global.CurrentUserId != userId);
 
             if (SystemSettings == null)
             {
                 SystemSettings = await DB.RetrieveSystemSettingItem(Global.CurrentUserId);
             }
 
-            CategoryList = await DB.RetrieveCategoryItems(userId, isCurrentUser);
+            CategoryList = await DB.RetrieveCategoryItems(userId, isOtherUser);
             TimesheetListSource = await DB.RetrieveTimesheetItems(userId);
-            WorkdayList = await DB.RetrieveWorkdayItems(userId, isCurrentUser);
+            WorkdayList = await DB.RetrieveWorkdayItems(userId, isOtherUser);
 
             return true;
         }
