@@ -327,8 +327,7 @@ namespace TimesheetExpress.ViewModels
 		/// </summary>
 		public async Task<ObservableCollection<MessageItem>> RetrieveConversations(string userId, bool isLoadImages, bool syncItems)
 		{
-			var teamContacts = await DB.RetrieveTeamContacts(userId, (syncItems || this.IsReloadTeamContacts));
-			this.TeamContactList = teamContacts;
+			this.TeamContactList = await DB.RetrieveTeamContacts(userId, (syncItems || this.IsReloadTeamContacts));
 
 			this.Conversations = await DB.RetrieveConversations(userId, isLoadImages, syncItems);
 			this.IsReloadTeamContacts = false;

@@ -185,7 +185,6 @@ namespace TimesheetExpress.ViewModels {
                 for (int i = this.CurrentTeam.Members.Count - 1; i >= 0; i--) {
                     if (this.CurrentTeam.Members[i].IsSelected) {
 
-                        string memberId = this.CurrentTeam.Members[i].MemberId;
                         string teamName = this.CurrentTeam.Members[i].TeamName;
                         string teamMemberId = this.CurrentTeam.Members[i].MemberId;
                         await DeleteTeamMemberItem(this.CurrentTeam.Members[i]);
@@ -424,7 +423,7 @@ namespace TimesheetExpress.ViewModels {
                             worksheet.Range[row, column + 23].Number = (double)timesheet.TimesheetRate * (timesheet.TimesheetWorkedHoursMins.TotalMinutes / 60);
                             worksheet.Range[row, column + 23].CellStyle.NumberFormat = "0.00";
                             if (timesheet.TimesheetTrackDistance > 0) {
-                                worksheet.Range[row, column + 24].Number = (double)timesheet.TimesheetTrackDistance;
+                                worksheet.Range[row, column + 24].Number = timesheet.TimesheetTrackDistance;
                                 worksheet.Range[row, column + 24].CellStyle.NumberFormat = "0.00";
                             }
                         }
@@ -585,8 +584,6 @@ namespace TimesheetExpress.ViewModels {
             try {
 
                 Global.AllowSync = true;
-
-                UserItemViewModel vmu = ViewModelLocator.UserItemViewModel;
 
                 TeamList = await DB.RetrieveTeamItems(userId: Global.CurrentUserId, refreshImages: refreshImages, syncItems: syncItems);
 

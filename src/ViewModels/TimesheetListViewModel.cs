@@ -137,12 +137,6 @@ namespace TimesheetExpress.ViewModels
             List<WorkdayItem> workingWeek = 
                 WorkdayList.GetCurrentWorkingWeek(startDate, currentWeekStartDate, numberOfWorkingWeeks);
 
-            var teamMembers = WorkdayList.Select(x => x.UserId).Distinct().ToList();
-
-            DayOfWeek firstdow = startDate.DayOfWeek;
-            int period_startdow = firstdow.FromMonday();
-
-            List<int> workingdow = new List<int>();
             CommonTypes.DayOfWeekItem[] weekDays = CommonTypes.WeekDays.ToUserDaysOfWeek().Take(7).ToArray();
 
             if (workingWeek != null && workingWeek.Count > 0 && numberOfWorkingWeeks > 0)
@@ -338,10 +332,8 @@ namespace TimesheetExpress.ViewModels
             IEnumerable<CategoryItem> categories =
                 await DB.CategoryManager.CurrentClient.GetSyncTable<CategoryItem>().Where(x => x.UserId == userId).ToEnumerableAsync();
 
-            ObservableCollection<CategoryItem> collection = 
+            CategoryList = 
                 new ObservableCollection<CategoryItem>(defaultCategories.Concat(categories).ToList());
-
-            CategoryList = collection;
 
             IEnumerable<TimesheetItem> timesheets = 
                 await DB.TimesheetManager.CurrentClient.GetSyncTable<TimesheetItem>().Where(x => x.UserId == userId).ToEnumerableAsync();
