@@ -64,22 +64,22 @@ namespace TimesheetExpress.Views {
         }
         
         protected void ConfigureToolbarItems() {
-            var tb_types = new System.Collections.Generic.List<ToolbarType>();
+            var toolbarTypes = new System.Collections.Generic.List<ToolbarType>();
             switch (this.tabView.SelectedIndex) {
                 case 0:
-                    tb_types.Add(ToolbarType.mnuSave);
-                    tb_types.Add(ToolbarType.mnuDelete);
+                    toolbarTypes.Add(ToolbarType.mnuSave);
+                    toolbarTypes.Add(ToolbarType.mnuDelete);
                     break;
                 case 1:
-                    tb_types.Add(ToolbarType.mnuSave);
-                    tb_types.Add(ToolbarType.mnuAddMember);
-                    tb_types.Add(ToolbarType.mnuSelectItems);
-                    tb_types.Add(ToolbarType.mnuSelectAll);
-                    tb_types.Add(ToolbarType.mnuClearAll);
-                    tb_types.Add(ToolbarType.mnuDelete);
+                    toolbarTypes.Add(ToolbarType.mnuSave);
+                    toolbarTypes.Add(ToolbarType.mnuAddMember);
+                    toolbarTypes.Add(ToolbarType.mnuSelectItems);
+                    toolbarTypes.Add(ToolbarType.mnuSelectAll);
+                    toolbarTypes.Add(ToolbarType.mnuClearAll);
+                    toolbarTypes.Add(ToolbarType.mnuDelete);
                     break;
             }
-            var tb = CreateToolbar(tb_types);
+            var toolbarItems = CreateToolbar(toolbarTypes);
             // Ensure these items are left and right justified using their order
             if ((this.mnuAddMember != null)) {
                 this.mnuAddMember.Order = ToolbarItemOrder.Primary;
@@ -102,11 +102,11 @@ namespace TimesheetExpress.Views {
                 this.mnuSave.Order = ToolbarItemOrder.Primary;
             }
             // Update the toolbar depending on the current state
-            RefreshToolbar(tb);
+            RefreshToolbar(toolbarItems);
         }
         
         protected async void ConfirmAndExecute(UserAction userAction) {
-            var show_popup = false;
+            var showPopup = false;
             var headerText = "Confirm Action";
             var confirmationMessage = "Are you sure you wish proceed?";
             if ((userAction == UserAction.Deleting)) {
@@ -116,27 +116,27 @@ namespace TimesheetExpress.Views {
                         headerText = "Confirm Deletion";
                         confirmationMessage = "Are you sure you wish to delete this team?";
                         this.AcceptCommand = new Command(this.OnConfirmDeleteTeam);
-                        show_popup = true;
+                        showPopup = true;
                         break;
                     case 1:
-                        var selected_count = this.teamMemberDataGrid.SelectedItems.Count;
-                        if (((selected_count > 0) 
+                        var selectedCount = this.teamMemberDataGrid.SelectedItems.Count;
+                        if (((selectedCount > 0) 
                                     || (this.vm.CurrentSwipeMember != null))) {
-                            if ((selected_count <= 1)) {
+                            if ((selectedCount <= 1)) {
                                 confirmationMessage = "Are you sure you wish to delete this team member?";
                             }
                             else {
                                 confirmationMessage = "Are you sure you wish to delete " 
-                                            + (selected_count.ToString() + " members?");
+                                            + (selectedCount.ToString() + " members?");
                             }
                             headerText = "Confirm Deletion";
                             this.AcceptCommand = new Command(this.OnConfirmDeleteTeamMember);
-                            show_popup = true;
+                            showPopup = true;
                         }
                         break;
                 }
             }
-            if (show_popup) {
+            if (showPopup) {
                 var popup = new ConfirmationPopup(this);
                 await Task.Delay(50);
                 CustomPopupPage.Show(popup, headerText, confirmationMessage);
@@ -511,9 +511,9 @@ namespace TimesheetExpress.Views {
                         }
                         deletingTeamLeader = this.vm.SelectedTeamMembersContainUser(Global.CurrentUserId);
                         if ((deletingTeamLeader == false)) {
-                            var di = await this.vm.DeleteSelectedTeamMemberItems();
-                            userMessage = userMessage + (di.ToString() + " Item");
-                            if ((di != 1)) {
+                            var deletedCount = await this.vm.DeleteSelectedTeamMemberItems();
+                            userMessage = userMessage + (deletedCount.ToString() + " Item");
+                            if ((deletedCount != 1)) {
                                 userMessage = userMessage + "s";
                             }
                             userMessage = userMessage + " deleted";
@@ -606,10 +606,10 @@ namespace TimesheetExpress.Views {
                     // Perform the same actions as a single item selection event
                     //--------------------------------------------------------------
                     this.vm.TeamMembershipList.DeselectAll(false);
-                    var team_member = e.RowData as TeamMemberItem;
-                    if ((team_member != null)) {
-                        team_member.IsSwipeSelected = true;
-                        this.vm.CurrentSwipeMember = team_member;
+                    var teamMember = e.RowData as TeamMemberItem;
+                    if ((teamMember != null)) {
+                        teamMember.IsSwipeSelected = true;
+                        this.vm.CurrentSwipeMember = teamMember;
                     }
                 }
                 finally {
@@ -636,16 +636,16 @@ namespace TimesheetExpress.Views {
                 this.vm.CurrentSwipeMember = null;
             }
             // Keep track of any multiple selections
-            foreach (var added_item in e.AddedItems) {
-                var team_member = added_item as TeamMemberItem;
-                if ((team_member != null)) {
-                    team_member.SetSelected(true);
+            foreach (var addedItem in e.AddedItems) {
+                var teamMember = addedItem as TeamMemberItem;
+                if ((teamMember != null)) {
+                    teamMember.SetSelected(true);
                 }
             }
-            foreach (var removed_item in e.RemovedItems) {
-                var team_member = removed_item as TeamMemberItem;
-                if ((team_member != null)) {
-                    team_member.SetSelected(false);
+            foreach (var removedItem in e.RemovedItems) {
+                var teamMember = removedItem as TeamMemberItem;
+                if ((teamMember != null)) {
+                    teamMember.SetSelected(false);
                 }
             }
         }
