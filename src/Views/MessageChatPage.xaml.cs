@@ -286,7 +286,7 @@ namespace TimesheetExpress.Views
             this.CloseEditorCommand = new Command(() => { CloseEditor(); });
             this.SendMessageCommand = new Command(async () => { await SendMessage(); });
             this.SendMessageRequestCommand = new Command<object>(SendMessageRequest);
-            this.SendMessageResponseCommand = new Command<object>(SendMessageReponse);
+            this.SendMessageResponseCommand = new Command<object>(SendMessageResponse);
         }
 
         void InitializeInterfaces()
@@ -334,8 +334,7 @@ namespace TimesheetExpress.Views
                 await Task.Delay(150);
                 if (!vm.IsAddingConversation)
                 {
-                    var conv = vm.CurrentConversation;
-                    conv.Messages = await vm.RetrieveMessages(Global.CurrentUserId, vm.CurrentConversation.MessageConversationId);
+                    vm.CurrentConversation.Messages = await vm.RetrieveMessages(Global.CurrentUserId, vm.CurrentConversation.MessageConversationId);
                 }
 
                 Device.BeginInvokeOnMainThread(() =>
@@ -351,9 +350,7 @@ namespace TimesheetExpress.Views
             {
                 this.CloseEditor();
 
-                var internetOK = Global.Network.IsInternetAvailable;
-
-                if (internetOK)
+                if (Global.Network.IsInternetAvailable)
                 {
                     if (vm.CurrentSwipeItem.MessageIsIncoming)
                     {
@@ -508,7 +505,7 @@ namespace TimesheetExpress.Views
             return true;
         }
 
-        async void SendMessageReponse(object obj)
+        async void SendMessageResponse(object obj)
         {
             await CustomPopupPage.HidePopup();
             await Task.Delay(100);
@@ -871,11 +868,11 @@ namespace TimesheetExpress.Views
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     var padding = Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SafeAreaInsets(On<Xamarin.Forms.PlatformConfiguration.iOS>());
-                    var safAreaHeight = padding.Bottom - padding.Top;
-                    if (safAreaHeight < 0d)
-                        safAreaHeight = 0d;
+                    var safeAreaHeight = padding.Bottom - padding.Top;
+                    if (safeAreaHeight < 0d)
+                        safeAreaHeight = 0d;
 
-                    var botMargin = e.height - safAreaHeight;
+                    var botMargin = e.height - safeAreaHeight;
                     if (botMargin < 0d)
                         botMargin = 0d;
 
