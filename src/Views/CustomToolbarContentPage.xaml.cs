@@ -819,17 +819,17 @@ namespace TimesheetExpress.Views
                     // showing a message drops its own message and also skips its canClose and
                     // canCloseToRoot navigation.
                     isShowing = true;
-                    SlideUpMessage message1 = new SlideUpMessage();
+                    SlideUpMessage messagePopup = new SlideUpMessage();
 
                     // The text is set only if the popup has a label named labelMessage; otherwise
                     // the popup appears without the message.
-                    Label label = message1.FindByName<Label>("labelMessage");
+                    Label label = messagePopup.FindByName<Label>("labelMessage");
                     if (label != null)
                         label.Text = message;
 
                     try
                     {
-                        await PopupNavigation.Instance.PushAsync(message1, true);
+                        await PopupNavigation.Instance.PushAsync(messagePopup, true);
                     }
                     catch (Exception)
                     {

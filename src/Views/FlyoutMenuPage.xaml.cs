@@ -194,11 +194,11 @@ namespace TimesheetExpress.Views
 
 			if (Global.CurrentUser != null)
 			{
-				var teamMenu = vm.MenuList.Where (x => x.MenuType == MenuType.Settings).FirstOrDefault ();
-				if (teamMenu != null)
+				var settingsMenu = vm.MenuList.Where (x => x.MenuType == MenuType.Settings).FirstOrDefault ();
+				if (settingsMenu != null)
 				{
-					teamMenu.MenuBadgeCount = Global.CurrentUser.UserBadgeCountTeams;
-					teamMenu.RefreshBadge ();
+					settingsMenu.MenuBadgeCount = Global.CurrentUser.UserBadgeCountTeams;
+					settingsMenu.RefreshBadge ();
 				}
 			}
 

@@ -189,7 +189,7 @@ namespace TimesheetExpress.Views
 
                                     await Task.Delay(100);
 
-                                    UserItem u = null;
+                                    UserItem existingUser = null;
 
                                     // check
                                     if (!vm.CurrentUser.HasErrors)
@@ -203,11 +203,11 @@ namespace TimesheetExpress.Views
                                             if (emailSource != vm.CurrentUser.UserEmail)
                                             {
                                                 // get user
-                                                u = await vm.RetrieveUserForSignup(vm.CurrentUser.UserEmail);
+                                                existingUser = await vm.RetrieveUserForSignup(vm.CurrentUser.UserEmail);
                                             }
 
                                             // does email already exist
-                                            if (u != null)
+                                            if (existingUser != null)
                                                 ShowSlideUp("Email address already used", false);
                                             else
                                             {
