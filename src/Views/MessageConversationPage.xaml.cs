@@ -462,7 +462,6 @@ namespace TimesheetExpress.Views
 
 		private void OnItemSwipeLeftAction(object sender, EventArgs e)
 		{
-			MessageItem s = vm.CurrentSwipeItem;
 		}
 
 

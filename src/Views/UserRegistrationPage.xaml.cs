@@ -68,12 +68,10 @@ namespace TimesheetExpress.Views
             if (user != null)
             {
                 // add the user to the database
-                var ok = await vm.SaveUserItem(user, true, false, true, true);
-                if (ok)
+                if (await vm.SaveUserItem(user, true, false, true, true))
                 {
                     // try to save to device
-                    var saved = Global.SaveUserToDevice(user);
-                    if (saved)
+                    if (Global.SaveUserToDevice(user))
                     {
                         // set the current user item
                         await vm.CheckUserPermissions();
@@ -228,10 +226,10 @@ namespace TimesheetExpress.Views
                             ShowBusy("Checking account, please wait...");
 
                             // get user
-                            var u = await vm.RetrieveUserForSignup(vm.CurrentUser.UserEmail);
+                            var existingUser = await vm.RetrieveUserForSignup(vm.CurrentUser.UserEmail);
 
                             // does email already exist
-                            if (u != null)
+                            if (existingUser != null)
                                 ShowSlideUp("User email already exists", false);
                             else
                             {

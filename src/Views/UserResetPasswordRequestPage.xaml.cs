@@ -116,7 +116,7 @@ namespace TimesheetExpress.Views
 
                         // confirm Verification Code popup
                         var popup = new VerificationCodePopup(this, this.user);
-                        if (Device.RuntimePlatform == "iOS")
+                        if (Device.RuntimePlatform == Device.iOS)
                         {
                             popup.TranslationY -= 100;
                         }
