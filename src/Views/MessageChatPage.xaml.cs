@@ -264,13 +264,13 @@ namespace TimesheetExpress.Views
 
                 if (!string.IsNullOrEmpty(vm.CurrentConversation.MessageRecipientUserInfos))
                 {
-                    var obs = JsonConvert.DeserializeObject<List<RecipientInfo>>(vm.CurrentConversation.MessageRecipientUserInfos);
+                    var selectedRecipients = JsonConvert.DeserializeObject<List<RecipientInfo>>(vm.CurrentConversation.MessageRecipientUserInfos);
 
                     // filter those with matching user ids
-                    obs = (from x in obs
-                           where x.RecipientId != Global.CurrentUserId
-                           select x).ToList();
-                    this.autoComplete.SelectedItem = obs;
+                    selectedRecipients = (from x in selectedRecipients
+                                          where x.RecipientId != Global.CurrentUserId
+                                          select x).ToList();
+                    this.autoComplete.SelectedItem = selectedRecipients;
                 }
 
                 // if the control is enabled, give it focus
@@ -930,12 +930,12 @@ namespace TimesheetExpress.Views
         }
         void OnTokenSelectionChanged(object sender, Syncfusion.SfAutoComplete.XForms.SelectionChangedEventArgs e)
         {
-            var obs = (from g in ((e.Value as List<object>).GroupBy(x => (x as RecipientInfo).RecipientId))
-                       select g.First()).ToList();
+            var tokens = (from g in ((e.Value as List<object>).GroupBy(x => (x as RecipientInfo).RecipientId))
+                          select g.First()).ToList();
 
             if (vm.CurrentConversation != null)
             {
-                var recipients = vm.TokensToRecipientInfos(Global.CurrentUserId, obs);
+                var recipients = vm.TokensToRecipientInfos(Global.CurrentUserId, tokens);
                 if(recipients != null && recipients.Count > 0)
                 {
                     vm.CurrentConversation.MessageRecipientUserInfoList = recipients;
