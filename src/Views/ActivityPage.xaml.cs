@@ -171,9 +171,9 @@ namespace TimesheetExpress.Views
                 }
                 if (showPopup)
                 {
-                    var CustomPopup = new ConfirmationPopup(this);
+                    var confirmationPopup = new ConfirmationPopup(this);
                     await Task.Delay(50);
-                    CustomPopupPage.Show(CustomPopup, headerText, confirmationMessage);
+                    CustomPopupPage.Show(confirmationPopup, headerText, confirmationMessage);
                 }
             }
         }
@@ -519,7 +519,7 @@ namespace TimesheetExpress.Views
         {
             if (map != null)
             {
-                if (Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.iOS)
                 {
                     return true;
                 }
@@ -1255,18 +1255,18 @@ namespace TimesheetExpress.Views
         {
             foreach (var item in e.AddedItems)
             {
-                var task = item as TimesheetItem;
-                if (task != null)
+                var timesheet = item as TimesheetItem;
+                if (timesheet != null)
                 {
-                    task.SetSelected(true);
+                    timesheet.SetSelected(true);
                 }
             }
             foreach (var item in e.RemovedItems)
             {
-                var task = item as TimesheetItem;
-                if (task != null)
+                var timesheet = item as TimesheetItem;
+                if (timesheet != null)
                 {
-                    task.SetSelected(false);
+                    timesheet.SetSelected(false);
                 }
             }
         }
