@@ -144,9 +144,9 @@ namespace TimesheetExpress.Views
                     // Select all team members
                     this.RefreshLayout = false;
                     CustomDataGrid.SelectAllItems(this.dataGrid);
-                    foreach (var team in this.vm.TeamMemberList)
+                    foreach (var member in this.vm.TeamMemberList)
                     {
-                        team.SetSelected(true);
+                        member.SetSelected(true);
                     }
                 }
 
@@ -189,11 +189,11 @@ namespace TimesheetExpress.Views
 
                         // Get list of team members to share with
                         // Do not include duplicates
-                        var selectedTeams = this.vm.TeamMemberList.Where(x => x.IsSelected).Distinct().ToList();
-                        if (selectedTeams?.Count > 0)
+                        var selectedMembers = this.vm.TeamMemberList.Where(x => x.IsSelected).Distinct().ToList();
+                        if (selectedMembers?.Count > 0)
                         {
                             // Share selected categories
-                            var count = await this.vmc.ShareSelectedCategories(selectedTeams, true);
+                            var count = await this.vmc.ShareSelectedCategories(selectedMembers, true);
 
                             if (count > 0)
                             {
@@ -269,11 +269,11 @@ namespace TimesheetExpress.Views
 
                         // Get list of team members to unshare with
                         // Do not include duplicates
-                        var selectedTeams = this.vm.TeamMemberList.Where(x => x.IsSelected).Distinct().ToList();
-                        if (selectedTeams?.Count > 0)
+                        var selectedMembers = this.vm.TeamMemberList.Where(x => x.IsSelected).Distinct().ToList();
+                        if (selectedMembers?.Count > 0)
                         {
                             // Unshare selected categories 
-                            var count = await this.vmc.UnshareSelectedCategories(selectedTeams, true);
+                            var count = await this.vmc.UnshareSelectedCategories(selectedMembers, true);
 
                             if (count > 0)
                             {
