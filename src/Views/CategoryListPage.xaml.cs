@@ -466,7 +466,7 @@ namespace TimesheetExpress.Views
             // initial page load should go here (call from db)
             if (vm.CategoryList == null)
             {
-                var t = Task.Run(async () =>
+                _ = Task.Run(async () =>
                 {
                     await vm.RetrieveData();
 
