@@ -38,12 +38,12 @@ namespace TimesheetExpress.Views
             base.OnAppearing();
 
             SetIncludeAllState();
-            var arr = new List<ToolbarType>() { ToolbarType.mnuSave };
+            var toolbarItems = new List<ToolbarType>() { ToolbarType.mnuSave };
 
             if (!Global.HasSubscription)
-                arr.Add(ToolbarType.mnuUpgrade);
+                toolbarItems.Add(ToolbarType.mnuUpgrade);
 
-            CreateToolbar(arr, true);
+            CreateToolbar(toolbarItems, true);
             SubscribeEvents();
         }
 
