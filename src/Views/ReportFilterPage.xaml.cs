@@ -103,23 +103,23 @@ namespace TimesheetExpress.Views
 
         private void SetIncludeAllState(bool includeAllPressed = false)
         {
-            var includeAllNew = includeApproved.IsChecked.Value && includeBillable.IsChecked.Value && includeBreaks.IsChecked.Value
+            var allOn = includeApproved.IsChecked.Value && includeBillable.IsChecked.Value && includeBreaks.IsChecked.Value
                 && includeExpenses.IsChecked.Value && includeImages.IsChecked.Value && includeJobs.IsChecked.Value && includeLiveTrack.IsChecked.Value
                 && includeNotes.IsChecked.Value && includeOther.IsChecked.Value && includePending.IsChecked.Value && includeSubmitted.IsChecked.Value
                 && includeWorkedHours.IsChecked.Value;
 
-            var includeAllOld = !includeApproved.IsChecked.Value && !includeBillable.IsChecked.Value && !includeBreaks.IsChecked.Value
+            var allOff = !includeApproved.IsChecked.Value && !includeBillable.IsChecked.Value && !includeBreaks.IsChecked.Value
                 && !includeExpenses.IsChecked.Value && !includeImages.IsChecked.Value && !includeJobs.IsChecked.Value && !includeLiveTrack.IsChecked.Value
                 && !includeNotes.IsChecked.Value && !includeOther.IsChecked.Value && !includePending.IsChecked.Value && !includeSubmitted.IsChecked.Value
                 && !includeWorkedHours.IsChecked.Value;
 
             if (!includeAllPressed)
             {
-                if (includeAllNew)
+                if (allOn)
                 {
                     includeAll.IsChecked = true;
                 }
-                else if (includeAllOld)
+                else if (allOff)
                 {
                     includeAll.IsChecked = false;
                 }
