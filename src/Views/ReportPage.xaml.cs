@@ -63,7 +63,7 @@ namespace TimesheetExpress.Views
 
         protected override void OnDisappearing()
         {
-            this.UnscubscribeEvents();
+            this.UnsubscribeEvents();
             base.OnDisappearing();
         }
 
@@ -310,22 +310,22 @@ namespace TimesheetExpress.Views
                 
                 // Explode the largest category
                 var i = 0;
-                var minimumValue = float.MinValue;
-                var minimumIndex = -1;
+                var maximumValue = float.MinValue;
+                var maximumIndex = -1;
                 foreach (var stat in summarisedTimesheetList)
                 {
-                    if(minimumIndex < 0 || stat.TotalHours > minimumValue)
+                    if(maximumIndex < 0 || stat.TotalHours > maximumValue)
                     {
-                        minimumValue = stat.TotalHours;
-                        minimumIndex = i;
+                        maximumValue = stat.TotalHours;
+                        maximumIndex = i;
                     }
                     i += 1;
                 }
 
                 // Set the index.
-                if(minimumIndex >= 0)
+                if(maximumIndex >= 0)
                 {
-                    pieSeries.ExplodeIndex = minimumIndex;
+                    pieSeries.ExplodeIndex = maximumIndex;
                 }
                 
 
@@ -456,7 +456,7 @@ namespace TimesheetExpress.Views
                         IsVisibleOnLegend = true
                     };
 
-                    series.DataMarker = new Syncfusion.SfChart.XForms.ChartDataMarker() { ShowLabel = (this.vm.SystemSettings.FilterVisibleDays <= 7)};
+                    series.DataMarker = new Syncfusion.SfChart.XForms.ChartDataMarker() { ShowLabel = (this.vm.SystemSettings.FilterVisibleDays <= ConstFilterDayRange.LAST_7_DAYS)};
                     series.DataMarker.LabelStyle.LabelPosition = Syncfusion.SfChart.XForms.DataMarkerLabelPosition.Inner;
                     series.DataMarker.LabelStyle.TextColor = Color.WhiteSmoke;
                     series.DataMarker.LabelContent = Syncfusion.SfChart.XForms.LabelContent.YValue;
@@ -522,7 +522,7 @@ namespace TimesheetExpress.Views
         {
         }
 
-        private void UnscubscribeEvents()
+        private void UnsubscribeEvents()
         {
         }
 
