@@ -213,12 +213,12 @@ namespace TimesheetExpress.Views
                 string.IsNullOrEmpty(Global.CurrentUser.UserPassword)))
             {
                 // Check for logging in
-                var retItem =
+                var logoutItem =
                     (from item in vm.SettingsList
                      where item.SettingType == SettingType.Logout
                      select item)?
                     .FirstOrDefault();
-                if (retItem == null)
+                if (logoutItem == null)
                 {
                     // Add Logout item
                     vm.SettingsList.Add(new SettingListItem
@@ -257,7 +257,6 @@ namespace TimesheetExpress.Views
                             // Close the side menu
                             FlyoutPage flyoutPage =
                                 Application.Current.MainPage as FlyoutPage;
-                            var page = flyoutPage.Detail;
                             flyoutPage.IsPresented = false;
                             await Task.Delay(100);
                             // Set on accept script
