@@ -73,23 +73,23 @@ namespace TimesheetExpress.Views
         private void LoadMap()
         {
             if (thisTimesheet != null) {
-                string sa = thisTimesheet.TimesheetStartAddress;
-                string so = thisTimesheet.TimesheetStopAddress;
+                string startAddress = thisTimesheet.TimesheetStartAddress;
+                string stopAddress = thisTimesheet.TimesheetStopAddress;
 
-                Position vStarPos = new Position(thisTimesheet.TimesheetStartLatitude, thisTimesheet.TimesheetStartLongitude);
+                Position vStartPos = new Position(thisTimesheet.TimesheetStartLatitude, thisTimesheet.TimesheetStartLongitude);
                 Position vStopPos = new Position(thisTimesheet.TimesheetStopLatitude, thisTimesheet.TimesheetStopLongitude);
 
-                bool vStartPosValid = vStarPos.Latitude != 0 || vStarPos.Longitude != 0;
+                bool vStartPosValid = vStartPos.Latitude != 0 || vStartPos.Longitude != 0;
                 bool vStopPosValid = vStopPos.Latitude != 0 || vStopPos.Longitude != 0;
 
-                string uId = "";
-                string uName = "";
+                string userId = "";
+                string userName = "";
                 if (vm.CurrentTeamMember != null) {
-                    uId = vm.CurrentTeamMember.MemberId;
-                    uName = vm.CurrentTeamMember.MemberName;
+                    userId = vm.CurrentTeamMember.MemberId;
+                    userName = vm.CurrentTeamMember.MemberName;
                 } else if (Global.CurrentUser != null && Global.CurrentUserId == thisTimesheet.UserId) {
-                    uId = Global.CurrentUser.Id;
-                    uName = Global.CurrentUser.UserName;
+                    userId = Global.CurrentUser.Id;
+                    userName = Global.CurrentUser.UserName;
                 }
 
                 try {
@@ -97,33 +97,33 @@ namespace TimesheetExpress.Views
                         map.Pins.Clear();
 
                         if (vStartPosValid) {
-                            startPin.Address = sa;
+                            startPin.Address = startAddress;
                             startPin.AlignCenter = false;
-                            startPin.Id = uId;
+                            startPin.Id = userId;
                             startPin.RemoveOld = true;
                             startPin.Description = thisTimesheet.TimesheetDescription;
-                            startPin.MapPosition = vStarPos;
+                            startPin.MapPosition = vStartPos;
                             startPin.Title = thisTimesheet.TimesheetStartPinDescription;
-                            startPin.UserName = uName;
+                            startPin.UserName = userName;
 
                             Helpers.MapHelper.DrawPinAt(map, startPin);
                         }
                         if (vStopPosValid) {
-                            stopPin.Address = so;
+                            stopPin.Address = stopAddress;
                             stopPin.AlignCenter = false;
-                            stopPin.Id = uId;
+                            stopPin.Id = userId;
                             stopPin.RemoveOld = true;
                             stopPin.MapPosition = vStopPos;
                             stopPin.Title = thisTimesheet.TimesheetStopPinDescription;
-                            stopPin.UserName = uName;
+                            stopPin.UserName = userName;
 
                             Helpers.MapHelper.DrawPinAt(map, stopPin);
                         }
                         if (vStartPosValid && vStopPosValid) {
-                            double minLatitude = Math.Min(vStarPos.Latitude, vStopPos.Latitude);
-                            double maxLatitude = Math.Max(vStarPos.Latitude, vStopPos.Latitude);
-                            double minLongitude = Math.Min(vStarPos.Longitude, vStopPos.Longitude);
-                            double maxLongitude = Math.Max(vStarPos.Longitude, vStopPos.Longitude);
+                            double minLatitude = Math.Min(vStartPos.Latitude, vStopPos.Latitude);
+                            double maxLatitude = Math.Max(vStartPos.Latitude, vStopPos.Latitude);
+                            double minLongitude = Math.Min(vStartPos.Longitude, vStopPos.Longitude);
+                            double maxLongitude = Math.Max(vStartPos.Longitude, vStopPos.Longitude);
 
                             double finalLat = (minLatitude + maxLatitude) / 2;
                             double finalLong = (minLongitude + maxLongitude) / 2;
@@ -140,7 +140,7 @@ namespace TimesheetExpress.Views
                         } else if (vStartPosValid && !vStopPosValid) {
                             Device.BeginInvokeOnMainThread(async () =>
                             {
-                                map.MoveToRegion(MapSpan.FromCenterAndRadius(vStarPos, Distance.FromMeters(325)), false);
+                                map.MoveToRegion(MapSpan.FromCenterAndRadius(vStartPos, Distance.FromMeters(325)), false);
 
                                 await System.Threading.Tasks.Task.Delay(100);
                                 map.Opacity = 1;
@@ -171,17 +171,17 @@ namespace TimesheetExpress.Views
                         string vResponse = await vm.RetrieveTimesheetTrackData(thisTimesheet.UserId, thisTimesheet.TimesheetTrackId);
 
                         byte[] vData = Convert.FromBase64String(vResponse);
-                        string vMap = Encoding.UTF8.GetString(vData, 0, vData.Length);
+                        string vTrackJson = Encoding.UTF8.GetString(vData, 0, vData.Length);
 
-                        IEnumerable<Location> vTrack = JsonConvert.DeserializeObject<IEnumerable<Location>>(vMap);
+                        IEnumerable<Location> vTrack = JsonConvert.DeserializeObject<IEnumerable<Location>>(vTrackJson);
 
                         bool vUsesKms = vm.SystemSettings != null ? vm.SystemSettings.UsesKms : false;
 
                         thisTimesheet.TimesheetTrack = vTrack;
 
-                        string meters = Helpers.MapHelper.DrawTrackOnMap(map, thisTimesheet, vTrack, vUsesKms, true);
-                        if (!string.IsNullOrEmpty(meters)) {
-                            trackInfoLabel.Text = meters;
+                        string trackDescription = Helpers.MapHelper.DrawTrackOnMap(map, thisTimesheet, vTrack, vUsesKms, true);
+                        if (!string.IsNullOrEmpty(trackDescription)) {
+                            trackInfoLabel.Text = trackDescription;
                         }
                     } catch {
                         trackInfoLabel.Text = "Invalid Track Data";
