@@ -125,7 +125,7 @@ namespace TimesheetExpress.Views
 
         private void ConfigureToolbarItems()
         {
-            bool IsSubmittingApproving = (vm != null && vm.CurrentTeamMember.MemberId == Global.CurrentUserId);
+            bool isSubmitting = (vm != null && vm.CurrentTeamMember.MemberId == Global.CurrentUserId);
 
             List<ToolbarType> toolbarList = new List<ToolbarType>() {
                 ToolbarType.mnuSearch,
@@ -137,7 +137,7 @@ namespace TimesheetExpress.Views
                 ToolbarType.mnuAddWeek
             };
 
-            if (IsSubmittingApproving)
+            if (isSubmitting)
             {
                 toolbarList.Add(ToolbarType.mnuSubmit);
                 toolbarList.Add(ToolbarType.mnuUnsubmit);
@@ -379,7 +379,7 @@ namespace TimesheetExpress.Views
 
                     if (!vm.IsBusy)
                     {
-                        // 1. Set Create Flag, Disable Add button and Initialize header in case it failed
+                        // Set Create Flag, Disable Add button and Initialize header in case it failed
                         vm.IsEditingTimesheet = true;
                         vm.IsAddingTimesheet = true;
                         mnuAdd.IsEnabled = false;
@@ -436,7 +436,7 @@ namespace TimesheetExpress.Views
                         vm.IsBusy = true;
                         await Task.Delay(100);
 
-                        // 1. Set Create Flag, Disable Add button and Initialize header in case it failed
+                        // Set Create Flag, Disable Add button and Initialize header in case it failed
                         vm.IsEditingTimesheet = true;
 
                         if (vm.WorkdayList != null && vm.WorkdayList.Count() > 0)
@@ -1207,10 +1207,10 @@ namespace TimesheetExpress.Views
 
                     await Task.Delay(20);
 
-                    // 1) Update Network State
+                    // Update Network State
                     ShowNetworkStatus();
 
-                    // 1) Don't allow taps while swiping and if already editing, in case they click very fast once before loaded
+                    // Don't allow taps while swiping and if already editing, in case they click very fast once before loaded
                     if (!vm.IsDataGridSwiping)
                     {
                         if (!dataGrid.IsEditing())
@@ -1220,7 +1220,7 @@ namespace TimesheetExpress.Views
                             {
                                 vm.CurrentTimesheet = timesheet;
 
-                                // 2) Edit the Timesheet
+                                // Edit the Timesheet
                                 vm.IsEditingTimesheet = true;
                                 await this.OpenPage(new TimesheetItemPage());
                             }
