@@ -24,7 +24,7 @@ namespace TimesheetExpress.Views
         private bool isEnableStateChanged = false;
 
         private Dictionary<string, ItemAttributes> itemLayouts;
-        private List<DayOfWeekItem> UserDaysOfWeek;
+        private List<DayOfWeekItem> userDaysOfWeek;
 
         #endregion
 
@@ -240,7 +240,7 @@ namespace TimesheetExpress.Views
             }
 
             //Filter DaysOfWeek 
-            UserDaysOfWeek = vm.CommonTypes.WeekDays.ToUserDaysOfWeek();
+            userDaysOfWeek = vm.CommonTypes.WeekDays.ToUserDaysOfWeek();
 
             vm.IsEditingItem = true;
         }
@@ -354,9 +354,9 @@ namespace TimesheetExpress.Views
                     }
 
                     // Update Day Description
-                    if (e.PropertyName == "DayOfWeekIndexLookup" && vm.CurrentItem != null && UserDaysOfWeek != null)
+                    if (e.PropertyName == "DayOfWeekIndexLookup" && vm.CurrentItem != null && userDaysOfWeek != null)
                     {
-                        var selected = UserDaysOfWeek.Where(x => x.DayOfWeekIndex == vm.CurrentItem.DayOfWeekIndex).FirstOrDefault();
+                        var selected = userDaysOfWeek.Where(x => x.DayOfWeekIndex == vm.CurrentItem.DayOfWeekIndex).FirstOrDefault();
                         if (selected != null) { vm.CurrentItem.DayOfWeekDescription = selected.DayOfWeekDescription; }
                     }
                     if (e.PropertyName == "WeekIndexLookup" && vm.CurrentItem != null && vm.CommonTypes.WeekList != null)
