@@ -201,7 +201,7 @@ namespace TimesheetExpress.Views
                 // Set special settings
                 if (e.DataFormItem.Name == "WeeksInPeriodIndexLookup")
                 {
-                    if (Device.RuntimePlatform == "UWP")
+                    if (Device.RuntimePlatform == Device.UWP)
                     {
                         (e.DataFormItem as DataFormDropDownItem).DisplayMemberPath = "WeekDescription";
                         (e.DataFormItem as DataFormDropDownItem).SelectedValuePath = "WeekIndex";
@@ -213,7 +213,7 @@ namespace TimesheetExpress.Views
                 }
                 if (e.DataFormItem.Name == "DistanceUnitIndexLookup")
                 {
-                    if (Device.RuntimePlatform == "UWP")
+                    if (Device.RuntimePlatform == Device.UWP)
                     {
                         (e.DataFormItem as DataFormDropDownItem).DisplayMemberPath = "DistanceUnitDescription";
                         (e.DataFormItem as DataFormDropDownItem).SelectedValuePath = "DistanceUnitIndex";
