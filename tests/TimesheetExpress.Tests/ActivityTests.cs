@@ -60,6 +60,7 @@ namespace TimesheetExpress.Tests
         /// <summary>Start › (route switch) › the category's row.</summary>
         internal static void StartActivity(string category, bool route = false)
         {
+            Phone.Until(() => Driver.Find<Button>("startButton").IsEnabled);
             Driver.Tap("Start");
             Phone.On<CategorySelectPage>();
             if (route)
